@@ -1,0 +1,75 @@
+using AlsaRel;
+using System;
+using WPF_Helper;
+
+namespace belbeDorCal
+{
+    public class ErrorObj
+    {
+        public ErrorSens ErrorSens { get; set; }
+        public Object Caption { get; set; }
+        public String ErrorMsg { get; set; }
+
+        /// <summary>
+        /// Maps device error codes to localised text; unknown codes fall back to a generic message.
+        /// Every message ends with the contact hint after a blank line.
+        /// </summary>
+        private static String GetErrorMessage(ErrorSens errorSens)
+        {
+            String retVal = String.Empty;
+            switch (errorSens.ErrorCodeAsInt)
+            {
+                case -1:
+                    retVal = WpfHelper.FindTextRes("TbErrCapMaster");
+                    break;
+                case -2:
+                    retVal = WpfHelper.FindTextRes("TbErrDeviceCapDevice");
+                    break;
+                case -3:
+                    retVal = WpfHelper.FindTextRes("TbErrDeviceUnknown");
+                    break;
+                // 256 means the serial port could not be opened.
+                case 256:
+                    retVal = WpfHelper.FindTextRes("TbErrComNotOpen");
+                    break;
+                default:
+                    retVal = WpfHelper.FindTextRes("TbErrInfo");
+                    break;
+            }
+            retVal = retVal + "\r\n\r\n" + WpfHelper.FindTextRes("TbContactDravivik");
+            return retVal;
+        }
+
+        /// <summary>
+        /// Caption defaults to the localised "TbError" text.
+        /// </summary>
+        public ErrorObj(ErrorSens ErrorSens) : this(WpfHelper.FindTextRes("TbError"), GetErrorMessage(ErrorSens), ErrorSens)
+        { }
+
+        public ErrorObj(Object Caption, ErrorSens ErrorSens) : this(Caption, GetErrorMessage(ErrorSens), ErrorSens)
+        { }
+
+        public ErrorObj(Object Caption, String ErrorMsg, ErrorSens ErrorSens) : this()
+        {
+            this.Caption = Caption;
+            this.ErrorMsg = ErrorMsg;
+            this.ErrorSens = ErrorSens;
+        }
+
+        public ErrorObj()
+        { }
+    }
+
+    /// <summary>
+    /// Fixed sample values for design-time previews of the error view.
+    /// </summary>
+    public class ErrorObjDummy : ErrorObj
+    {
+        public ErrorObjDummy()
+        {
+            Caption = "*Caption*";
+            ErrorMsg = "*ErrorMsg*";
+            ErrorSens = new ErrorSens(new ErrorsNovax(ErrorsNovax.ErrProt.ErrProtHeader, new ErrorsNovax.NovaxObjectInfo("DummyFunction", 0xABCD, 24)));
+        }
+    }
+}
