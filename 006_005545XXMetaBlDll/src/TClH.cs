@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Utils;
+using UtilsStandard;
 
 namespace _005545.XX_MetaBlDll
 {

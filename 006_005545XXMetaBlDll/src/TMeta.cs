@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using Utils;
+using UtilsStandard;
 using System.IO;
 
 namespace _005545.XX_MetaBlDll

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using Utils;
+using UtilsStandard;
 
 namespace _005545.XX_MetaBlDll
 {
