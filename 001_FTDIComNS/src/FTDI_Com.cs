@@ -229,6 +229,10 @@ namespace FTDI_Com_NS
             /// Serial number.
             /// </summary>
             public string Sernum { get; set; }
+            /// <summary>
+            /// Device path of an adapter on the WinUSB driver; null for D2XX adapters.
+            /// </summary>
+            public string WinUsbDevicePath { get; set; }
 
 
             /// <summary>

@@ -121,6 +121,18 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
+        /// Mode 0x20 (CBUS bit bang): bit 0 of mask switches the supply of the device behind the adapter.
+        /// </summary>
+        public FT_STATUS SetBitMode(byte mask, byte bitMode)
+        {
+            if (opened == null)
+                return FT_STATUS.FT_INVALID_HANDLE;
+            if (bitMode == 0x20)
+                opened.Powered = (mask & 1) != 0;
+            return FT_STATUS.FT_OK;
+        }
+
+        /// <summary>
         /// Waits until numBytesToRead bytes have come or the read timeout has passed, and returns what came.
         /// </summary>
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
@@ -157,6 +169,8 @@ namespace FTD2XX_NET
         public uint Flags { get; set; }
         public uint BaudRate { get; set; }
         public byte[] DataCharacteristics { get; set; }
+        /// <summary>Supply of the device; without it the device does not answer.</summary>
+        public bool Powered { get; set; } = true;
         /// <summary>
         /// The device: takes the bytes written to the adapter and gives the bytes it sends back (or null).
         /// </summary>
@@ -172,7 +186,7 @@ namespace FTD2XX_NET
 
         internal void Put(byte[] written)
         {
-            byte[] answer = Device?.Invoke(written);
+            byte[] answer = Powered ? Device?.Invoke(written) : null;
             if (answer == null)
                 return;
             lock (rx)

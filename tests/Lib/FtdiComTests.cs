@@ -7,18 +7,8 @@ using Xunit;
 
 namespace Tests.Lib
 {
-    public class FtdiComTests : IDisposable
+    public class FtdiComTests : SimSetup
     {
-        public FtdiComTests()
-        {
-            SimAdapter.Registered.Clear();
-        }
-
-        public void Dispose()
-        {
-            SimAdapter.Registered.Clear();
-        }
-
         static SimAdapter Register(string sernum, Func<byte[], byte[]> device = null, FTDI.FT_DEVICE type = FTDI.FT_DEVICE.FT_DEVICE_232R, uint flags = 0)
         {
             var a = new SimAdapter { SerialNumber = sernum, Description = "nSens USB", Type = type, Flags = flags, Device = device };
