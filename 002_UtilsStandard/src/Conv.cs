@@ -34,6 +34,14 @@ namespace UtilsStandard
 			return limited;
 		}
 
+		/// <summary>
+		/// Gerundet und auf Int16.MinValue..Int16.MaxValue begrenzt.
+		/// </summary>
+		public static short DoubleToInt16(double value)
+		{
+			return (short)Ranges.Limit(Math.Round(value), Int16.MinValue, Int16.MaxValue);
+		}
+
 		public static UInt16 IntToUint16(int value)
 		{
 			return Convert.ToUInt16(value);

@@ -8,8 +8,17 @@ namespace nSensProfile
     /// is 0x10, Underflow 0x13, Range 0x14, Status 0x15, Psw 0x16, NoPreCal 0x17 and NotSupported
     /// 26.
     /// </summary>
-    public class ErrorsProf : NovaxProt.ErrorsNovax
+    [Serializable]
+    public class ErrorsProf : AlsaRel.ErrorsNovax
     {
+        public ErrorsProf()
+        {
+        }
+
+        public ErrorsProf(Enum errorCode) : base(errorCode)
+        {
+        }
+
         /// <summary>
         /// Profile spezifische Fehler
         /// </summary>

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using DataTypes;
-using NovaxProt;
-using DataTypes.NovaxTypes;
-using BinStructHelperStandard;
+using AlsaRel;
+using NovaxProt = AlsaRel;
+using nSensProfile.DataTypes.NovaxTypes;
+using BinStructHelperStandard = AlsaRel;
 
 namespace nSensProfile
 {
@@ -1118,7 +1118,7 @@ namespace nSensProfile
       kind = SensorKind.Unknown;
       
       // GUID Lesen
-      BinStructHelperStandard.T_GUID tmp;
+      _005545.XX_MetaBlDll.T_GUID tmp;
       var err = base.GetDevGuid(out tmp);
       if (err.IsOk)
       {
@@ -1147,6 +1147,13 @@ namespace nSensProfile
     /// </summary>
     /// <param name="ioStream"></param>
     /// 
+    /// <summary>
+    /// Profil, das seinen Adapter selbst öffnet (OpenComD2XX, OpenComEx).
+    /// </summary>
+    public iSensProfile() : this(null)
+    {
+    }
+
     public iSensProfile(System.IO.Stream ioStream)
       : base(ioStream, 1024, Encoding, false, NovaxCom.TNovaxMode.Slave)
     {

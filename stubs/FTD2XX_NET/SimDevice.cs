@@ -17,6 +17,8 @@ namespace FTD2XX_NET
 
         public Dictionary<(int group, int index), byte[]> Registers { get; } = new Dictionary<(int, int), byte[]>();
         /// <summary>Limits of Int16 registers: a set beyond them is stored clipped and answered with StRanCorr.</summary>
+        /// <summary>What the device answers to a set of these objects (for example a calibration's result).</summary>
+        public Dictionary<(int group, int index), byte[]> SetAnswers { get; } = new Dictionary<(int, int), byte[]>();
         public Dictionary<(int group, int index), (short min, short max)> Limits { get; } = new Dictionary<(int, int), (short, short)>();
 
         public Guid Guid { get; set; }
@@ -111,6 +113,7 @@ namespace FTD2XX_NET
                     payload = data;
                 }
                 Registers[(group, index)] = data;
+                if (SetAnswers.TryGetValue((group, index), out byte[] answer)) payload = answer;
                 return status;
             }
             if (Registers.TryGetValue((group, index), out byte[] value)) { payload = value; return StOk; }

@@ -3,12 +3,12 @@ using System.Threading.Tasks;
 using nLnSChNS;
 using FTDI_Com_NS;
 using System.IO;
-using SelreroProt;
+using SelreroDevice = AlsaRel.NovaxDevice;
 using System.Threading;
 using System.ComponentModel;
 using UtilsStandard;
 using nSensProfile;
-using nSensProfile.DataTypes.SelreroTypes;
+using nSensProfile.DataTypes.NovaxTypes;
 
 namespace nLnSCh
 {
@@ -19,7 +19,7 @@ namespace nLnSCh
         public override string ToString()
         {
             lock (SyncObj)
-                return UsbItem.Sernum.ToString();
+                return UsbItemLast.Sernum.ToString();
         }
 
         public const int SampleIntervall = 1000;
@@ -84,7 +84,7 @@ namespace nLnSCh
 
         public Task<iSensProfile.TPswStat> PswStatGetAsync()
         {
-            iSensProfile.TPswStat res = iSensProfile.TPswStat.isNoPsw;
+            iSensProfile.TPswStat res = iSensProfile.TPswStat.NotProtected;
             return Task.Run(() => {
                 InvokeHandleThread(sensor => (sensor.Profile as iSensProfile)?.CheckPsw(Password, out res));
                 return res;
@@ -197,9 +197,9 @@ namespace nLnSCh
                 try
                 {
                     fd = new FTDI_Com();
-                    fd.D2XX_Open(usbItem).CheckOk();
+                    ErrorsFtCom.CheckOk(fd.D2XX_Open(usbItem));
                     // Link settings: 38400 baud, 8 data bits, no parity, 2 stop bits.
-                    fd.D2XX_SetComParams(38400, FTDI_Com.DataBits.d8, FTDI_Com.StopBits.s2, FTDI_Com.Parity.None).CheckOk();
+                    ErrorsFtCom.CheckOk(fd.D2XX_SetComParams(38400, FTDI_Com.DataBits.FT_BITS_8, FTDI_Com.StopBits.FT_STOP_BITS_2, FTDI_Com.Parity.FT_PARITY_NONE));
                     str = new TNoTimeoutReadStream(fd.BaseStream);
                     Sensor = new Sensor(str);
                 }

@@ -1,5 +1,5 @@
-using NovaxCom.Startup;
-using NovaxProt;
+using AlsaRel;
+using NovaxProt = AlsaRel;
 using nSensProfile;
 using nSensProfile.DataTypes.NovaxTypes;
 using System;
@@ -9,7 +9,6 @@ using System.IO;
 using static nSensProfile.iSensProfile;
 using System.Xml.Serialization;
 
-using NovaxCom;
 #region Sensor
 
 
