@@ -6,8 +6,8 @@ using System.Windows;
 using _005545.XX_MetaBlDll;
 using iSensPrg_;
 using AlsaRel;
-using AlsaRel.BaseDataTypes;
-using Utils;
+using UtilsStandard;
+using Utils = UtilsStandard;
 
 namespace iSensPrg_
 {
@@ -243,10 +243,14 @@ namespace iSensPrg_
             // current at RunWorkerAsync, so a UI caller gets PrgFinished on its own thread.
             bgPrg.RunWorkerCompleted += (se, ea) =>
                 {
+                    // An exception in the worker ends the run with IntErr_Exception instead of leaving it busy.
+                    var result = ea.Error == null ? (DoProgramAsyncEventHandlerResult)ea.Result : new DoProgramAsyncEventHandlerResult(new ErrorsPrg(ErrorsPrg.ErrPrg.IntErr_Exception), null);
+                    if (ea.Error != null)
+                        ErrStat = result.err;
                     if (PrgFinished != null)
                     {
                         PrgFinished(this, new PrgCompletedEventArgs(Mode,
-                            ((DoProgramAsyncEventHandlerResult)ea.Result).err, ((DoProgramAsyncEventHandlerResult)ea.Result).buff, completedArg));
+                            result.err, result.buff, completedArg));
                     }
                 };
 
@@ -301,7 +305,7 @@ namespace iSensPrg_
         /// <summary>
         /// Returns false when a BevoreProgram handler cancelled, and then nothing is started.
         /// </summary>
-        public bool ProgramAsync(string file, int startPage, int endPage, object completedArg)
+        public bool ProgramAsync(string file, int startPage, int endPage, object completedArg = null)
         {
             var cancel = false;
             TMeta MetaData = null;
@@ -636,7 +640,7 @@ namespace iSensPrg_
                 BevoreSwitchToSensor?.Invoke(this, EventArgs.Empty);
                 // Switches the LabMaster-aw-Neo to the humidity sensor bootloader, with
                 // BevoreSwitchToSensor raised just before.
-                err = new ErrorsPrg((AlsaRel.ErrorsSelrero)((KomProf)ndllAsync).LabMasterAwNeo.ConnectDevice(KomProf.TLabMasterAwNeo.TConDevice.BlHumSens));
+                err = new ErrorsPrg((AlsaRel.ErrorsNovax)((KomProf)ndllAsync).LabMasterAwNeo.ConnectDevice(KomProf.TLabMasterAwNeo.TConDevice.BlHumSens));
             }
 
             // Any capability above 0 ends the run with IntErr_MasterCapability.
@@ -678,7 +682,7 @@ namespace iSensPrg_
                 ndllAsync.BaudRate = iSensPrg.BaudRateDef;
                 ndllAsync.TwoStopBit = false;
                 ndllAsync.ComPort = ComPort;
-                ndllAsync.SelreroB = false;
+                ndllAsync.NovaxB = false;
 
                 if (Err.IsOk)
                 {
@@ -738,7 +742,7 @@ namespace iSensPrg_
         {
             var IsLabMasterAwNeo = KomProf.TLabMasterAwNeo.IsLabMasterAwNeo(UsbAdapter?.WinUsbDevicePath);
             // A new connection is created per run and disposed when the run ends.
-            var ndllAsync = !IsLabMasterAwNeo ? new Wrp() : (Wrp)new KomProf(GetSelectedSensorKindDelegate) { SelreroBAddress = 125 };
+            var ndllAsync = !IsLabMasterAwNeo ? new Wrp() : (Wrp)new KomProf(GetSelectedSensorKindDelegate) { NovaxBAddress = 125 };
             ErrorsPrg err = new ErrorsPrg();
             using (ndllAsync)
             {

@@ -135,6 +135,8 @@ namespace AlsaRel
                 D2XX_Close();
                 return new ErrorsNovax(ErrorsNovax.ErrProt.ComNotOpen, new ErrorsNovax.NovaxObjectInfo(nameof(OpenComD2XX), 0, 0));
             }
+            // Short driver reads: the protocol times the answer itself.
+            BaseStream.ReadTimeout = 10;
             OpenedUsbItem = item;
             Iostream = BaseStream;
             ownsStream = true;
