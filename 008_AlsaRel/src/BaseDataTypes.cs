@@ -65,7 +65,9 @@ namespace AlsaRel
     /// </summary>
     public class STRf : ISelreroConverter
     {
-        public static readonly Encoding Encoding = Encoding.GetEncoding(1252);
+        public static readonly Encoding Cp1252 = Encoding.GetEncoding(1252);
+
+        public Encoding Encoding { get; set; } = Cp1252;
 
         public STRf(int length)
         {

@@ -84,7 +84,7 @@ namespace AlsaRel
             UserFriendlyName = name;
             SupportedDevices = supportedDevices;
             ScanType = scanType;
-            Profile = new NovaxCom(ioStream, 1024, STRf.Encoding, false, Wrp.TNovaxMode.Slave);
+            Profile = new NovaxCom(ioStream, 1024, STRf.Cp1252, false, Wrp.TNovaxMode.Slave);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -97,8 +97,6 @@ namespace AlsaRel
         public Guid DevGuid { get; private set; }
         public string SwVers { get; private set; }
         public string UserFriendlyName { get; private set; }
-        public int ProfileCap { get; private set; }
-        public int ReqMCap { get; private set; }
         public Compatibility? Compatibility { get; private set; }
         public bool IsCompatible => Compatibility == AlsaRel.Compatibility.Compatible;
 
@@ -141,8 +139,6 @@ namespace AlsaRel
                 || !Profile.GetDeviceName(out string name).IsOk)
                 return;
             DevGuid = guid.GUID;
-            ProfileCap = profileCap;
-            ReqMCap = reqMCap;
             SwVers = swVers;
             UserFriendlyName = name;
             SupportedDevice = SupportedDevices.FirstOrDefault(n => n.DevGuid == DevGuid);

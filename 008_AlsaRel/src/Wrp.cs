@@ -80,7 +80,7 @@ namespace AlsaRel
         SerialPort serialPort;
         bool ownsStream;
 
-        public Wrp() : this(null, 1024, STRf.Encoding, false, TNovaxMode.Slave) { }
+        public Wrp() : this(null, 1024, STRf.Cp1252, false, TNovaxMode.Slave) { }
 
         public Wrp(Stream ioStream, int bufSize, Encoding encoding, bool novaxB, TNovaxMode mode)
             : this(new FTD2XX_NET.FTDI(), ioStream, bufSize, encoding, novaxB, mode) { }
@@ -436,7 +436,7 @@ namespace AlsaRel
 
         public ErrorsNovax GetStrF(int group, int index, out string value, int fixedLen)
         {
-            var str = new STRf(fixedLen);
+            var str = new STRf(fixedLen) { Encoding = Encoding };
             var err = GetBinStruct(new NovaxCommand(group, index), str);
             value = err.IsOk ? str.Value : null;
             return err;
@@ -444,7 +444,7 @@ namespace AlsaRel
 
         public ErrorsNovax SetStrF(int group, int index, string value, int fixedLen)
         {
-            return SetBinStruct(new NovaxCommand(group, index, new STRf(fixedLen) { Value = value }.ToByteBuff()));
+            return SetBinStruct(new NovaxCommand(group, index, new STRf(fixedLen) { Encoding = Encoding, Value = value }.ToByteBuff()));
         }
 
         #endregion

@@ -150,7 +150,7 @@ namespace Tests.Lib
             dev.Name = "nSens-HT";
             var fd = new FTDI_Com();
             ErrorsFtCom.CheckOk(fd.D2XX_Open(new FTDI_Com.UsbItem { Sernum = "NONBCNV@1" }));
-            var supported = new List<SupportedDevice> { new SupportedDevice(Known, "", 0x0E, 1, s => new NovaxCom(s, 1024, STRf.Encoding, false, Wrp.TNovaxMode.Slave)) };
+            var supported = new List<SupportedDevice> { new SupportedDevice(Known, "", 0x0E, 1, s => new NovaxCom(s, 1024, STRf.Cp1252, false, Wrp.TNovaxMode.Slave)) };
             var device = new TestDevice(fd.BaseStream, supported);
             var changes = new List<string>();
             device.StateChanged += (s, e) => changes.Add(e.OldState.GetType().Name + ">" + e.NewState.GetType().Name);
