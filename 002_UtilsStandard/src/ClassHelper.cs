@@ -8,6 +8,14 @@ namespace UtilsStandard
     /// </summary>
     public static class ClassHelper
     { 
+        /// <summary>
+        /// true when obj is not null.
+        /// </summary>
+        public static bool IsAssigned(this object obj)
+        {
+            return obj != null;
+        }
+
         #region Code reduction functions
         /// <summary>
         /// Copy a parent class to a child class based on the base classes type.

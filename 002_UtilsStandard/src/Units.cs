@@ -11,6 +11,8 @@ namespace UtilsStandard
 				DDMMYYYY,
 				MMDDYYYY,
 				YYYYMMDD,
+				/// <summary>yyyy-MM-dd, sortable and usable in file names</summary>
+				FileName,
 			}
 
 			/// <summary>
@@ -103,6 +105,7 @@ namespace UtilsStandard
 					case dateFormat.DDMMYYYY: tk = String.Format("{0:dd}.{0:MM}.{0:yyyy}", datim); break;
 					case dateFormat.MMDDYYYY: tk = String.Format("{0:MM}.{0:dd}.{0:yyyy}", datim); break;
 					case dateFormat.YYYYMMDD: tk = String.Format("{0:yyyy}.{0:MM}.{0:dd}", datim); break;
+					case dateFormat.FileName: tk = String.Format("{0:yyyy}-{0:MM}-{0:dd}", datim); break;
 							default: throw new ArgumentException("Fromat unknown", "format");
 					}
 				}
@@ -114,6 +117,7 @@ namespace UtilsStandard
 					case dateFormat.DDMMYYYY: tk = "--.--.----"; break;
 					case dateFormat.MMDDYYYY: tk = "--.--.----"; break;
 					case dateFormat.YYYYMMDD: tk = "----.--.--"; break;
+					case dateFormat.FileName: tk = "----------"; break;
 					default: throw new ArgumentException("Fromat unknown", "format");
 					}
 				}
@@ -202,5 +206,45 @@ namespace UtilsStandard
 				return fahrDiff / Faktor;
 			}
         }
+
+		/// <summary>
+		/// Values are kept in the base unit of their group (°C, %rF, mV) and shown in the chosen unit.
+		/// </summary>
+		public static class Conversion
+		{
+			public const double KelvinOffset = 273.15;
+
+			public static MUnitGroups GetUnitGroup(MUnits unit)
+			{
+				switch (unit)
+				{
+				case MUnits.C:
+				case MUnits.F:
+				case MUnits.K: return MUnitGroups.Temperature;
+				case MUnits.Percent: return MUnitGroups.Humidity;
+				default: return MUnitGroups.Voltage;
+				}
+			}
+
+			public static double ValueToBase(MUnits unit, double value)
+			{
+				switch (unit)
+				{
+				case MUnits.F: return Temperature.FahrToCels(value);
+				case MUnits.K: return value - KelvinOffset;
+				default: return value;
+				}
+			}
+
+			public static double BaseToValue(MUnits unit, double value)
+			{
+				switch (unit)
+				{
+				case MUnits.F: return Temperature.CelsToFahr(value);
+				case MUnits.K: return value + KelvinOffset;
+				default: return value;
+				}
+			}
+		}
     }
 }

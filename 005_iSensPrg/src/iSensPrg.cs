@@ -56,7 +56,7 @@ namespace iSensPrg_
 
             public Object Clone()
             {
-                var ret = CloneManager.CopyObject(this);
+                var ret = CloneManager.CopyObjectBinary(this);
                 // completedArg is NonSerialized, so the copy gets it assigned again and keeps the
                 // same object.
                 ret.completedArg = completedArg;
@@ -909,9 +909,9 @@ namespace iSensPrg_
             {
                 lock (lParams)
                 {
-                    // Passes through CloneManager.CopyObject on both get and set, not the stored
+                    // Passes through CloneManager.CopyObjectBinary on both get and set, not the stored
                     // reference.
-                    return CloneManager.CopyObject(lParams.UsbAdapter);
+                    return CloneManager.CopyObjectBinary(lParams.UsbAdapter);
                 }
             }
 
@@ -921,7 +921,7 @@ namespace iSensPrg_
                 {
                     if (IsBusy)
                         throw new ArgumentException(ErrStNotChangeableDp);
-                    lParams.UsbAdapter = CloneManager.CopyObject(value);
+                    lParams.UsbAdapter = CloneManager.CopyObjectBinary(value);
                 }
             }
         }

@@ -17,6 +17,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using UserControlsLib;
 using WPF_Helper;
+using iSensNKP = nSensProfile;
 
 namespace nSensSeriesProgrUI
 {
