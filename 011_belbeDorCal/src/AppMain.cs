@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
-using Utils.UserInt;
+using UtilsStandard;
 
 namespace belbeDorCal
 {

@@ -2,8 +2,8 @@ using System;
 using System.Globalization;
 using System.Text;
 using System.Windows.Data;
-using Utils;
-using Utils.Units;
+using UtilsStandard;
+using static UtilsStandard.Units;
 using WPF_Helper;
 
 namespace belbeDorCal

@@ -3,7 +3,7 @@ using nSensSeriesProgrUI;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Utils;
+using UtilsStandard;
 
 namespace belbeDorCal
 {
@@ -22,10 +22,15 @@ namespace belbeDorCal
       // is not a ViewModelCalContent.
       vm = (ViewModelCalContent)this.FindResource("vmc");
     }
+
+    private void Psw_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+      vm.Password = ((PasswordBox)sender).Password;
+    }
   }
 
   /// <summary>
-  /// Marked Serializable so CloneManager.CopyObject can copy it.
+  /// Marked Serializable so CloneManager.CopyObjectBinary can copy it.
   /// </summary>
   [Serializable]
   public class ClearCalCommandParameter : ICloneable
@@ -36,7 +41,7 @@ namespace belbeDorCal
 
     public object Clone()
     {
-      return CloneManager.CopyObject(this);
+      return CloneManager.CopyObjectBinary(this);
     }
   }
 
@@ -56,7 +61,7 @@ namespace belbeDorCal
 
     public object Clone()
     {
-      return CloneManager.CopyObject(this);
+      return CloneManager.CopyObjectBinary(this);
     }
   }
 

@@ -1,10 +1,10 @@
-using iSensNKP.NovaxTypes;
+using nSensProfile.DataTypes.NovaxTypes;
 using System;
 using System.Globalization;
 using System.Text;
 using System.Windows;
 using System.Windows.Data;
-using Utils;
+using UtilsStandard;
 
 namespace belbeDorCal
 {
@@ -116,7 +116,7 @@ namespace belbeDorCal
 
                 // Only temperature points follow the chosen unit; all other reference values are
                 // formatted as Celsius.
-                string RefVal = (string)ConvRefVal.Convert(new object[] { cpe.CalPointEntryInf_.Ref25Val, (cpe.TempCal ? tUnit : MUnits.Celsius) },
+                string RefVal = (string)ConvRefVal.Convert(new object[] { cpe.CalPointEntryInf_.Ref25Val, (cpe.TempCal ? tUnit : MUnits.C) },
                                                           typeof(string), null, CultureInfo.CurrentCulture);
 
                 // Reference index 254 marks the Uref point and picks its own text resource.

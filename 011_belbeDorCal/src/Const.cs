@@ -1,4 +1,4 @@
-using iSensNKP;
+using nSensProfile;
 using System;
 using System.Windows;
 using System.Windows.Media;
@@ -21,7 +21,7 @@ namespace belbeDorCal
         /// <summary>
         /// Read once at type initialisation from the executing assembly's title attribute.
         /// </summary>
-        public static readonly string InstrumentName = new Utils.AssemblyInformation().AssemblyTitle;
+        public static readonly string InstrumentName = new UtilsStandard.AssemblyInformation().AssemblyTitle;
         public const int COM_Baudrate = 38400;
         public const int COM_Port = 1;
         public const int MWSampleInt = 100;

@@ -49,6 +49,12 @@ namespace belbeDorCal
         public ErrorObj(Object Caption, ErrorSens ErrorSens) : this(Caption, GetErrorMessage(ErrorSens), ErrorSens)
         { }
 
+        /// <summary>
+        /// A message that no sensor error code stands behind, e.g. the measurement flags.
+        /// </summary>
+        public ErrorObj(Object Caption, String ErrorMsg) : this(Caption, ErrorMsg, null)
+        { }
+
         public ErrorObj(Object Caption, String ErrorMsg, ErrorSens ErrorSens) : this()
         {
             this.Caption = Caption;

@@ -1,6 +1,6 @@
 using System;
 using AlsaRel;
-using iSensNKP;
+using nSensProfile;
 using WPF_Helper;
 
 namespace belbeDorCal

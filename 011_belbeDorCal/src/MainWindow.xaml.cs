@@ -1,7 +1,6 @@
 using ComandLineParser;
 using nSensSeriesProgrUI;
 using AlsaRel;
-using AlsaRel.Wrp;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -15,7 +14,7 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using UserControlsLib;
-using Utils;
+using UtilsStandard;
 using WPF_Helper;
 
 namespace belbeDorCal

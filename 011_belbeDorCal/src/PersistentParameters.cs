@@ -38,8 +38,8 @@ namespace belbeDorCal
 			set { _UsbAdapterSerNum = value; Changed(); }
 		}
 
-		private Utils.MUnits _UnitTemperature;
-		public Utils.MUnits UnitTemperature
+		private UtilsStandard.MUnits _UnitTemperature;
+		public UtilsStandard.MUnits UnitTemperature
 		{
 			get { return _UnitTemperature; }
 			set { _UnitTemperature = value; Changed(); }

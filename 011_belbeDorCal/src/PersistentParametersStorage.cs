@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Utils;
+using UtilsStandard;
 using System.Windows;
 using System.Linq;
 using UserControlsLib;

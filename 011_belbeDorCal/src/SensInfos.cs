@@ -1,12 +1,12 @@
-using iSensNKP;
+using nSensProfile;
 using AlsaRel;
 using nSensSeriesProgrUI;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using WPF_Helper;
-using iSensNKP.NovaxTypes;
-using Utils;
+using nSensProfile.DataTypes.NovaxTypes;
+using UtilsStandard;
 using System.Windows;
 
 namespace belbeDorCal

@@ -1,11 +1,11 @@
-using iSensNKP;
+using nSensProfile;
 using AlsaRel;
 using nSensSeriesProgrUI;
 using System;
 using System.Runtime.CompilerServices;
 using WPF_Helper;
-using iSensNKP.NovaxTypes;
-using Utils;
+using nSensProfile.DataTypes.NovaxTypes;
+using UtilsStandard;
 using System.Windows;
 using System.Security.Cryptography.X509Certificates;
 
@@ -23,7 +23,7 @@ namespace belbeDorCal
 			ErrorCode = new ErrorSens();
 		}
 
-		iSensNKP.NovaxTypes.MvalFull _MValFull;
+		MvalFull _MValFull;
 
 		/// <summary>
 		/// Gibt es ein Passwort für Administrator ist true
@@ -59,7 +59,7 @@ namespace belbeDorCal
 			set { _DeviceAddress = value; Changed(); }
 		}
 
-		public iSensNKP.NovaxTypes.MvalFull MValFull
+		public MvalFull MValFull
 		{
 			get { return _MValFull; }
 			// Raises MValFullErr as well, because that property is derived from the measurement
@@ -127,10 +127,10 @@ namespace belbeDorCal
 		{
 			var val = new SensStatus();
 			val.PasswordProtected = this.PasswordProtected;
-			val._DeviceAddress = CloneManager.CopyObject(_DeviceAddress);
-			val._ErrorCode = CloneManager.CopyObject(_ErrorCode);
-			val._MValFull=CloneManager.CopyObject(_MValFull);
-			val._SensInfos = CloneManager.CopyObject(_SensInfos);
+			val._DeviceAddress = CloneManager.CopyObjectBinary(_DeviceAddress);
+			val._ErrorCode = CloneManager.CopyObjectBinary(_ErrorCode);
+			val._MValFull=CloneManager.CopyObjectBinary(_MValFull);
+			val._SensInfos = CloneManager.CopyObjectBinary(_SensInfos);
 			return val;
 		}
 

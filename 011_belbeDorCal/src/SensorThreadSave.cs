@@ -1,4 +1,4 @@
-using iSensNKP;
+using nSensProfile;
 using AlsaRel;
 using nSensSeriesProgrUI;
 using System;
@@ -7,13 +7,12 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using WPF_Helper;
-using iSensNKP.NovaxTypes;
+using nSensProfile.DataTypes.NovaxTypes;
 using System.Windows;
 using System.Windows.Controls;
 using UserControlsLib;
 using System.Windows.Threading;
-using Utils;
-using Utils.Ctrl;
+using UtilsStandard;
 
 namespace belbeDorCal
 {
@@ -228,7 +227,7 @@ namespace belbeDorCal
 					}
 					if (ret.IsOk)
 					{
-						ret = ReadMvalFull(out iSensNKP.NovaxTypes.MvalFull mvalFull);
+						ret = ReadMvalFull(out MvalFull mvalFull);
 						if (ret.IsOk && mvalFull.StatFlags.B8_noInit)
 						{
 							ret = new ErrorSens(ErrorSens.ErrSens.NoInit);
@@ -308,7 +307,7 @@ namespace belbeDorCal
 			}
 		}
 
-		ErrorSens ReadMvalFull(out iSensNKP.NovaxTypes.MvalFull mVals)
+		ErrorSens ReadMvalFull(out MvalFull mVals)
 		{
 			ErrorSens ret;
 			lock (lockObj)
@@ -316,7 +315,7 @@ namespace belbeDorCal
 				ret = new ErrorSens(sensProf.GetSensMeasValsFull(out mVals));
 				if (!ret.IsOk)
 				{
-					mVals = default(iSensNKP.NovaxTypes.MvalFull);
+					mVals = default(MvalFull);
 				}
 			}
 			return ret;
@@ -330,7 +329,7 @@ namespace belbeDorCal
 				sensInfos.nSensHT = new T_nSensHT();
 				if (ret.IsOk)
 				{
-					ret = new ErrorSens(sensProf.GetFactCal(out iSensNKP.NovaxTypes.T_Calstruct factcal));
+					ret = new ErrorSens(sensProf.GetFactCal(out T_Calstruct factcal));
 					sensInfos.nSensHT.FactCal = factcal;
 				}
 				if (ret.IsOk)
@@ -377,7 +376,7 @@ namespace belbeDorCal
 					if (ret.IsOk)
 					{
 						sensInfos.SensorKind = sensType;
-						if (sensType == iSensProfile.SensorKind.NoSense)
+						if (sensType == iSensProfile.SensorKind.Unknown)
 						{
 							ret = new ErrorSens(ErrorSens.ErrSens.DeviceUnknown);
 						}
@@ -529,7 +528,7 @@ namespace belbeDorCal
 			{
 				// 25 is passed as a fixed argument to GetCalRefCompHum; only the reference
 				// humidity of the result is used.
-				ret = new ErrorSens(sensProf.GetCalRefCompHum(refEntry, 25, out iSensNKP.NovaxTypes.tCalRefData calRefData));
+				ret = new ErrorSens(sensProf.GetCalRefCompHum(refEntry, 25, out tCalRefData calRefData));
 
 				if (ret.IsOk)
 				{

@@ -46,11 +46,11 @@ namespace belbeDorCal
 			SetCaption();
 		}
 		public static readonly DependencyProperty TemperatureUnitProperty = DependencyProperty.Register(
-			nameof(TemperatureUnit), typeof(Utils.MUnits), typeof(UcCalEntryVals),
-			new UIPropertyMetadata(Utils.MUnits.C, (se, ea) => { SetMeasValUnitCb(se, ea); ((UcCalEntryVals)se).SetCaption(); }));
-		public Utils.MUnits TemperatureUnit
+			nameof(TemperatureUnit), typeof(UtilsStandard.MUnits), typeof(UcCalEntryVals),
+			new UIPropertyMetadata(UtilsStandard.MUnits.C, (se, ea) => { SetMeasValUnitCb(se, ea); ((UcCalEntryVals)se).SetCaption(); }));
+		public UtilsStandard.MUnits TemperatureUnit
 		{
-			get { return (Utils.MUnits)GetValue(TemperatureUnitProperty); }
+			get { return (UtilsStandard.MUnits)GetValue(TemperatureUnitProperty); }
 			set { SetValue(TemperatureUnitProperty, value); }
 		}
 		/// <summary>
@@ -66,12 +66,12 @@ namespace belbeDorCal
 				if (((UcCalEntryVals)sender).CalPointEntry.TempCal)
 				{
 					((UcCalEntryVals)sender).MeasValUnit = ((UcCalEntryVals)sender).TemperatureUnit;
-					((UcCalEntryVals)sender).CorrValUnit = ((UcCalEntryVals)sender).TemperatureUnit == Utils.MUnits.F ? Utils.MUnits.K : Utils.MUnits.C;
+					((UcCalEntryVals)sender).CorrValUnit = ((UcCalEntryVals)sender).TemperatureUnit == UtilsStandard.MUnits.F ? UtilsStandard.MUnits.K : UtilsStandard.MUnits.C;
 				}
 				else
 				{
-					((UcCalEntryVals)sender).MeasValUnit = Utils.MUnits.mV;
-					((UcCalEntryVals)sender).CorrValUnit = Utils.MUnits.mV;
+					((UcCalEntryVals)sender).MeasValUnit = UtilsStandard.MUnits.mV;
+					((UcCalEntryVals)sender).CorrValUnit = UtilsStandard.MUnits.mV;
 				}
 			}
 			catch
@@ -82,13 +82,13 @@ namespace belbeDorCal
 		}
 		public static readonly DependencyPropertyKey MeasValUnitPropertyKey
 		   = DependencyProperty.RegisterReadOnly(
-				 nameof(MeasValUnit), typeof(Utils.MUnits?), typeof(UcCalEntryVals),
+				 nameof(MeasValUnit), typeof(UtilsStandard.MUnits?), typeof(UcCalEntryVals),
 				 new UIPropertyMetadata(null));
 		public static readonly DependencyProperty MeasValUnitProperty = MeasValUnitPropertyKey.DependencyProperty;
 
-		public Utils.MUnits? MeasValUnit
+		public UtilsStandard.MUnits? MeasValUnit
 		{
-			get { return (Utils.MUnits?)GetValue(MeasValUnitProperty); }
+			get { return (UtilsStandard.MUnits?)GetValue(MeasValUnitProperty); }
 			private set { SetValue(MeasValUnitPropertyKey, value); }
 		}
 		public static readonly DependencyProperty MeasValUnitConverterProperty = DependencyProperty.Register(nameof(MeasValUnitConverter), 
@@ -100,12 +100,12 @@ namespace belbeDorCal
 		}
 		public static readonly DependencyPropertyKey CorrValUnitPropertyKey
 		   = DependencyProperty.RegisterReadOnly(
-				 nameof(CorrValUnit), typeof(Utils.MUnits?), typeof(UcCalEntryVals),
+				 nameof(CorrValUnit), typeof(UtilsStandard.MUnits?), typeof(UcCalEntryVals),
 				 new UIPropertyMetadata(null));
 		public static readonly DependencyProperty CorrValUnitProperty = CorrValUnitPropertyKey.DependencyProperty;
-		public Utils.MUnits? CorrValUnit
+		public UtilsStandard.MUnits? CorrValUnit
 		{
-			get { return (Utils.MUnits?)GetValue(CorrValUnitProperty); }
+			get { return (UtilsStandard.MUnits?)GetValue(CorrValUnitProperty); }
 			private set { SetValue(CorrValUnitPropertyKey, value); }
 		}
 		public UcCalEntryVals()

@@ -1,4 +1,4 @@
-using iSensNKP.SelreroTypes;
+using nSensProfile.DataTypes.NovaxTypes;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,21 +1,21 @@
-using iSensNKP.SelreroTypes;
+using nSensProfile.DataTypes.NovaxTypes;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using WPF_Helper;
-using static iSensNKP.SelreroTypes.TDummyKind;
-using static Utils.Units;
+using static nSensProfile.DataTypes.NovaxTypes.TDummyKind;
+using static UtilsStandard.Units;
 
 namespace belbeDorCal
 {
 	public class UcDummySetVm : DependencyObject
 	{
 		public static readonly DependencyProperty UnitTemperatureProperty = DependencyProperty.Register(
-			nameof(UnitTemperature), typeof(Utils.MUnits), typeof(UcDummySetVm),
-			new UIPropertyMetadata(Utils.MUnits.C, (dp, ea) => ((UcDummySetVm)dp).SetTemperatureInUnitTemperature()));
-		public Utils.MUnits UnitTemperature
+			nameof(UnitTemperature), typeof(UtilsStandard.MUnits), typeof(UcDummySetVm),
+			new UIPropertyMetadata(UtilsStandard.MUnits.C, (dp, ea) => ((UcDummySetVm)dp).SetTemperatureInUnitTemperature()));
+		public UtilsStandard.MUnits UnitTemperature
 		{
-			get { return (Utils.MUnits)GetValue(UnitTemperatureProperty); }
+			get { return (UtilsStandard.MUnits)GetValue(UnitTemperatureProperty); }
 			set { SetValue(UnitTemperatureProperty, value); }
 		}
 		public static readonly DependencyProperty TemperatureInUnitTemperatureProperty = DependencyProperty.Register(
@@ -28,7 +28,7 @@ namespace belbeDorCal
 			set { SetValue(TemperatureInUnitTemperatureProperty, value); }
 		}
 		public static readonly DependencyProperty ConfProperty = DependencyProperty.Register(nameof(Conf), 
-			typeof(UcDummySetConf), typeof(UcDummySetVm), new UIPropertyMetadata(null, (dp, ea)=> ((UcDummySetVm)dp).SetTemperatureInUnitTemperature()));
+			typeof(UcDummySetConf), typeof(UcDummySetVm), new UIPropertyMetadata(null, (dp, ea)=> ((UcDummySetVm)dp).OnConfChanged((UcDummySetConf)ea.OldValue)));
 		public UcDummySetConf Conf
 		{
 			get { return (UcDummySetConf)GetValue(ConfProperty); }
@@ -39,6 +39,19 @@ namespace belbeDorCal
 		/// would throw in this callback.
 		/// </summary>
 		private void SetTemperatureInUnitTemperature() => TemperatureInUnitTemperature = Conversion.BaseToValue(UnitTemperature, Conf.Temperature);
+		/// <summary>
+		/// A temperature set on Conf itself (not through TemperatureInUnitTemperature) is shown too.
+		/// </summary>
+		private void OnConfChanged(UcDummySetConf oldConf)
+		{
+			if (oldConf != null) oldConf.PropertyChanged -= ConfPropertyChanged;
+			Conf.PropertyChanged += ConfPropertyChanged;
+			SetTemperatureInUnitTemperature();
+		}
+		private void ConfPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs ea)
+		{
+			if (ea.PropertyName == nameof(UcDummySetConf.Temperature)) SetTemperatureInUnitTemperature();
+		}
 		public UcDummySetVm()
 		{
 			Conf = new UcDummySetConf();

@@ -5,14 +5,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Documents;
 
-using iSensNKP;
-using iSensNKP.NovaxTypes;
+using nSensProfile;
+using nSensProfile.DataTypes.NovaxTypes;
 using static AlsaRel.Wrp;
+using UsbItem = FTDI_Com_NS.FTDI_Com.UsbItem;
 using UserControlsLib;
 using WPF_Helper;
-using Utils;
+using UtilsStandard;
 using System.Windows.Threading;
-using nSensSeriesProgrUI_ViewModel;
 
 namespace belbeDorCal{
 	/// <summary>
@@ -457,7 +457,7 @@ namespace belbeDorCal{
 		/// <summary>Gives Back, if ActualView view is a TemperatureCalibration</summary>
 		public static bool IsTempCalView(ActualView view) {
 			bool ret = false;
-			if ((view == ActualView.TempCal1) || (view == ActualView.TempCal2) || (view == ActualView.FreqRespCal)) ret = true;
+			if ((view == ActualView.TempCalibrationDispVals) || (view == ActualView.TempCalibrationClrVals) || (view == ActualView.TempCalibrationCalibrate)) ret = true;
 			return ret;
 		}
 		#endregion
@@ -476,7 +476,7 @@ namespace belbeDorCal{
 		/// <summary>Gives Back, if ActualView view is a HumidityCalibration</summary>
 		public static bool IsHumCalView(ActualView view) {
 			bool ret = false;
-			if ((view == ActualView.HumCal1HiRange) || (view == ActualView.HumCal1LoRange) || (view == ActualView.HumCal3)) ret = true;
+			if ((view == ActualView.HumCalibrationDispVals) || (view == ActualView.HumCalibrationClrVals) || (view == ActualView.HumCalibrationCalibrate)) ret = true;
 			return ret;
 		}
 
@@ -570,7 +570,7 @@ namespace belbeDorCal{
 			
 			#region Special Requirements USB Adapter Select
 			if (WPF_Helper.WpfHelper.IsInDesignTime() == false) {
-				((App.Current as App).WaitCursor as Utils.UserInt.WaitCursorBgw).WaitCursorChanged += (se1, ea1) => {
+				((App.Current as App).WaitCursor as UtilsStandard.WaitCursorBgw).WaitCursorChanged += (se1, ea1) => {
 					if (ea1.WaitCursorActive) {
 						// Setting UsbAdapterSelectDisable overwrites StdUsbAdapterSelectDisable in
 						// its callback; restoring the saved value keeps the user's state so it can
@@ -676,11 +676,10 @@ namespace belbeDorCal{
 				// Unknown unless the sensor is ready with both measurement values and sensor infos
 				// present.
 				if ((IsSensorReady == true) && (SensStatus != null) && (SensStatus.MValFull != null) && (SensStatus.SensInfos != null)) {
-					if (SensStatus.SensInfos.SensorKind == iSensProfile.SensorKind.TemperatureSens) ret = DeviceKindPrecise.TemperatureSens;
+					if (SensStatus.SensInfos.SensorKind == iSensProfile.SensorKind.T_Nxx) ret = DeviceKindPrecise.TemperatureSens;
 					// Not chained to the temperature check, but the kinds exclude each other, so
 					// at most one assignment applies.
-					if (SensStatus.SensInfos.SensorKind == iSensProfile.SensorKind.HumiditySens) ret = DeviceKindPrecise.HumiditySens;
-					else if (SensStatus.SensInfos.SensorKind == iSensProfile.SensorKind.PressureSens) ret = DeviceKindPrecise.PressureSens;
+					if (SensStatus.SensInfos.IsHumiditySens) ret = DeviceKindPrecise.HumiditySens;
 					// Dummy values mark a known kind as Simulator; an unknown kind stays Unknown.
 					if ((ret != DeviceKindPrecise.Unknown) && (SensStatus.MValFull.StatFlags.BA_DummyVals == true)) ret = DeviceKindPrecise.Simulator;
 				}

@@ -32,6 +32,9 @@ namespace FTD2XX_NET
         /// <summary>Bus address; a frame for another address is not answered.</summary>
         public byte Address { get; set; } = 0x7D;
         public bool Answering { get; set; } = true;
+        /// <summary>Groups whose set requests are refused (StPsw) while a password is set and has not been given.</summary>
+        public HashSet<int> ProtectedGroups { get; } = new HashSet<int>();
+        bool pswGiven;
 
         /// <summary>Id the bootloader is activated with; null: no bootloader.</summary>
         public string BootloaderId { get; set; }
@@ -101,8 +104,11 @@ namespace FTD2XX_NET
                 string oldPsw = Str(data, 0, PswLen), newPsw = Str(data, PswLen, PswLen);
                 if (oldPsw != Password) return StPsw;
                 Password = newPsw;
+                pswGiven = true;
                 return StOk;
             }
+            if (set && ProtectedGroups.Contains(group) && Password != "" && !pswGiven)
+                return StPsw;
             if (set)
             {
                 byte status = StOk;
