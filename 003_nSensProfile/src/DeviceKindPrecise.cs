@@ -10,10 +10,6 @@ namespace nSensProfile
     HumiditySens,
     PressureSens,
     Simulator,
-    P1,
-    P2,
-    P3,
-    P4,
     nSens_HT_Exx,
     nSens_HT_Cxx,
     nSens_T_Nxx,
@@ -24,6 +20,11 @@ namespace nSensProfile
     P_PnLinkAnalogEc_nAN,
     P_PnLinkAnalogIp_Nxx,
     P_DevP_PnSens_PTEc,
-    P_DevP_PnSens_PTIp
+    P_DevP_PnSens_PTIp,
+    // belbeDorCal's names of the four nSens devices that share the nSens bootloader target.
+    P1 = nSens_HT_Exx,
+    P2 = nSens_HT_Cxx,
+    P3 = nSens_T_Nxx,
+    P4 = nSens_VAL_xxxHT
   }
 }

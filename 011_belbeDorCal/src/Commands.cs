@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
-using System.Windows.Input;
 using nSensProfile;
 using nSensProfile.DataTypes.NovaxTypes;
+using nSensSeriesProgrUI;
 using UserControlsLib;
 using UtilsStandard;
 using WPF_Helper;
@@ -24,6 +24,7 @@ namespace belbeDorCal
 		/// <summary>Parameter: the MUnits for temperatures.</summary>
 		public RelayCommand SetTemperatureUnit { get; }
 		public RelayCommand ShowAbout { get; }
+		public RelayCommand UpdateFirmware { get; }
 
 		public Commands(ViewModel vm)
 		{
@@ -35,6 +36,8 @@ namespace belbeDorCal
 			SetTemperatureUnit = new RelayCommand(p => vm.PersPars.UnitTemperature = (MUnits)p);
 			ShowAbout = new RelayCommand(p => new PopupWindow(Application.Current.MainWindow).ShowMessageDialog(InfoKind.Info,
 				null, null, WpfHelper.FindTextRes("MiAbout"), (string)null, new UcAboutContent()));
+			UpdateFirmware = new RelayCommand(p => UpdateFirmwareUi(), p => vm.UpdateFirmwareAllowed && !vm.PersPars.UseComPort);
+			vm.UpdateFirmwareAllowedChanged += (se, ea) => UpdateFirmware.RaiseCanExecuteChanged();
 			vm.DepPropertyChanged += (se, ea) =>
 			{
 				if (ea.Property == ViewModel.IsSensorReadyProperty || ea.Property == ViewModel.HumControlsEnabledProperty)
@@ -47,6 +50,28 @@ namespace belbeDorCal
 		}
 
 		static SensorThreadSave Sens => App.GetCurrent().Sens;
+
+		/// <summary>
+		/// The firmware update wizard for the supported devices, on the selected adapter (none: the
+		/// wizard asks for one). The sensor is closed meanwhile so that the adapter is free.
+		/// </summary>
+		void UpdateFirmwareUi()
+		{
+			vm.SensClosed = true;
+			try
+			{
+				var wizard = new NSensSeriesProgrUI(Application.Current.MainWindow);
+				wizard.TargetDevicesAllSetEnabledFlag(false);
+				foreach (DeviceKindPrecise kind in Const.UpSupportedDevices)
+					wizard.GetTargetSettings(kind).Enabled = true;
+				wizard.FixedAdapter = vm.UsbAdapterSelected;
+				wizard.StartPrgWizzard();
+			}
+			finally
+			{
+				vm.SensClosed = false;
+			}
+		}
 
 		/// <summary>
 		/// Asks for the old password (when one is set) and the new one; a wrong old password asks again.
