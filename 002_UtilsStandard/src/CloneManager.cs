@@ -34,7 +34,7 @@ namespace UtilsStandard
 		/// <summary>
 		/// Same as CopyObject, but the type must be marked serializable for BinaryFormatter.
 		/// </summary>
-		public static ObjectType CopyObjectBinary<ObjectType>(ObjectType oObject)
+		public static ObjectType CopyObjectBinary<ObjectType>(this ObjectType oObject)
 		{
 			if (oObject == null)
 			{

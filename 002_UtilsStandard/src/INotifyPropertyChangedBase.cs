@@ -2,6 +2,7 @@ namespace UtilsStandard
 {
     using System;
     using System.ComponentModel;
+    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// Base class for class-defined variables that already uses an INotifyPropertyChanged implementation.
@@ -23,7 +24,7 @@ namespace UtilsStandard
         /// when some INotifyPropertyChanged's value  changes.
         /// </summary>
         /// <param name="propertyName"></param>
-        public virtual void Changed(string propertyName)
+        public virtual void Changed([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

@@ -29,7 +29,7 @@ namespace CalSolution2
                     mainWindow.Show();
                     return;
                 }
-                var assTitle = new Utils.AssemblyInformation().AssemblyTitle;
+                var assTitle = new UtilsStandard.AssemblyInformation().AssemblyTitle;
                 void OnBevoreShow(object se, UserControlsLib.PopupWindow.BevoreShowEventArgs ea)
                 {
                     ea.PopWindVm.Title = assTitle;

@@ -4,7 +4,6 @@ using Microsoft.Win32;
 
 using nLnSChNS;
 
-using nSensProfile.Standard;
 
 using System;
 using System.Collections.Specialized;
@@ -13,9 +12,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using NovaxProt = AlsaRel;
 using System.Windows.Input;
 
-using Utils;
 
 using UserControlsLib;
 
@@ -197,9 +196,8 @@ namespace CalSolution2
 
             public override bool CanExecute(object parameter)
             {
-                // A BelbeDorCalStartCommandParameter passed here becomes null, so the running check
-                // then only matches a null entry.
-                var ucDutChannelView = parameter as UcDutChannelView;
+                // A BelbeDorCalStartCommandParameter is checked for the view it carries.
+                var ucDutChannelView = parameter as UcDutChannelView ?? (parameter as BelbeDorCalStartCommandParameter)?.UcDutChannelView;
 
                 // True while this channel's view is still in the running list, which blocks a
                 // second start on the same channel.
@@ -236,8 +234,8 @@ namespace CalSolution2
                             var ret = new PopupWindow(Application.Current?.MainWindow).
                                 ShowMessageDialog(InfoKind.Question, TextResources.TbQuestBelbeDorCalWhileRecording);
 
-                            // Any answer other than OK cancels the start.
-                            okToExec = ret == Buttons.OK;
+                            // Any answer other than Yes cancels the start.
+                            okToExec = ret == Buttons.Yes;
                         }
                     }
                 }
@@ -299,7 +297,7 @@ namespace CalSolution2
                 var ret = new PopupWindow(Application.Current?.MainWindow).ShowMessageDialog(
                     InfoKind.Question, TextResources.TbQuestDelAllSensors);
 
-                if (ret == Buttons.OK)
+                if (ret == Buttons.Yes)
                     Owner.Vm.CalVm.CalEnabled = false;
             }
         }
@@ -355,7 +353,7 @@ namespace CalSolution2
                     var ret = new PopupWindow(Application.Current?.MainWindow).ShowMessageDialog(InfoKind.Question,
                         caption: TextResources.CaptDelCalPoint, text: TextResources.TbQuestDelCalPoint);
 
-                    if (ret == Buttons.OK)
+                    if (ret == Buttons.Yes)
                         Owner.Vm.CalVm.DeleteCalPoint((TCalibrationPoint)parameter);
                 }
                 catch (Exception e)
@@ -494,7 +492,7 @@ namespace CalSolution2
 
             private void Logger_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
-                if (INotifyPropertyChangedBase.HasChanged(e, nameof(TLogVm.LogData)))
+                if (INotifyPropertyChangedBase.HasChanged(e, nameof(TLogger.LogData)))
                     Application.Current.Dispatcher.BeginInvoke((Action)(() => FireCanExecuteChanged()));
             }
 

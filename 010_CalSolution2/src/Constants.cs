@@ -28,7 +28,7 @@ namespace CalSolution2
 
         public static readonly System.Windows.Media.Brush MarkedValue = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.YellowGreen);
 
-        public static readonly string InstrumentName = new Utils.AssemblyInformation().AssemblyTitle;
+        public static readonly string InstrumentName = new UtilsStandard.AssemblyInformation().AssemblyTitle;
 
         /// <summary>
         /// Static field initializers run in text order, so this dictionary has to stay above the
@@ -186,7 +186,7 @@ namespace CalSolution2
 
     /// <summary>
     /// Turns the set of running job method names into one caption. Comparing against nameof keeps
-    /// the match tied to the WorkMngr member names, so renaming a method updates this too.
+    /// the match tied to the TVmMain and TVmCal member names, so renaming a method updates this too.
     /// </summary>
     public class JobNameConverter : System.Windows.Data.IValueConverter
     {
@@ -199,17 +199,17 @@ namespace CalSolution2
             {
                 // The order of these checks is the priority order. When several jobs run at once,
                 // the first match in this chain decides the caption.
-                if (Array.Exists(jobArray, x => x == nameof(WorkMngr.LogDataShowInExcelReadUiAsync)))
+                if (Array.Exists(jobArray, x => x == nameof(TVmMain.LogDataShowInExcelReadUiAsync)))
                     ret = TextResources.BtnShowInExcel;
-                else if (Array.Exists(jobArray, x => x == nameof(WorkMngr.LogDataStore)))
+                else if (Array.Exists(jobArray, x => x == nameof(TVmMain.LogDataStore)))
                     ret = TextResources.BtnSaveLogData;
-                else if (Array.Exists(jobArray, x => x == nameof(WorkMngr.SensChannelsRefreshAndOpenAsync)))
+                else if (Array.Exists(jobArray, x => x == nameof(TVmMain.SensChannelsRefreshAndOpenAsync)))
                     ret = TextResources.MiRefreshAdapters.StringRemoveMenuCtrl();
-                else if (Array.Exists(jobArray, x => x == nameof(WorkMngr.ShowLogDataInExcel)))
+                else if (Array.Exists(jobArray, x => x == nameof(TVmMain.ShowLogDataInExcel)))
                     ret = TextResources.BtnOpenRecInExcel;
-                else if (Array.Exists(jobArray, x => x == nameof(WorkMngr.CalibrateAllSensorsUiAsync)))
+                else if (Array.Exists(jobArray, x => x == nameof(TVmCal.CalibrateAllSensorsUiAsync)))
                     ret = TextResources.BtnCalSensors;
-                else if (Array.Exists(jobArray, x => x == nameof(WorkMngr.CertGenerate)))
+                else if (Array.Exists(jobArray, x => x == nameof(TVmCal.CertGenerate)))
                     ret = TextResources.TbCalCertGenJob;
             }
             return ret;
@@ -232,14 +232,14 @@ namespace CalSolution2
             // With DecPlaces = 1, a value of 90 s gives 1.5 and 45 s gives 0.8 or 0.7, depending
             // on the rounding in DoubleToString. The unboxing cast throws if the value is not an
             // int.
-            return Utils.Conv.DoubleToString((int)value / 60.0, DecPlaces);
+            return UtilsStandard.Conv.DoubleToString((int)value / 60.0, DecPlaces);
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             try
             {
                 // Minutes are converted back to seconds, so "2.5" gives 150.
-                return Utils.Conv.DoubleToUInt32(double.Parse((string)value) * 60.0);
+                return (int)UtilsStandard.Conv.DoubleToUInt32(double.Parse((string)value) * 60.0);
             }
             catch
             {
@@ -398,7 +398,7 @@ namespace CalSolution2
             {
                 // The lock indicator is shown only for the two protected states; all other states
                 // collapse it.
-                if (pswStat == nSensProfile.iSensProfile.TPswStat.PswProtected || pswStat == nSensProfile.iSensProfile.TPswStat.PswProtectedOk)
+                if (pswStat == nSensProfile.iSensProfile.TPswStat.ProtectedWrong || pswStat == nSensProfile.iSensProfile.TPswStat.ProtectedOk)
                     ret = System.Windows.Visibility.Visible;
             }
             return ret;
@@ -421,10 +421,10 @@ namespace CalSolution2
             {
                 switch (stat)
                 {
-                    case nSensProfile.iSensProfile.TPswStat.PswProtected:
+                    case nSensProfile.iSensProfile.TPswStat.ProtectedWrong:
                         ret = "IcoPwdProtected";
                         break;
-                    case nSensProfile.iSensProfile.TPswStat.PswProtectedOk:
+                    case nSensProfile.iSensProfile.TPswStat.ProtectedOk:
                         ret = "IcoPwdProtectedOk";
                         break;
                     default:

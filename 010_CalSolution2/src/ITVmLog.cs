@@ -1,5 +1,4 @@
 using static CalSolution2.TVmLog;
-using nLnSettings;
 
 namespace CalSolution2 {
   /// <summary>

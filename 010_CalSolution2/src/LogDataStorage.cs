@@ -8,7 +8,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using nLnSChNS;
 using UtilsStandard;
-using static nLnSChNS.nLn;
 using static UtilsStandard.Units.Time;
 
 

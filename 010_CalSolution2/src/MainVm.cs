@@ -1,6 +1,5 @@
 using nLnSChNS;
 
-using nSensProfile.Standard;
 
 using System;
 using System.ComponentModel;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 
-using Utils;
 
 using UserControlsLib;
 
@@ -18,7 +16,7 @@ using UtilsStandard;
 
 using WPF_Helper;
 
-using TVmSensorsAndChannels = System.Collections.ObjectModel.ObservableCollection<UserControlsLib.UcDutChannelView>;
+using TVmSensorsAndChannels = System.Collections.ObjectModel.ObservableCollection<CalSolution2.UcDutChannelView>;
 
 namespace CalSolution2
 

@@ -4,7 +4,6 @@ namespace CalSolution2
     using System;
     using System.Windows;
     using System.Windows.Input;
-    using TextResRoot;
     using UserControlsLib;
     using Application = NetOffice.ExcelApi.Application;
 

@@ -3,8 +3,6 @@ namespace CalSolution2
     using NetOffice.ExcelApi;
     using System;
     using System.Linq;
-    using TextResRoot;
-    using Utils;
     using UtilsStandard;
     using Application = NetOffice.ExcelApi.Application;
 
@@ -86,8 +84,7 @@ namespace CalSolution2
             for (int i = 0; i < lpCount; i++)
             {
                 var row = this._GenMeasValsRow(i, logData, outPutMask);
-                // _GenMeasValsRow always returns an array, so this is never true. A row with no
-                // data at all keeps an empty label instead.
+                // A round in which no channel has data gives no row.
                 rowMissing = row == null;
 
                 if (rowMissing)
@@ -157,7 +154,8 @@ namespace CalSolution2
             {
                 var lp = logData.DataLogSens[i].LogPoints[lpIndex];
 
-                if (lp?.MeasVals is object)
+                // A point logged without data (see TLogger) holds no values.
+                if (lp?.MeasVals?.Any(x => x != null) == true)
                 {
                     dt = lp.Timestamp;
 
@@ -179,6 +177,10 @@ namespace CalSolution2
                 // The row label is the timestamp of the last channel that had data. All channels
                 // in a round share the same timestamp.
                 ret[0] = dt.ToString();
+            }
+            else
+            {
+                ret = null;
             }
 
             return ret;

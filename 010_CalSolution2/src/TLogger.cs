@@ -5,7 +5,6 @@ namespace CalSolution2
     using System.ComponentModel;
     using System.Threading;
     using System.Windows;
-    using TextResRoot;
     using UserControlsLib;
     using UtilsStandard;
 

@@ -3,7 +3,6 @@ namespace CalSolution2
     using System.IO;
     using System.Linq;
     using System.Text;
-    using TextResources = TextResRoot.TextResources;
     using UtilsStandard;
     using System.Windows;
     using UserControlsLib;

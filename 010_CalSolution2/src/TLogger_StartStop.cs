@@ -2,7 +2,6 @@ namespace CalSolution2
 {
     using System;
     using System.IO;
-    using TextResources = TextResRoot.TextResources;
     using UtilsStandard;
     using System.Windows;
     using UserControlsLib;

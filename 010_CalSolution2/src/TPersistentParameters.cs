@@ -94,10 +94,23 @@ namespace CalSolution2
 			get { return _ShowStatistics; }
 			set { _ShowStatistics = value; Changed(nameof(ShowStatistics)); }
 		}
+		/// <summary>
+		/// Its changes (AutoSaveEnabled, AutoSaveInterval, ...) are passed on under their own names.
+		/// </summary>
 		public TPersLogSettings LogSettings
 		{
 			get { return _LogSettings; }
-			set { _LogSettings = value; Changed(nameof(LogSettings)); }
+			set
+			{
+				if (_LogSettings != null) _LogSettings.PropertyChanged -= LogSettings_PropertyChanged;
+				_LogSettings = value;
+				if (_LogSettings != null) _LogSettings.PropertyChanged += LogSettings_PropertyChanged;
+				Changed(nameof(LogSettings));
+			}
+		}
+		private void LogSettings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			Changed(e.PropertyName);
 		}
 		public TPersCalSettings CalSettings
 		{

@@ -1,19 +1,15 @@
 namespace CalSolution2
 {
     using Microsoft.Win32;
-    using nSensProfile.Standard;
     using System;
     using System.Collections.ObjectModel;
     using System.Diagnostics;
     using System.Text;
     using System.Windows;
     using System.Windows.Controls;
-    using TextResRoot;
     using UserControlsLib;
-    using Utils;
     using UtilsStandard;
-    using UtilsStandard.ErrorW;
-    using Conv = Utils.Conv;
+    using Conv = UtilsStandard.Conv;
 
     public class TStartExternalApp : INotifyPropertyChangedBase
     {
@@ -190,7 +186,7 @@ namespace CalSolution2
                            {
                                Application.Current?.Dispatcher.BeginInvoke(new Action(()
                                    => {
-                                       TVmMain.DispErrWindow(TVmMain.ErrKind.Exception, res);
+                                       TVmMain.DispErrWindow(TVmMain.ErrKind.Exception, res, null);
                                    }));
                            }
                        }

@@ -13,13 +13,11 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
-using CL_Drawing;
 using Microsoft.Win32;
 using nLnSCh;
 using nSensProfile;
-using NovaxProt;
+using AlsaRel;
 using UserControlsLib;
-using Utils;
 using UtilsStandard;
 using WPF_Helper;
 using static UserControlsLib.PopupWindow;
@@ -250,6 +248,7 @@ namespace CalSolution2
             // PersPars setter locks on it and lock throws on a null object.
             syncObj = new object();
             PersPars = new TPersistentParameters();
+            PersPars.PropertyChanged += PersPars_PropertyChanged;
             LogVm = new TVmLog( this );
             LogVm.Logger.StartErr += Logger_StartErr;
             CalVm = new TVmCal( this );
@@ -322,7 +321,7 @@ namespace CalSolution2
                  if ( INotifyPropertyChangedBase.HasChanged( ea, nameof( PersPars ) ) )
                  {
                      // The handler is attached to each PersPars instance assigned after this
-                     // point. The instance created above is not subscribed by it.
+                     // point; the instance created above was subscribed where it was created.
                      PersPars.PropertyChanged += PersPars_PropertyChanged;
                  }
              };
@@ -647,7 +646,7 @@ namespace CalSolution2
             var bt = pw.ShowMessageDialog( InfoKind.Question, MessageBoxButton.OKCancel, Buttons.OK, string.Format( TextResources.FSAdapter, dutChannelView.SensChannel?.UsbItemLast?.ToString() ) );
             if ( bt == Buttons.OK )
             {
-                ClassHelper.CopyFields( tempSettings, settings );
+                ClassHelper.CopyFields<TUcDutChannelSettings>( tempSettings, settings );
                 settings.Changed( "" );
             }
         }
@@ -670,7 +669,7 @@ namespace CalSolution2
                 // caught. It clears the password again.
                 dcv.SensChannel.PswStatUpdateCallback = ( newPswStatus, oldPswStatus ) =>
                 {
-                    if ( newPswStatus == nSensProfile.iSensProfile.TPswStat.Wrong )
+                    if ( newPswStatus == nSensProfile.iSensProfile.TPswStat.ProtectedWrong )
                     {
                         new PopupWindow( Application.Current?.MainWindow ).ShowMessageDialog( InfoKind.Warning, TextResources.TbWrongPassword );
                         dcv.SensChannel.Password = string.Empty;
@@ -699,7 +698,14 @@ namespace CalSolution2
             
             if ( bt == Buttons.OK )
             {
-                ClassHelper.CopyFields( tempSettings, PersPars );
+                // The channel, log and calibration settings stay the objects in use, which views and
+                // handlers hold; only their values are taken over.
+                ClassHelper.CopyFields<TPersLogSettings>( tempSettings.LogSettings, PersPars.LogSettings );
+                ClassHelper.CopyFields<TPersCalSettings>( tempSettings.CalSettings, PersPars.CalSettings );
+                tempSettings.LogSettings = PersPars.LogSettings;
+                tempSettings.CalSettings = PersPars.CalSettings;
+                tempSettings.UcDutChannelSettings = PersPars.UcDutChannelSettings;
+                ClassHelper.CopyFields<TPersistentParameters>( tempSettings, PersPars );
                 PersPars.Changed( "" );
             }
         }

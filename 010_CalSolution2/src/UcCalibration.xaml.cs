@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using MicroDAQ.BinStructHelper;
 using UserControlsLib;
 using WPF_Helper;
-using WordApi;
-using xUtils;
 
 namespace CalSolution2 {
    /// <summary>

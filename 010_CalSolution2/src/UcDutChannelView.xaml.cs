@@ -478,7 +478,7 @@ namespace CalSolution2
 		{
 			// The button's Tag is bound to this control in XAML. Compatibility is null when the
 			// channel has no sensor.
-			TVmMain.DispErrWindow(TVmMain.ErrKind.SensorNotCompatible,SensChannel.Sensor?.Compatibility,tag: (sender as FrameworkElement)?.Tag as UcDutChannelView);
+			TVmMain.DispErrWindow(TVmMain.ErrKind.SensorNotCompatible,SensChannel.Sensor?.Compatibility,null,(sender as FrameworkElement)?.Tag as UcDutChannelView,null);
 		}
 
 		#endregion

@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using UserControlsLib;
-using xUtils;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using static CalSolution2.Globals;
-using TTypeWord = WordApi.TTypeWord;
 
 namespace CalSolution2 {
    public partial class UcPreferences : UserControl {

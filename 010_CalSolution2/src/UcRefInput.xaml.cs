@@ -2,11 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using UserControlsLib;
-using xNovaxCom;
-using xUtils;
 using DialogResult = System.Windows.Forms.DialogResult;
 using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using static NovaxCom.ApiUtils;
 
 namespace CalSolution2 {
    public partial class UcRefInput : UserControl {

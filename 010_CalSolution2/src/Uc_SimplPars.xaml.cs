@@ -14,7 +14,7 @@ namespace CalSolution2
     /// Registered as a dependency property so VmLog can be bound from XAML; the metadata supplies
     /// the value used until one is assigned.
     /// </summary>
-    private static readonly DependencyProperty VmLogProperty = DependencyProperty.Register(
+    public static readonly DependencyProperty VmLogProperty = DependencyProperty.Register(
       nameof(VmLog),typeof(TVmLog),typeof(UcDataLog),new PropertyMetadata(new TVmLog()));
 
     public UcDataLog()

@@ -24,7 +24,7 @@ namespace CalSolution2
                     // match the array layout.
                     double? val = logPoint.MeasVals[(int)kind.Value]?.GetVal(CvKind);
                     if (val != null)
-                        ret = Utils.Conv.DoubleToString((double)val, Constants.DecPlaces[kind.Value][CvKind]);
+                        ret = UtilsStandard.Conv.DoubleToString((double)val, Constants.DecPlaces[kind.Value][CvKind]);
                 }
             }
             return ret;

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using NetOffice.WordApi;
 using NetOffice.WordApi.Enums;
 
-using Utils;
+using UtilsStandard;
 
 using WordConfParserNs;
 
@@ -489,9 +489,9 @@ namespace CalSolution2
 							if (calPoint.CalResultHum.AsLeft.HasValue)
 							{ calError = as_found.Value - calPoint.CalResultHum.AsLeft.Value; }
 						}
-						// Stays empty for tmRef references; any other kind is shown through the
+						// Stays empty for the user reference; any other kind is shown through the
 						// enum-to-string converter.
-						_AddCaptAndData(calRows, TRowKind.CtHumSal, conf.CtHumSalCapt, refInput.CalHum && refInput.RefKind != ReferenceInput.TReferenceInputKind.tmRef ? (string) new EnumToStringConverter().Convert(refInput.RefKind, typeof(string), null, CultureInfo.CurrentCulture) : string.Empty);
+						_AddCaptAndData(calRows, TRowKind.CtHumSal, conf.CtHumSalCapt, refInput.CalHum && refInput.RefKind != TRefKind.UserReference ? (string) new EnumToStringConverter().Convert(refInput.RefKind, typeof(string), null, CultureInfo.CurrentCulture) : string.Empty);
 						double? usedVal = calPoint.GetUsedHumReferenceValue();
 						_AddCaptAndData(calRows, TRowKind.CtHumRefVal, conf.CtHumRefValCapt, usedVal == null ? "" : Conv.DoubleToString(usedVal.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)));
 						_AddCaptAndData(calRows, TRowKind.CtHumAsFound, conf.CtHumAsFoundCapt, refInput.CalHum ? Conv.DoubleToString(as_found.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)) : string.Empty);
