@@ -31,7 +31,7 @@ namespace CalSolution2
         {
             this.vm = vm;
             _CalDataSensorsFromTempFile = TCalDataSensors.Load(TempFilePath);
-            CertGenerateCommand = new RelayCommand(p => CertGenerate(), p => vm.IsNoJobRunning && CalDataSensors.CalDataSensors.Any(s => s.CertGenerate));
+            CertGenerateCommand = new RelayCommand(p => CertGenerate());
         }
 
         /// <summary>
@@ -71,7 +71,6 @@ namespace CalSolution2
         void Changed(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            (CertGenerateCommand as RelayCommand)?.RaiseCanExecuteChanged();
         }
 
         void StoreTempFile()

@@ -71,4 +71,39 @@ namespace CalSolution2
             throw new NotSupportedException();
         }
     }
+
+    /// <summary>
+    /// A width in pixels (the main window's splitter position) as a grid column width, and back.
+    /// </summary>
+    [ValueConversion(typeof(double), typeof(System.Windows.GridLength))]
+    public class PixelsToGridLengthCnv : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return new System.Windows.GridLength((double)value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return ((System.Windows.GridLength)value).Value;
+        }
+    }
+
+    /// <summary>
+    /// A channel's statistic values (TChannelStatistic.CalculatedStatVals) as a log point of now,
+    /// for the views that show log points.
+    /// </summary>
+    [ValueConversion(typeof(TStatVals[]), typeof(TLogPoint))]
+    public class StatValsToLogPointCnv : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return value is TStatVals[] vals ? new TLogPoint(vals, DateTime.Now) : null;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
 }
