@@ -103,7 +103,9 @@ namespace CalSolution2
             if (!ShowRefInput(refInput))
                 return;
             TStatVals[] StatValsOf(nLnSCh.TSensChannel ch) => (ch?.Tag as TSensChannelTag)?.Statistic.CalculatedStatValsCopy;
-            if (refInput.UseMoveAverage && CalDataSensors.CalDataSensors.Any(s => (StatValsOf(s.SensChannel)?[0].ObsTime ?? 0) < PersPars.CalSettings.MovingTime))
+            // The moving average must have observed the moving time (at most the statistic's window).
+            int minObsTime = Math.Min(PersPars.CalSettings.MovingTime, PersPars.FilterTime);
+            if (refInput.UseMoveAverage && CalDataSensors.CalDataSensors.Any(s => (StatValsOf(s.SensChannel)?[0].ObsTime ?? 0) < minObsTime))
             {
                 new PopupWindow(Application.Current?.MainWindow).ShowMessageDialog(InfoKind.Warning, TextResources.ErrCalNotReady);
                 return;
