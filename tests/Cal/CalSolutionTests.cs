@@ -171,6 +171,26 @@ namespace Tests.Cal
                     Assert.Equal(75.0, result.AsLeft);
                     Assert.True(sens.IsCalibrationOk);
                 }
+
+                // Kept in the temporary file and restored onto the sensors with that serial number.
+                string path = Path.GetTempFileName();
+                try
+                {
+                    data.Store(path);
+                    TCalDataSensors restored = TCalDataSensors.Load(path);
+                    Assert.Equal(2, restored.AttachChannels(new[] { ch1 }));
+                    TCalibrationPoint point = restored.CalDataSensors[1].CalibrationPoints.Single();
+                    Assert.Same(ch1, restored.CalDataSensors[1].SensChannel);
+                    Assert.Equal(75.3, point.RefInput.RefHum);
+                    Assert.Equal(TCalResult.TStatus.Success, point.CalResultHum.Status);
+                    Assert.Equal(75.0, point.LogPoint.MeasVals[(int)TChannelKind.Cal_Hum].ActVal);
+                    File.WriteAllText(path, "<none/>");
+                    Assert.Null(TCalDataSensors.Load(path));
+                }
+                finally
+                {
+                    File.Delete(path);
+                }
             }
         }
 
