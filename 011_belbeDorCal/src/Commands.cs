@@ -35,7 +35,7 @@ namespace belbeDorCal
 			DummySettings = new RelayCommand(p => DummySettingsUi(), p => vm.IsSensorReady);
 			SetTemperatureUnit = new RelayCommand(p => vm.PersPars.UnitTemperature = (MUnits)p);
 			ShowAbout = new RelayCommand(p => new PopupWindow(Application.Current.MainWindow).ShowMessageDialog(InfoKind.Info,
-				null, null, WpfHelper.FindTextRes("MiAbout"), (string)null, new UcAboutContent()));
+				null, null, WpfHelper.FindTextRes("MiAbout").StringRemoveMenuCtrl(), (string)null, new UcAboutContent()));
 			UpdateFirmware = new RelayCommand(p => UpdateFirmwareUi(), p => vm.UpdateFirmwareAllowed && !vm.PersPars.UseComPort);
 			vm.UpdateFirmwareAllowedChanged += (se, ea) => UpdateFirmware.RaiseCanExecuteChanged();
 			vm.DepPropertyChanged += (se, ea) =>
@@ -85,7 +85,7 @@ namespace belbeDorCal
 			{
 				var uc = new UcPasswordChange { MaxLength = tPswChng.PswLen, OldPasswordVisible = pswIsSet, OldPasswordWrong = oldWrong };
 				if (new PopupWindow(Application.Current.MainWindow).ShowMessageDialog(InfoKind.Question, MessageBoxButton.OKCancel, Buttons.OK,
-					WpfHelper.FindTextRes("MiChangePsw"), (string)null, uc) != Buttons.OK)
+					WpfHelper.FindTextRes("MiChangePsw").StringRemoveMenuCtrl(), (string)null, uc) != Buttons.OK)
 					return;
 				ErrorSens err = Sens.DoChangePsw(new tPswChng { OldPsw = uc.OldPassword, NewPsw = uc.NewPassword });
 				oldWrong = err.ErrorCodeAsInt == (int)ErrorsProf.ErrProfile.Psw;
@@ -110,7 +110,7 @@ namespace belbeDorCal
 			uc.LocalViewModel.UnitTemperature = vm.PersPars.UnitTemperature;
 			uc.LocalViewModel.Conf = conf;
 			if (new PopupWindow(Application.Current.MainWindow).ShowMessageDialog(InfoKind.Question, MessageBoxButton.OKCancel, Buttons.OK,
-				WpfHelper.FindTextRes("MiDummySet"), (string)null, uc) != Buttons.OK)
+				WpfHelper.FindTextRes("MiDummySet").StringRemoveMenuCtrl(), (string)null, uc) != Buttons.OK)
 				return;
 			string psw = string.Empty;
 			if (vm.SensStatus?.PasswordProtected == true)
