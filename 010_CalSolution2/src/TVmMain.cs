@@ -706,6 +706,8 @@ namespace CalSolution2
                 tempSettings.CalSettings = PersPars.CalSettings;
                 tempSettings.UcDutChannelSettings = PersPars.UcDutChannelSettings;
                 ClassHelper.CopyFields<TPersistentParameters>( tempSettings, PersPars );
+                // Drops the copy's forwarding from the live log settings.
+                tempSettings.LogSettings = null;
                 PersPars.Changed( "" );
             }
         }

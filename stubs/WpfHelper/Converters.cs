@@ -132,7 +132,7 @@ namespace WPF_Helper
 			return AddUnitToOutputString ? txt + " " + UnitText(unit) : txt;
 		}
 
-		public static string UnitText(MUnits unit)
+		static string UnitText(MUnits unit)
 		{
 			switch (unit)
 			{
