@@ -15,10 +15,7 @@ namespace FTD2XX_NET
             FT_OK,
             FT_INVALID_HANDLE,
             FT_DEVICE_NOT_FOUND,
-            FT_DEVICE_NOT_OPENED,
-            FT_IO_ERROR,
-            FT_INVALID_PARAMETER,
-            FT_OTHER_ERROR
+            FT_DEVICE_NOT_OPENED
         }
 
         public enum FT_DEVICE

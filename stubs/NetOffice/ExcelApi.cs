@@ -34,7 +34,7 @@ namespace NetOffice.ExcelApi
 
     public class Workbooks : List<Workbook>
     {
-        public Workbook Add(object template = null)
+        public Workbook Add()
         {
             var wb = new Workbook();
             base.Add(wb);
@@ -56,8 +56,8 @@ namespace NetOffice.ExcelApi
     public class Worksheet
     {
         /// <summary>Cell values by (row, column).</summary>
-        public Dictionary<(int row, int col), object> Values { get; } = new Dictionary<(int, int), object>();
-        public Dictionary<(int row, int col), object> NumberFormats { get; } = new Dictionary<(int, int), object>();
+        internal Dictionary<(int row, int col), object> Values { get; } = new Dictionary<(int, int), object>();
+        internal Dictionary<(int row, int col), object> NumberFormats { get; } = new Dictionary<(int, int), object>();
 
         public Range Cells => new Range(this, 1, 1, int.MaxValue, int.MaxValue);
 
@@ -109,12 +109,10 @@ namespace NetOffice.ExcelApi
         public Range this[object row, object column] => new Range(sheet, Convert.ToInt32(row), Convert.ToInt32(column), 1, 1);
         public Range Resize(object rowSize, object columnSize) => new Range(sheet, row, col, Convert.ToInt32(rowSize), Convert.ToInt32(columnSize));
         public Range EntireColumn => new Range(sheet, 1, col, int.MaxValue, cols);
-        public bool AutoFitted { get; private set; }
 
         /// <summary>A single value, or an object[rows, cols] written from the range's top left cell.</summary>
         public object Value
         {
-            get => sheet.Values.TryGetValue((row, col), out object v) ? v : null;
             set
             {
                 if (value is object[,] a)
@@ -138,7 +136,7 @@ namespace NetOffice.ExcelApi
             }
         }
 
-        public object AutoFit() { AutoFitted = true; return true; }
+        public object AutoFit() => true;
         public object Select() => true;
     }
 }

@@ -5,15 +5,16 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
+using System.IO.Compression;
 using System.Text;
+using System.Xml.Linq;
 using NetOffice.WordApi.Enums;
 
 namespace NetOffice.WordApi.Enums
 {
-    public enum WdSaveOptions { wdDoNotSaveChanges = 0, wdSaveChanges = -1 }
-    public enum WdAlertLevel { wdAlertsNone = 0, wdAlertsAll = -1 }
-    public enum WdAutoFitBehavior { wdAutoFitFixed = 0, wdAutoFitContent = 1, wdAutoFitWindow = 2 }
+    public enum WdSaveOptions { wdDoNotSaveChanges = 0 }
+    public enum WdAlertLevel { wdAlertsNone = 0 }
+    public enum WdAutoFitBehavior { wdAutoFitContent = 1 }
     public enum WdUnits { wdCharacter = 1 }
 }
 
@@ -41,10 +42,13 @@ namespace NetOffice.WordApi
 
     public class Documents : List<Document>
     {
-        /// <summary>New document with the template's text (read as text from the file).</summary>
+        /// <summary>New document from a Word template (.dotx/.docx): its text and bookmarks.</summary>
         public Document Add(object template)
         {
-            var doc = new Document(File.ReadAllText((string)template, Encoding.UTF8));
+            var doc = new Document();
+            using (ZipArchive zip = ZipFile.OpenRead((string)template))
+            using (Stream xml = zip.GetEntry("word/document.xml").Open())
+                doc.Read(XDocument.Load(xml).Root, new Dictionary<string, (string, int)>());
             base.Add(doc);
             return doc;
         }
@@ -52,18 +56,45 @@ namespace NetOffice.WordApi
 
     public class Document : IDisposable
     {
-        internal readonly StringBuilder text;
+        static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        internal readonly StringBuilder text = new StringBuilder();
 
-        /// <summary>The text always ends with the final paragraph mark '\r'.</summary>
-        public Document(string text)
+        internal Document()
         {
-            this.text = new StringBuilder(text.EndsWith("\r") ? text : text + "\r");
+        }
+
+        /// <summary>
+        /// Appends the text of the element: a '\r' after each paragraph, '\t' for a tab, '\f' for a
+        /// page break and '\v' for another break; a bookmark spans its start to its end.
+        /// </summary>
+        internal void Read(XElement e, Dictionary<string, (string name, int start)> open)
+        {
+            if (e.Name == W + "t")
+                text.Append(e.Value);
+            else if (e.Name == W + "tab")
+                text.Append('\t');
+            else if (e.Name == W + "br")
+                text.Append((string)e.Attribute(W + "type") == "page" ? '\f' : '\v');
+            else if (e.Name == W + "bookmarkStart")
+                open[(string)e.Attribute(W + "id")] = ((string)e.Attribute(W + "name"), text.Length);
+            else if (e.Name == W + "bookmarkEnd")
+            {
+                if (open.TryGetValue((string)e.Attribute(W + "id"), out var bm))
+                    Bookmarks.Add(bm.name, new Range(text, bm.start, text.Length, 0, Bookmarks));
+            }
+            else if (e.Name != W + "pPr")
+            {
+                foreach (XElement child in e.Elements())
+                    Read(child, open);
+                if (e.Name == W + "p")
+                    text.Append('\r');
+            }
         }
 
         public Bookmarks Bookmarks { get; } = new Bookmarks();
         public Tables Tables { get; } = new Tables();
-        public Range Content => new Range(text, 0, text.Length, 1);
-        public Range Range(object start = null, object end = null) => new Range(text, start == null ? 0 : (int)start, end == null ? text.Length : (int)end, 1);
+        public Range Content => new Range(text, 0, text.Length, 1, Bookmarks);
+        public Range Range() => Content;
         public void Dispose() { }
     }
 
@@ -72,11 +103,14 @@ namespace NetOffice.WordApi
         internal readonly StringBuilder text;
         /// <summary>1 for a document's range: its final paragraph mark is never deleted.</summary>
         readonly int reserved;
+        /// <summary>The document's bookmarks, which move with a change of the text; null in a table cell.</summary>
+        readonly Bookmarks marks;
 
-        internal Range(StringBuilder text, int start, int end, int reserved = 0)
+        internal Range(StringBuilder text, int start, int end, int reserved = 0, Bookmarks marks = null)
         {
             this.text = text;
             this.reserved = reserved;
+            this.marks = marks;
             Start = start;
             End = end;
             Find = new Find(this);
@@ -89,27 +123,29 @@ namespace NetOffice.WordApi
         public string Text
         {
             get => text.ToString(Start, End - Start);
-            set
-            {
-                text.Remove(Start, End - Start).Insert(Start, value);
-                End = Start + value.Length;
-            }
+            set => Replace(End - Start, value);
+        }
+
+        /// <summary>Replaces count characters from the start of the range; the range becomes the new text.</summary>
+        void Replace(int count, string value)
+        {
+            text.Remove(Start, count).Insert(Start, value);
+            marks?.Move(this, Start, count, value.Length);
+            End = Start + value.Length;
         }
 
         /// <summary>Deletes count units (characters) from the start of the range.</summary>
         public int Delete(object unit, object count)
         {
             int n = Math.Max(0, Math.Min((int)count, text.Length - reserved - Start));
-            text.Remove(Start, n);
-            End = Start;
+            Replace(n, string.Empty);
             return n;
         }
 
         public int Delete()
         {
             int n = Math.Max(0, Math.Min(End, text.Length - reserved) - Start);
-            text.Remove(Start, n);
-            End = Start;
+            Replace(n, string.Empty);
             return n;
         }
 
@@ -159,6 +195,24 @@ namespace NetOffice.WordApi
             return bm;
         }
 
+        /// <summary>
+        /// After count characters at start were replaced by inserted ones through the range changed:
+        /// the other bookmarks of that text behind the change move with it, one around it grows or
+        /// shrinks, and an end inside the removed text comes to its start.
+        /// </summary>
+        internal void Move(Range changed, int start, int count, int inserted)
+        {
+            int Moved(int p) => p <= start ? p : p >= start + count ? p + inserted - count : start;
+            foreach (Bookmark bm in items)
+            {
+                if (bm.Range != changed && bm.Range.text == changed.text)
+                {
+                    bm.Range.Start = Moved(bm.Range.Start);
+                    bm.Range.End = Moved(bm.Range.End);
+                }
+            }
+        }
+
         public IEnumerator<Bookmark> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -186,9 +240,8 @@ namespace NetOffice.WordApi
         }
 
         public object Style { get; set; }
-        public WdAutoFitBehavior AutoFit { get; private set; }
         public Cell Cell(int row, int column) => cells[row - 1, column - 1];
-        public void AutoFitBehavior(WdAutoFitBehavior behavior) { AutoFit = behavior; }
+        public void AutoFitBehavior(WdAutoFitBehavior behavior) { }
     }
 
     public class Cell

@@ -50,7 +50,7 @@ namespace UserControlsLib
 	}
 
 	/// <summary>
-	/// A file name box with a button that fills it from the FileDialog.
+	/// A file name box with a button that fills it from the FileDialog, when one is given.
 	/// </summary>
 	public class SelectFile : PairBase
 	{
@@ -60,18 +60,24 @@ namespace UserControlsLib
 
 		static readonly DependencyProperty ValueContentProperty = DependencyProperty.Register("ValueContent", typeof(object), typeof(SelectFile));
 
-		public Microsoft.Win32.FileDialog FileDialog { get; set; }
+		readonly Button btn = new Button { Content = "...", Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(4, 0, 0, 0), Visibility = Visibility.Collapsed };
+		Microsoft.Win32.FileDialog fileDialog;
+
+		/// <summary>The "..." button is shown only while there is a dialog to open.</summary>
+		public Microsoft.Win32.FileDialog FileDialog
+		{
+			get => fileDialog;
+			set { fileDialog = value; btn.Visibility = value == null ? Visibility.Collapsed : Visibility.Visible; }
+		}
+
 		public Window OwnerWindow { get; set; }
 
 		public SelectFile() : base(ValueContentProperty)
 		{
 			var box = new TextBox { MinWidth = 150 };
 			box.SetBinding(TextBox.TextProperty, new Binding(nameof(FileName)) { Source = this, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-			var btn = new Button { Content = "...", Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(4, 0, 0, 0) };
 			btn.Click += (se, ea) =>
 			{
-				if (FileDialog == null)
-					return;
 				FileDialog.FileName = FileName;
 				if (FileDialog.ShowDialog(OwnerWindow ?? Window.GetWindow(this)) == true)
 					FileName = FileDialog.FileName;

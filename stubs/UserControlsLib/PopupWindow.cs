@@ -38,8 +38,8 @@ namespace UserControlsLib
 		public Visibility ButtonVisibility { get; set; } = Visibility.Visible;
 		/// <summary>The answer when the window is closed without a button.</summary>
 		public Buttons CloseButton { get; set; } = Buttons.OK;
-		public MessageBoxButton ButtonKind { get; set; } = MessageBoxButton.OK;
-		public Buttons? DefaultButton { get; set; }
+		internal MessageBoxButton ButtonKind { get; set; } = MessageBoxButton.OK;
+		internal Buttons? DefaultButton { get; set; }
 
 		/// <summary>
 		/// Image by kind, the buttons (Yes and No for a question, else OK when none are given) and
@@ -165,7 +165,8 @@ namespace UserControlsLib
 					if (vm.BtnOkText != null)
 						btn.SetBinding(ContentProperty, new Binding(nameof(vm.BtnOkText)));
 				}
-				btn.Click += (se, ea) => { pressed = b; Close(); };
+				// The focus moves to the button first, so a box bound on LostFocus writes its last edit.
+				btn.Click += (se, ea) => { btn.Focus(); pressed = b; Close(); };
 				btns.Children.Add(btn);
 			}
 

@@ -78,7 +78,7 @@ namespace WPF_Helper
 	}
 
 	/// <summary>
-	/// ObjectVal0 when the value equals Object0, else ObjectVal1.
+	/// ObjectVal1 when the value equals Object0, else ObjectVal0.
 	/// </summary>
 	public class ObjectToObjectConverter : IValueConverter
 	{
@@ -88,7 +88,7 @@ namespace WPF_Helper
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			return Equals(value, Object0) ? ObjectVal0 : ObjectVal1;
+			return Equals(value, Object0) ? ObjectVal1 : ObjectVal0;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using CalSolution2;
 using ComandLineParser;
+using nLnSChNS;
 using NetOffice.WordApi;
+using nSensProfile;
 using WordConfParserNs;
 using Xunit;
 
@@ -21,7 +24,7 @@ namespace Tests.Word
 
         Document Doc(string text)
         {
-            File.WriteAllText(template, text);
+            Docx.Write(template, text);
             return word.Documents.Add(template);
         }
 
@@ -46,7 +49,7 @@ namespace Tests.Word
         [Fact]
         public void DocumentWithoutMarker_IsRefused()
         {
-            var e = Assert.Throws<ArgumentException>(() => new WordConfParser().ConvertDocToArgList(Doc(Body)));
+            var e = Assert.Throws<ArgumentException>(() => new WordConfParser().ConvertDocToArgList(Doc(Body + "\r")));
             Assert.Contains("@Configuration@", e.Message);
         }
 
@@ -58,6 +61,21 @@ namespace Tests.Word
             Document doc = Doc(Body + Conf);
             new WordConfParser().RemoveConfiguration(doc, removePageBreak);
             Assert.Equal(expected, doc.Content.Text);
+        }
+
+        [Fact]
+        public void Certificate_ConfigurationRemovedAndSensorAtItsBookmarks()
+        {
+            Document doc = Doc("Certificate\rSensor: [xSensType=type]\rSerial number: [xSerNum=0000]\r\f@Configuration@\rCtHumAtName$Humidity {uH}\r\r");
+            var sens = new TCalDataSens { SensInfo = new TSensInfo("nSens-HT", "SN1", "V2.10", iSensProfile.SensorKind.HT_Exx) };
+
+            // As Transfer runs them.
+            TWordCertConnection.TConfFromTemplate conf = TWordCertConnection.GetConf(doc);
+            TWordCertConnection.DeleteAllTBookmarksText(doc);
+            TWordCertConnection.TransferBookmarks(doc, sens);
+
+            Assert.Equal("Humidity " + TextResources.UnitHumPercent, conf.CtHumAtName);
+            Assert.Equal("Certificate\rSensor: nSens-HT\rSerial number: SN1\r\r", doc.Content.Text);
         }
     }
 }
