@@ -47,6 +47,7 @@ namespace CalSolution2
             CalibrationShowStatus = new CalibrationShowStatusCommand(this);
             CalibrationRestoreFromTempFile = new CalibrationRestoreFromTempFileCommand(this);
             CalibrationDeleteAllCalPoints = new CalibrationDeleteAllCalPointsCommand(this);
+            CertGenerate = new CertGenerateCommand(this);
             EnterSensorPassword = new EnterSensorPasswordCommand(this);
             BelbeDorCalStart = new BelbeDorCalStartCommand(this);
             BelbeDorCalStartAllChannels = new BelbeDorCalStartAllChannelsCommand(this);
@@ -106,6 +107,9 @@ namespace CalSolution2
 
         [NotNull]
         public CalibrationDeleteAllCalPointsCommand CalibrationDeleteAllCalPoints { get; private set; }
+
+        [NotNull]
+        public CertGenerateCommand CertGenerate { get; private set; }
 
         [NotNull]
         public EnterSensorPasswordCommand EnterSensorPassword { get; private set; }
@@ -330,6 +334,19 @@ namespace CalSolution2
             {
                 // Not awaited, so the button returns at once while calibration runs.
                 Owner.Vm.CalVm.CalibrateAllSensorsUiAsync();
+            }
+        }
+
+        public class CertGenerateCommand : CommandBaseCalEnabled, ICommand
+        {
+            public CertGenerateCommand(TCommands owner) : base(owner)
+            {
+            }
+
+            // called when the user clicks the button that generates the certificates
+            public override void Execute(object parameter)
+            {
+                Owner.Vm.CalVm.CertGenerate();
             }
         }
 

@@ -166,6 +166,11 @@ namespace CalSolution2
                     if (outPutMask[3]) rowGen.AddCell(lp.MeasVals[3]?.ActVal);
                     if (outPutMask[4]) rowGen.AddCell(lp.MeasVals[4]?.ActVal);
                 }
+                else
+                {
+                    // One empty cell, so that Tab() skips the channel's columns.
+                    rowGen.AddCell(null);
+                }
 
                 rowGen.Tab();
             }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Input;
 using UserControlsLib;
 using UtilsStandard;
 
@@ -31,7 +30,6 @@ namespace CalSolution2
         {
             this.vm = vm;
             _CalDataSensorsFromTempFile = TCalDataSensors.Load(TempFilePath);
-            CertGenerateCommand = new RelayCommand(p => CertGenerate());
         }
 
         /// <summary>
@@ -64,8 +62,6 @@ namespace CalSolution2
             private set { _CalDataSensorsFromTempFile = value; Changed(nameof(CalDataSensorsFromTempFile)); }
         }
 
-        public ICommand CertGenerateCommand { get; private set; }
-
         TPersistentParameters PersPars => vm.PersPars;
 
         void Changed(string propertyName)
@@ -73,9 +69,10 @@ namespace CalSolution2
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        void StoreTempFile()
+        /// <summary>The given points, else those of CalDataSensors.</summary>
+        void StoreTempFile(TCalDataSensors data = null)
         {
-            CalDataSensors.Store(TempFilePath);
+            (data ?? CalDataSensors).Store(TempFilePath);
             CalDataSensorsFromTempFile = TCalDataSensors.Load(TempFilePath);
         }
 
@@ -94,18 +91,22 @@ namespace CalSolution2
         }
 
         /// <summary>
-        /// Asks for the reference and adds the point, with each sensor's statistic values now.
+        /// Asks for the reference and adds the point, with each sensor's statistic values now;
+        /// nothing while calibration is off.
         /// </summary>
         public void AddCalPointAllSensUi()
         {
+            if (!CalEnabled)
+                return;
             TRefInput refInput = CloneManager.CopyObject(lastRefInput);
             refInput.UseMoveAverage = PersPars.CalSettings.UseMoveAverage;
             if (!ShowRefInput(refInput))
                 return;
             TStatVals[] StatValsOf(nLnSCh.TSensChannel ch) => (ch?.Tag as TSensChannelTag)?.Statistic.CalculatedStatValsCopy;
-            // The moving average must have observed the moving time (at most the statistic's window).
+            // Every sensor needs statistic values, and the moving average must have observed the
+            // moving time (at most the statistic's window).
             int minObsTime = Math.Min(PersPars.CalSettings.MovingTime, PersPars.FilterTime);
-            if (refInput.UseMoveAverage && CalDataSensors.CalDataSensors.Any(s => (StatValsOf(s.SensChannel)?[0].ObsTime ?? 0) < minObsTime))
+            if (CalDataSensors.CalDataSensors.Any(s => !(StatValsOf(s.SensChannel) is TStatVals[] vals) || refInput.UseMoveAverage && vals[0].ObsTime < minObsTime))
             {
                 new PopupWindow(Application.Current?.MainWindow).ShowMessageDialog(InfoKind.Warning, TextResources.ErrCalNotReady);
                 return;
@@ -150,7 +151,12 @@ namespace CalSolution2
             try
             {
                 await Task.Run(() => data.Calibrate());
-                StoreTempFile();
+                StoreTempFile(data);
+            }
+            catch (Exception e)
+            {
+                TVmMain.DispErrWindow(TVmMain.ErrKind.Exception, e, ErrTxtGenerator);
+                return;
             }
             finally
             {

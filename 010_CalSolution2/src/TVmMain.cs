@@ -487,6 +487,9 @@ namespace CalSolution2
             bool toOpen = false;
             TSensChannel[] oldSensChannels = SensChannels;
             var job = JobCounter.JobAdd( nameof( SensChannelsRefreshAndOpenAsync ) );
+            // The old channels are disposed: calibration ends, its points stay in the temporary
+            // file for Restore.
+            CalVm.CalEnabled = false;
             try
             {
                 // Publishing an empty array first disposes the current views through
@@ -708,6 +711,7 @@ namespace CalSolution2
                 ClassHelper.CopyFields<TPersistentParameters>( tempSettings, PersPars );
                 // Drops the copy's forwarding from the live log settings.
                 tempSettings.LogSettings = null;
+                PersPars.LogSettings.Changed( "" );
                 PersPars.Changed( "" );
             }
         }

@@ -103,19 +103,26 @@ namespace Tests.Cal
         }
 
         [Fact]
-        public void ExcelRows_GapBecomesOneNoDataRow()
+        public void ExcelRows_GapBecomesOneNoDataRow_ChannelWithoutValuesKeepsItsColumns()
         {
             var t0 = new DateTime(2026, 12, 13, 10, 0, 0);
             TLogAllSensors log = Log(Point(45.5, 23.25, t0), new TLogPoint(), new TLogPoint(), Point(46.0, 23.5, t0.AddSeconds(30)));
+            // The second channel has no values in the last round, the third has.
+            foreach (double hum in new[] { 49.7, 51.5 })
+            {
+                var sens = new TDataLogSens(new TSensInfo("nSens-HT", "SN" + hum, "V2.10", iSensProfile.SensorKind.HT_Exx), "Kanal");
+                foreach (TLogPoint p in new[] { Point(hum, 24.1, t0), new TLogPoint(), new TLogPoint(), hum < 50 ? new TLogPoint() : Point(hum, 24.5, t0.AddSeconds(30)) })
+                    sens.LogPoints.Add(p);
+                log.DataLogSens.Add(sens);
+            }
             TTransferData data = new TExcelTableGenerator(false).Generate(log);
             Assert.Equal(6 + 3, data.Rows.Count);
             Assert.Equal("'SN1", data[1, 1]);
             Assert.Equal(TextResources.CaptHCalSh, data[4, 1]);
             Assert.Equal(t0.ToString(), data[6, 0]);
-            Assert.Equal(45.5, data[6, 1]);
-            Assert.Equal(23.25, data[6, 2]);
+            Assert.Equal(new object[] { 45.5, 23.25, null, null, 49.7, 24.1, null, null, 51.5, 24.1 }, data.Rows[6].Skip(1).Take(10));
             Assert.Equal(new object[] { TextResources.TbNoData }, data.Rows[7]);
-            Assert.Equal(46.0, data[8, 1]);
+            Assert.Equal(new object[] { 46.0, 23.5, null, null, null, null, null, null, 51.5, 24.5 }, data.Rows[8].Skip(1).Take(10));
         }
 
         static TSensChannel OpenChannel(string sernum)
