@@ -53,10 +53,12 @@ namespace belbeDorCal
 
 		/// <summary>
 		/// The firmware update wizard for the supported devices, on the selected adapter (none: the
-		/// wizard asks for one). The sensor is closed meanwhile so that the adapter is free.
+		/// wizard asks for one). The sensor is closed meanwhile so that the adapter is free, and
+		/// afterwards open or closed as before.
 		/// </summary>
 		void UpdateFirmwareUi()
 		{
+			bool wasClosed = vm.SensClosed;
 			vm.SensClosed = true;
 			try
 			{
@@ -69,7 +71,7 @@ namespace belbeDorCal
 			}
 			finally
 			{
-				vm.SensClosed = false;
+				vm.SensClosed = wasClosed;
 			}
 		}
 

@@ -616,11 +616,15 @@ namespace belbeDorCal
 			}
 		}
 
+		/// <summary>After a successful change the status takes the sensor's password state again.</summary>
 		public ErrorSens DoChangePsw(tPswChng pswChng)
 		{
 			lock (lockObj)
 			{
-				return new ErrorSens(sensProf.DoChangePsw(pswChng));
+				var ret = new ErrorSens(sensProf.DoChangePsw(pswChng));
+				if (ret.IsOk && _sensStatus != null && sensProf.IsPasswordSet(out bool pswIsSet).IsOk)
+					_sensStatus.PasswordProtected = pswIsSet;
+				return ret;
 			}
 		}
 

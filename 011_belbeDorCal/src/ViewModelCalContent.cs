@@ -18,6 +18,7 @@ namespace belbeDorCal
 	{
 		ObservableCollection<CalPointEntry> _CalPointEntries = new ObservableCollection<CalPointEntry>();
 		CalPointEntry _SelectedEntry;
+		CalPointEntry _RefEntry;
 		iSensProfile.RefIndexes? _RefIndex;
 		double? _SollVal;
 		bool _ClearAll;
@@ -25,8 +26,8 @@ namespace belbeDorCal
 
 		public ViewModelCalContent()
 		{
-			PreCal = new RelayCommand(p => CalibrateUi((ToCalibrate)p, true), p => CanCalibrate((ToCalibrate)p));
-			Calibrate = new RelayCommand(p => CalibrateUi((ToCalibrate)p, false), p => CanCalibrate((ToCalibrate)p) && preCalTime.HasValue
+			PreCal = new RelayCommand(p => CalibrateUi((ToCalibrate)p, true), p => p is ToCalibrate t && CanCalibrate(t));
+			Calibrate = new RelayCommand(p => CalibrateUi((ToCalibrate)p, false), p => p is ToCalibrate t && CanCalibrate(t) && preCalTime.HasValue
 				&& (DateTime.Now - preCalTime.Value).TotalMilliseconds < Const.PreCalObsoleteTime);
 			ClearCal = new RelayCommand(p => ClearUi(), p => ClearAll ? CalPointEntries.Count > 0 : SelectedEntry?.CalPointEntryIndex != null);
 			if (WpfHelper.IsInDesignTime())
@@ -53,14 +54,24 @@ namespace belbeDorCal
 			private set { _CalPointEntries = value; Changed(); }
 		}
 
+		/// <summary>The list's selection; choosing an entry there drops a chosen reference.</summary>
 		public CalPointEntry SelectedEntry
 		{
 			get { return _SelectedEntry; }
-			set { _SelectedEntry = value; Changed(); RaiseCanExecuteChanged(); }
+			set
+			{
+				_SelectedEntry = value;
+				Changed();
+				if (value != null && _RefIndex != null)
+					RefIndex = null;
+				Changed(nameof(CalEntry));
+				RaiseCanExecuteChanged();
+			}
 		}
 
 		/// <summary>
-		/// A humidity reference (salt); choosing one selects its entry as read from the sensor.
+		/// A humidity reference (salt); choosing one takes its entry as read from the sensor, apart
+		/// from the list's selection, which is cleared.
 		/// </summary>
 		public iSensProfile.RefIndexes? RefIndex
 		{
@@ -69,10 +80,16 @@ namespace belbeDorCal
 			{
 				_RefIndex = value;
 				Changed();
-				if (value != null && Vm.HandleErrorSens(Sens.ReadRefEntryAsCalPointEntry((int)value, out CalPointEntry refEntry)))
-					SelectedEntry = refEntry;
+				_RefEntry = value != null && Vm.HandleErrorSens(Sens.ReadRefEntryAsCalPointEntry((int)value, out CalPointEntry refEntry)) ? refEntry : null;
+				if (_RefEntry != null)
+					SelectedEntry = null;
+				Changed(nameof(CalEntry));
+				RaiseCanExecuteChanged();
 			}
 		}
+
+		/// <summary>The entry that is shown and calibrated: the chosen reference's, else the selected one.</summary>
+		public CalPointEntry CalEntry => _RefEntry ?? SelectedEntry;
 
 		/// <summary>
 		/// Set value of the point to calibrate, in %rF or the chosen temperature unit; empty: the
@@ -109,6 +126,7 @@ namespace belbeDorCal
 		{
 			preCalTime = null;
 			_RefIndex = null;
+			_RefEntry = null;
 			var entries = new ObservableCollection<CalPointEntry>();
 			if (ViewModel.IsTempCalView(Vm.View) || ViewModel.IsHumCalView(Vm.View))
 				Vm.HandleErrorSens(Sens.ReadCalPointEntries(TempCal, out entries));
@@ -123,7 +141,7 @@ namespace belbeDorCal
 
 		bool CanCalibrate(ToCalibrate toCalibrate)
 		{
-			return toCalibrate == ToCalibrate.NewUrefPoint ? SollVal.HasValue : SelectedEntry?.CalPointEntryInf_ != null;
+			return toCalibrate == ToCalibrate.NewUrefPoint ? SollVal.HasValue : CalEntry?.CalPointEntryInf_ != null;
 		}
 
 		void RaiseCanExecuteChanged()
@@ -141,7 +159,7 @@ namespace belbeDorCal
 			var par = new CalibrateCommandParameter { Password = Password, TempCal = TempCal, ToCalibrate = toCalibrate, SollVal = SollVal };
 			double soll = par.SollVal.HasValue
 				? Units.Conversion.ValueToBase(par.TempCal ? Vm.PersPars.UnitTemperature : MUnits.Percent, par.SollVal.Value)
-				: SelectedEntry.CalPointEntryInf_.Calsoll;
+				: CalEntry.CalPointEntryInf_.Calsoll;
 			ErrorSens err = Unlock(par.Password);
 			if (err.IsOk && preCal)
 			{
@@ -153,8 +171,8 @@ namespace belbeDorCal
 				var calPar = new CalPar { Calsoll = soll, calPointEntryIndex = 0xFF, RefEntryIndex = new RefEntryIndex { Value = RefEntryIndex.SpezRefEntryIndex.ManCal } };
 				if (par.ToCalibrate == ToCalibrate.SelectedCalPoint)
 				{
-					calPar.calPointEntryIndex = (byte)(SelectedEntry.CalPointEntryIndex ?? 0xFF);
-					calPar.RefEntryIndex = SelectedEntry.ActualRefEntryIndex ?? calPar.RefEntryIndex;
+					calPar.calPointEntryIndex = (byte)(CalEntry.CalPointEntryIndex ?? 0xFF);
+					calPar.RefEntryIndex = CalEntry.ActualRefEntryIndex ?? calPar.RefEntryIndex;
 				}
 				err = Sens.DoStoreCal(par.TempCal, calPar, out StoreCalInfo sci);
 				preCalTime = null;

@@ -139,12 +139,17 @@ namespace Tests.Bdc
         }
 
         [Fact]
-        public void ChangePassword_NewAcceptedOldRefused()
+        public void ChangePassword_NewAcceptedOldRefused_StatusFollows()
         {
             SimDevice dev = FullProbe();
             SensorThreadSave sens = OpenSens();
+            Assert.True(sens.GetSensorStatusHandled(out SensStatus status, false, out bool reinit).IsOk);
+            Assert.False(status.PasswordProtected);
             Assert.True(sens.DoChangePsw(new tPswChng { OldPsw = "", NewPsw = "AB12" }).IsOk);
             Assert.True(sens.IsPasswordSet(out bool set).IsOk && set);
+            Assert.True(sens.GetSensorStatusHandled(out status, false, out reinit).IsOk);
+            Assert.False(reinit);
+            Assert.True(status.PasswordProtected);
             Assert.False(sens.DoChangePsw(new tPswChng { OldPsw = "", NewPsw = "CD34" }).IsOk);
             Assert.True(sens.DoChangePsw(new tPswChng { OldPsw = "AB12", NewPsw = "CD34" }).IsOk);
             Assert.Equal("CD34", dev.Password);
