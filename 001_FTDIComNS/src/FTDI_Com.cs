@@ -478,11 +478,15 @@ namespace FTDI_Com_NS
                 // from index 0.
                 byte[] _buffer = new byte[count];
                 Array.Copy(buffer, offset, _buffer, 0, count);
-                // bytesWritten is not checked, so a short write is not reported as an error.
                 ErrorsFtCom ftOperation = new ErrorsFtCom(creator.ftInstance.Write(_buffer, count, ref bytesWritten));
                 if (!ftOperation.IsOk)
                 {
                     throw new IOException(ftOperation.ToString());
+                }
+                // The driver reports success when its write timeout expires after part of the data.
+                if (bytesWritten < count)
+                {
+                    throw new IOException("Write timeout: " + bytesWritten + " of " + count + " bytes written.");
                 }
             }
 

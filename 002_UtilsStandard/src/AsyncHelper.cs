@@ -42,13 +42,13 @@ namespace UtilsStandard
         /// threads.
         /// </summary>
         /// <typeparam name="T">Datatype of the variable of interest.</typeparam>
-        /// <param name="variable">The variable, whose value shall be returned.</param>
+        /// <param name="variable">Reference to the variable, whose value shall be returned.</param>
         /// <param name="syncObj">Object for locking, as defined in the calling class.</param>
         /// <returns>The value of the passed variable.</returns>
-        public static T GetVariable<T>(T variable, object syncObj)
+        public static T GetVariable<T>(ref T variable, object syncObj)
         {
-            // Returns the argument as received; as in SetVariable, a null syncObj makes the lock
-            // throw.
+            // The variable is read inside the lock; as in SetVariable, a null syncObj makes the
+            // lock throw.
             lock (syncObj)
             {
                 return variable;

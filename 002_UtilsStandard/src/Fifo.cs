@@ -13,7 +13,7 @@ namespace UtilsStandard
 		private int fMaxElem;
 		public Fifo(int maxElem)
 		{
-			this.buff = new List<T>(maxElem);
+			this.buff = new List<T>(maxElem > 0 ? maxElem : 0);
 
 			fMaxElem = maxElem;
 		}

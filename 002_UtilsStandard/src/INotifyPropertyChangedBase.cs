@@ -13,8 +13,9 @@ namespace UtilsStandard
     {
         /// <summary>
         /// Event from INotifyPropertyChanged implementation for updating data bindings,
-        /// when some value of the class's variables changes.
+        /// when some value of the class's variables changes. Its subscribers are not serialized.
         /// </summary>
+        [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
 
         #region Code reduction functions

@@ -44,7 +44,7 @@ namespace UtilsStandard
 
 							breakDetected = true;
 						}
-						else
+						else if (breakDetected == false)
 						{
 							// Resynchronise to real time while no break has been seen.
 							checkVal = now;
@@ -167,10 +167,11 @@ namespace UtilsStandard
 				{
 					lock (syncObj)
 					{
-						resetUntilStartTimer.Change(Timeout.Infinite, Timeout.Infinite);
+						// Checked again inside the lock: another caller may have stopped it meanwhile.
+						resetUntilStartTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 						try
 						{
-							resetUntilStartTimer.Dispose();
+							resetUntilStartTimer?.Dispose();
 						}
 						finally
 						{
@@ -188,7 +189,8 @@ namespace UtilsStandard
 			{
 				if (resetUntilStartTimer != null)
 				{
-					resetUntilStartTimer.Dispose();
+					// Read once more: the running timeout may have cleared the field meanwhile.
+					resetUntilStartTimer?.Dispose();
 				}
 
 				resetUntilStartTimer = new System.Threading.Timer((state) =>

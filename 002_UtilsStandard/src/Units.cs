@@ -64,6 +64,9 @@ namespace UtilsStandard
 					try
 					{
 						bRes = true;
+						// DateTime has no year 0, so a two-digit year 00 is made 2000 here.
+						int yearIdx = format == dateFormat.YYYYMMDD ? 0 : 2;
+						if (Convert.ToInt32(tk[yearIdx]) == 0) tk[yearIdx] = "2000";
 						switch (format)
 						{
 						case dateFormat.DDMMYYYY: 
@@ -145,7 +148,7 @@ namespace UtilsStandard
 				}
 				else
 				{
-					tk = String.Format("{0}{1} --:--:--",
+					tk = String.Format("{0}{1}--:--:--",
 						sep == ""? "" : s, sep);
 				}
 

@@ -258,9 +258,10 @@ namespace iSensPrg_
             buffer.completedArg = completedArg;
             if (Mode == T_Mode.WriteToDevice)
             {
-                var dataBuff = new byte[inputStream.Length];
-                inputStream.Read(dataBuff, 0, dataBuff.Length);
-                buffer.dataBuff = dataBuff;
+                // The image is the rest of the stream from its position, however many reads it takes.
+                var dataBuff = new MemoryStream();
+                inputStream.CopyTo(dataBuff);
+                buffer.dataBuff = dataBuff.ToArray();
             }
             else
             {

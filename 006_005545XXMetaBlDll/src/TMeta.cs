@@ -115,6 +115,9 @@ namespace _005545.XX_MetaBlDll
             // The marker is read from the end of the header, ahead of the fields, and the position
             // is then put back for the sequential reads.
             long rPosition = dataStream.Position;
+            // A declared length too short to hold the marker means there is no header.
+            if (LL < TMeta.MARKER.Length)
+                return Marker;
 
             try
             {

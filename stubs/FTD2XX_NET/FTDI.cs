@@ -146,6 +146,10 @@ namespace FTD2XX_NET
             SimAdapter a = opened;
             if (a == null)
                 return FT_STATUS.FT_INVALID_HANDLE;
+            // A stalled adapter takes nothing until the write timeout, and the driver still reports OK.
+            numBytesWritten = 0;
+            if (a.Stalled)
+                return FT_STATUS.FT_OK;
             a.Put(dataBuffer.Take(numBytesToWrite).ToArray());
             numBytesWritten = (uint)numBytesToWrite;
             return FT_STATUS.FT_OK;
@@ -168,6 +172,8 @@ namespace FTD2XX_NET
         public byte[] DataCharacteristics { get; set; }
         /// <summary>Supply of the device; without it the device does not answer.</summary>
         public bool Powered { get; set; } = true;
+        /// <summary>Flow control holds the adapter: writes send nothing.</summary>
+        public bool Stalled { get; set; }
         /// <summary>
         /// The device: takes the bytes written to the adapter and gives the bytes it sends back (or null).
         /// </summary>

@@ -54,7 +54,7 @@ namespace Tests.Lib
         }
 
         [Fact]
-        public void Read_WithoutAnswerThrowsTimeout()
+        public void ReadWithoutAnswer_AndStalledWrite_Throw()
         {
             Register("NONBCNV@5", written => null);
             var fd = new FTDI_Com();
@@ -62,6 +62,8 @@ namespace Tests.Lib
             ErrorsFtCom.CheckOk(fd.D2XX_Open(new FTDI_Com.UsbItem { Sernum = "NONBCNV@5" }));
             fd.BaseStream.Write(new byte[] { 1 }, 0, 1);
             Assert.Throws<TimeoutException>(() => fd.BaseStream.Read(new byte[1], 0, 1));
+            SimAdapter.Registered[0].Stalled = true;
+            Assert.Throws<IOException>(() => fd.BaseStream.Write(new byte[] { 1, 2 }, 0, 2));
             Assert.Throws<IOException>(() => ErrorsFtCom.CheckOk(new FTDI_Com().D2XX_Open(new FTDI_Com.UsbItem { Sernum = "NONBCNV@5" })));
         }
     }

@@ -72,5 +72,43 @@ namespace Tests.Lib
             lines.Add("b");
             Assert.Equal("-a\r\nb", lines.ToString());
         }
+
+        [Fact]
+        public void AsyncHelper_ReadsTheVariableInsideTheLock()
+        {
+            object sync = new object();
+            int shared = 1;
+            System.Threading.Tasks.Task<int> read;
+            lock (sync)
+            {
+                read = System.Threading.Tasks.Task.Run(() => AsyncHelper.GetVariable(ref shared, sync));
+                Thread.Sleep(100);
+                shared = 2;
+            }
+            Assert.Equal(2, read.Result);
+        }
+
+        [Fact]
+        public void Fifo_NegativeMaximumHasNoLimit()
+        {
+            var fifo = new Fifo<int>(-1);
+            for (int i = 0; i < 5; i++)
+                Assert.True(fifo.Write(i));
+            Assert.Equal(5, fifo.GetCount());
+        }
+
+        [Serializable]
+        public class Notifying : INotifyPropertyChangedBase
+        {
+            public int Value;
+        }
+
+        [Fact]
+        public void NotifyingObject_CopiedWithoutItsListeners()
+        {
+            var o = new Notifying { Value = 3 };
+            o.PropertyChanged += (s, e) => Assert.NotNull(this);
+            Assert.Equal(3, o.CopyObjectBinary().Value);
+        }
     }
 }

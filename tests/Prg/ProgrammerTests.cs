@@ -76,6 +76,19 @@ namespace Tests.Prg
         }
 
         [Fact]
+        public void ProgramStream_TakesTheRestFromItsPosition()
+        {
+            iSensPrg prg = Programmer();
+            var ms = new MemoryStream(new byte[10].Concat(image).ToArray()) { Position = 10 };
+            var done = Run(prg, () => prg.ProgramAsync(ms, 4, 63, null));
+
+            Assert.True(done.err.IsOk, done.err.ToString());
+            byte[] written = Enumerable.Range(4, 3).SelectMany(p => bl.Pages[p]).ToArray();
+            Assert.Equal(image, written.Take(image.Length));
+            Assert.All(written.Skip(image.Length), b => Assert.Equal(0xFF, b));
+        }
+
+        [Fact]
         public void ReadAsync_ReturnsPages()
         {
             bl.Pages[10] = Enumerable.Repeat((byte)1, 256).ToArray();

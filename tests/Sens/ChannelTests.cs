@@ -86,6 +86,32 @@ namespace Tests.Sens
         }
 
         [Fact]
+        public void Channel_WithoutDevice_AnswersAndKeepsItsThread()
+        {
+            using (var ch = new TSensChannel())
+            {
+                Assert.Equal("", ch.ToString());
+                Assert.Equal(iSensProfile.TPswStat.NotProtected, ch.PswStatGetAsync().Result);
+                Assert.Throws<InvalidOperationException>(() => ch.InvokeHandleThread(sensor => throw new InvalidOperationException()));
+                ch.InvokeHandleThread(sensor => Assert.Null(sensor));
+            }
+        }
+
+        [Fact]
+        public void Channel_SwitchedToAnotherAdapter_ClosesTheFirst()
+        {
+            Probe(this);
+            Probe(this, "NONBCNV@8");
+            using (TSensChannel ch = OpenChannel())
+            {
+                ch.UsbItem = new FTDI_Com().D2XX_GetItemsList().Single(n => n.Sernum == "NONBCNV@8");
+                Assert.Equal(0u, SimAdapter.Registered[0].Flags & 1);
+                Assert.Equal(1u, SimAdapter.Registered[1].Flags & 1);
+                Assert.Equal("NONBCNV@8", ch.ToString());
+            }
+        }
+
+        [Fact]
         public void Channel_DeviceThatStopsAnsweringGoesOffline()
         {
             SimDevice dev = Probe(this);

@@ -5,6 +5,7 @@ using FTDI_Com_NS;
 using System.IO;
 using SelreroDevice = AlsaRel.NovaxDevice;
 using System.Threading;
+using System.Runtime.ExceptionServices;
 using System.ComponentModel;
 using UtilsStandard;
 using nSensProfile;
@@ -19,7 +20,7 @@ namespace nLnSCh
         public override string ToString()
         {
             lock (SyncObj)
-                return UsbItemLast.Sernum.ToString();
+                return UsbItemLast?.Sernum.ToString() ?? string.Empty;
         }
 
         public const int SampleIntervall = 1000;
@@ -86,7 +87,7 @@ namespace nLnSCh
         {
             iSensProfile.TPswStat res = iSensProfile.TPswStat.NotProtected;
             return Task.Run(() => {
-                InvokeHandleThread(sensor => (sensor.Profile as iSensProfile)?.CheckPsw(Password, out res));
+                InvokeHandleThread(sensor => (sensor?.Profile as iSensProfile)?.CheckPsw(Password, out res));
                 return res;
             });
         }
@@ -189,9 +190,10 @@ namespace nLnSCh
         {
             lock (SyncObj)
             {
-                // Stops polling before the stream is replaced, so the handle thread never uses a
-                // half-built link.
+                // Stops polling and closes a device still open before the stream is replaced, so
+                // the handle thread never uses a half-built link and no old handle stays open.
                 Run = false;
+                Close();
                 _UsbItem = usbItem;
                 _UsbItemLast = usbItem;
                 try
@@ -398,10 +400,18 @@ namespace nLnSCh
                         }
                     }
                 // Runs even while the channel is closed or stopped, so queued actions always
-                // finish. The action gets a null Sensor if none was created.
+                // finish. The action gets a null Sensor if none was created. What it throws is
+                // handed to the waiting caller.
                 if (invokeHandleThreadAction != null)
                 {
-                    invokeHandleThreadAction(Sensor);
+                    try
+                    {
+                        invokeHandleThreadAction(Sensor);
+                    }
+                    catch (Exception ex)
+                    {
+                        invokeHandleThreadException = ex;
+                    }
                     invokeHandleThreadAction = null;
                     invokeHandleThreadAr.Set();
                 }
@@ -418,6 +428,7 @@ namespace nLnSCh
         private AutoResetEvent invokeHandleThreadAr = new AutoResetEvent(false);
         private AutoResetEvent invokeHandleThreadActionFree = new AutoResetEvent(true);
         private volatile InvokeHandleThreadDelegate invokeHandleThreadAction;
+        private volatile Exception invokeHandleThreadException;
         public void InvokeHandleThread(InvokeHandleThreadDelegate toDo)
         {
             invokeHandleThreadActionFree.WaitOne();
@@ -425,7 +436,11 @@ namespace nLnSCh
             // A full semaphore already guarantees another pass, so the overflow is ignored.
             try { htSemaphore.Release(); } catch (SemaphoreFullException) { }
             invokeHandleThreadAr.WaitOne();
+            Exception ex = invokeHandleThreadException;
+            invokeHandleThreadException = null;
             invokeHandleThreadActionFree.Set();
+            if (ex != null)
+                ExceptionDispatchInfo.Capture(ex).Throw();
         }
 
         public event EventHandler<MeasValsUpdatedEventArgs> MeasValsUpdated;
