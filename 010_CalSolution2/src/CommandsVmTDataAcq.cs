@@ -146,15 +146,16 @@ namespace CalSolution2
                     var parameters = new BelbeDorCalStartCommand.BelbeDorCalStartCommandParameter(x);
                     parameters.NoUserDialog = noUserDialog;
 
-                    WpfHelper.CommandExecute(Owner.Vm.Cmds.BelbeDorCalStart, parameters);
+                    // False when the command cannot run, e.g. while the program already runs for this channel.
+                    bool ran = WpfHelper.CommandExecute(Owner.Vm.Cmds.BelbeDorCalStart, parameters);
 
                     // Set before the break check, so from the second channel on no dialog is shown
                     // even if the first one asked.
                     noUserDialog = true;
 
                     // A declined start on one channel stops the loop; channels after it are not
-                    // started.
-                    if (!parameters.Executed) break;
+                    // started. A channel the command skipped does not stop it.
+                    if (ran && !parameters.Executed) break;
                 }
             }
         }

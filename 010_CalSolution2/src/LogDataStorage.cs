@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -31,16 +32,30 @@ namespace CalSolution2
 				res = xea.ElementName;
 			return res;
 		}
+		static readonly Dictionary<(Type, string), XmlSerializer> serializers = new Dictionary<(Type, string), XmlSerializer>();
+		/// <summary>
+		/// A serializer with its own root is not cached by the framework, and each one builds an
+		/// assembly that stays loaded; so one is kept per type and root name.
+		/// </summary>
+		static XmlSerializer GetSerializer(Type type, string root)
+		{
+			lock (serializers)
+			{
+				if (!serializers.TryGetValue((type, root), out XmlSerializer xs))
+					serializers.Add((type, root), xs = new XmlSerializer(type, new XmlRootAttribute(root)));
+				return xs;
+			}
+		}
 		static T DeSerializeElement<T>(XmlReader xmlReader)
 		{
-			var xs1 = new XmlSerializer(typeof(T), new XmlRootAttribute(xmlReader.Name));
+			var xs1 = GetSerializer(typeof(T), xmlReader.Name);
 			var o = (T)xs1.Deserialize(xmlReader);
 			return o;
 		}
 		static void SerializeElement(XmlWriter xmlWriter, Object o, MemberInfo mi, XmlSerializerNamespaces namespaces)
 		{
 			var elName = GetElementName(mi);
-			var xs1 = new XmlSerializer(o.GetType(), new XmlRootAttribute(elName));
+			var xs1 = GetSerializer(o.GetType(), elName);
 			xs1.Serialize(xmlWriter, o, namespaces);
 		}
 		static void SerializeElements(XmlWriter xmlWriter, Object[] o, MemberInfo miArray, string arrayElementName, XmlSerializerNamespaces namespaces)
@@ -51,7 +66,7 @@ namespace CalSolution2
 			{
 				// All elements are serialized with the first element's runtime type; an empty
 				// array still writes the empty wrapper element.
-				var xs1 = new XmlSerializer(o[0].GetType(), new XmlRootAttribute(arrayElementName));
+				var xs1 = GetSerializer(o[0].GetType(), arrayElementName);
 				for (int i = 0; i < o.Length; i++)
 					xs1.Serialize(xmlWriter, o[i], namespaces);
 			}
@@ -83,10 +98,10 @@ namespace CalSolution2
 					// DataLogSens start element; one appearing earlier would index position -1.
 					if (name == ElemLogPoint)
 					{
-						// One serializer is built lazily and reused for every log point in the
+						// One serializer is taken lazily and reused for every log point in the
 						// file.
 						if (xs2 == null)
-							xs2 = new XmlSerializer(typeof(TLogPoint), new XmlRootAttribute(elLogPoint));
+							xs2 = GetSerializer(typeof(TLogPoint), elLogPoint);
 						// Deserialize consumes the whole element, so the loop continues after its
 						// end tag.
 						var o = xs2.Deserialize(xmlReader) as TLogPoint;

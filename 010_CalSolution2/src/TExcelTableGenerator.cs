@@ -78,8 +78,8 @@ namespace CalSolution2
             ret.AddRow(this._GenRowCapt(TExcelTableGenerator.ColCaptMeasurand, logData));
             ret.AddRow(this._GenRowCapt(this.ColCaptUnit, logData));
 
-            // measured values
-            var lpCount = logData.DataLogSens[0].LogPoints.Count;
+            // measured values; a channel with fewer points than the longest gives empty cells
+            var lpCount = GetLogPointcount(logData).Max();
             var outPutMask = this.GetOutPutMask();
             for (int i = 0; i < lpCount; i++)
             {
@@ -152,7 +152,7 @@ namespace CalSolution2
             rowGen.AddCell(null);
             for (int i = 0; i < logData.DataLogSens.Count; i++)
             {
-                var lp = logData.DataLogSens[i].LogPoints[lpIndex];
+                var lp = logData.DataLogSens[i].LogPoints.ElementAtOrDefault(lpIndex);
 
                 // A point logged without data (see TLogger) holds no values.
                 if (lp?.MeasVals?.Any(x => x != null) == true)
@@ -191,7 +191,7 @@ namespace CalSolution2
             return ret;
         }
 
-        private static int[] GetLogPointcount(TLogAllSensors logData)        // can be different, from  channel to channel, currently not supported
+        private static int[] GetLogPointcount(TLogAllSensors logData)        // can be different, from  channel to channel
         {
             var ret = new int[logData.DataLogSens.Count];
             for (int i = 0; i < ret.Length; i++)

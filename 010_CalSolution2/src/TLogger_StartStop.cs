@@ -134,10 +134,12 @@ namespace CalSolution2
         private void AddLp(TAddLpPar par)
         {
             // Points are added on the UI thread because LogPoints is likely bound to the UI. They
-            // arrive in the order they were queued.
+            // arrive in the order they were queued, in the session that was recording when they
+            // were queued.
+            var logData = this.LogData;
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
             {
-                this.LogData.DataLogSens[par.SensChannelIndex]?.LogPoints?.Add(par.LogPoint);
+                logData.DataLogSens[par.SensChannelIndex]?.LogPoints?.Add(par.LogPoint);
             }));
         }
 

@@ -51,13 +51,12 @@ namespace CalSolution2
                                 {
                                     var verStr = (string)key.GetValue(TStartExternalApp.RegValVerPath);
                                     // Non-numeric characters are stripped except the dot, and the
-                                    // value is compared as a double. For example, "1.10" becomes
-                                    // 1.1 and passes, and "1.12" is also at least 1.4 only if it
-                                    // reads as a larger number.
-                                    var ver = Conv.StringToDouble(Conv.StringRemoveNotNumeric(verStr, false, new char[] { '.' }));
+                                    // value is compared as a version, part by part. For example,
+                                    // "V1.10" is 1.10 and passes, and "V1.04" equals 1.4.
+                                    var ver = new Version(Conv.StringRemoveNotNumeric(verStr, false, new char[] { '.' }));
                                     // The result is null when the key is missing or reading fails.
                                     // The caller treats null like false.
-                                    ret = ver >= TStartExternalApp.BelbeDorCalMinVer;
+                                    ret = ver >= new Version(TStartExternalApp.BelbeDorCalMinVer.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 }
                             }
 
@@ -135,6 +134,7 @@ namespace CalSolution2
                 // This blocks the worker until the external program exits, so the channel stays
                 // marked as running until then.
                 pr.WaitForExit();
+                pr.Dispose();
             }
             catch (Exception e)
             {

@@ -542,8 +542,8 @@ namespace CalSolution2
             {
                 JobCounter.JobRemove( job );
                 // On success oldSensChannels already holds the new array, so this publishes it and
-                // rebuilds the views.
-                SensChannels = oldSensChannels;
+                // rebuilds the views. After a failure, the channels already disposed are left out.
+                SensChannels = oldSensChannels.Where( x => x != null ).ToArray();
             }
         }
 
@@ -834,7 +834,7 @@ namespace CalSolution2
                         string filename = ( filePath == null ) ? openDialog.FileName : filePath;
                         await Task.Run( () =>
                         {
-                            using ( var fs = new FileStream( filename, FileMode.Open ) )
+                            using ( var fs = new FileStream( filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
                             {
                                 using ( var zipArchive = new ZipArchive( fs, ZipArchiveMode.Read ) )
                                 {
@@ -977,11 +977,11 @@ namespace CalSolution2
         /// <summary>
         /// Created signalled, so the first timer tick does not block.
         /// </summary>
-        ManualResetEvent autoSaveTimerCallbackNotRunning = new ManualResetEvent( true );
+        AutoResetEvent autoSaveTimerCallbackNotRunning = new AutoResetEvent( true );
         private void AutoSaveTimerCallback( object state )
         {
-            // Overlapping timer ticks wait here, so only one auto-save runs at a time. Set in
-            // finally releases the next tick even after an exception.
+            // Overlapping timer ticks wait here, so only one auto-save runs at a time: the event
+            // lets one waiter through. Set in finally releases the next tick even after an exception.
             autoSaveTimerCallbackNotRunning.WaitOne();
             autoSaveTimerCallbackNotRunning.Reset();
             try

@@ -37,8 +37,7 @@ namespace CalSolution2
             if (this.TabWidth > 0)
             {
                 var os = this.TabOffset;
-                // The adjusted offset is not used afterwards. An offset equal to or larger than
-                // TabWidth makes the padding loop run forever.
+                // An offset equal to or larger than TabWidth is reduced, so the padding loop ends.
                 if (os >= this.TabWidth)
                 {
                     os %= this.TabWidth;
@@ -46,7 +45,7 @@ namespace CalSolution2
 
                 // Nulls are added until the count reaches the next column where count % width ==
                 // offset. For example, with width 4 and offset 1, a count of 3 becomes 5.
-                while (this.rowData.Count % this.TabWidth != this.TabOffset)
+                while (this.rowData.Count % this.TabWidth != os)
                 {
                     this.AddCell(null);
                 }

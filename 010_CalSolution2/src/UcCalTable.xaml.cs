@@ -43,11 +43,12 @@ namespace CalSolution2 {
       #endregion "Dependency Properties"
 
       /// <summary>
-      /// LostFocus bubbles from child elements too, so moving focus between cells inside the grid
-      /// also clears the selection.
+      /// LostFocus bubbles from child elements too; the selection is cleared only when the focus
+      /// has left the grid, not when it moves between its cells.
       /// </summary>
       private void MainGrid_LostFocus(object sender, RoutedEventArgs e) {
-         DgCp.SelectedIndex = -1;
+         if (!MainGrid.IsKeyboardFocusWithin)
+            DgCp.SelectedIndex = -1;
       }
    }
 }

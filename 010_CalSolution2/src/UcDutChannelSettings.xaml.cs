@@ -10,12 +10,11 @@ namespace CalSolution2
     public partial class UcDutChannelSettings : UserControl
     {
         /// <summary>
-        /// The default TUcDutChannelSettings instance is created once and shared by every control
-        /// that never sets this property, so changes made through one unset control show in all of
-        /// them.
+        /// Each control starts with its own TUcDutChannelSettings instance (see the constructor),
+        /// so a control that never sets this property shares it with no other.
         /// </summary>
         public static readonly DependencyProperty DutChannelSettingsProperty = DependencyProperty.Register(nameof(DutChannelSettings),
-            typeof(TUcDutChannelSettings), typeof(UcDutChannelSettings), new PropertyMetadata(new TUcDutChannelSettings()));
+            typeof(TUcDutChannelSettings), typeof(UcDutChannelSettings), new PropertyMetadata(null));
 
         public TUcDutChannelSettings DutChannelSettings
         {
@@ -34,6 +33,7 @@ namespace CalSolution2
 
         public UcDutChannelSettings()
         {
+            DutChannelSettings = new TUcDutChannelSettings();
             InitializeComponent();
             // Focus is deferred to Loaded because the field is not in the visual tree yet and
             // cannot take focus inside the constructor; the cast throws if the content is not a

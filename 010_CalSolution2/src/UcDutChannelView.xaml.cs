@@ -87,7 +87,12 @@ namespace CalSolution2
 				UcDutChannelView self = se as UcDutChannelView;
 
 				// The open-error handler is static, so the popup does not depend on which view
-				// receives the event.
+				// receives the event. The previous channel's handlers are removed.
+				if (ea.OldValue is TSensChannel old)
+				{
+					old.OpenError -= SensChannel_OpenError;
+					old.PropertyChanged -= self.SensChannel_PropertyChanged;
+				}
 				self.SensChannel.OpenError += SensChannel_OpenError;
 				self.SensChannel.PropertyChanged += self.SensChannel_PropertyChanged;
 				self.UpdateSensChannelTag();
@@ -305,7 +310,7 @@ namespace CalSolution2
 			// True only when statistics are enabled, the channel is opened, and the first
 			// calculated value has an ObsTime above zero. A missing statistic or value list yields
 			// false through the lifted comparison.
-			IsStatisticsVisible = PersPars.ShowStatistics && DutChannelSettings.Opened  && SensChannelTag.Statistic?.CalculatedStatVals?[0]?.ObsTime > 0;
+			IsStatisticsVisible = PersPars.ShowStatistics && DutChannelSettings.Opened  && SensChannelTag?.Statistic?.CalculatedStatVals?[0]?.ObsTime > 0;
 		}
 
 		#endregion
@@ -418,7 +423,7 @@ namespace CalSolution2
 			{
 				PopupWindow popupWindow = new PopupWindow(Application.Current.MainWindow);
 				popupWindow.ShowMessageDialog(InfoKind.Error,string.Format(TextResources.TbErrCommon,
-					string.Format(TextResources.ErrUsbNotOpen,(sender as TSensChannel).UsbItemLast.ToString()),par.Reason.Message));
+					string.Format(TextResources.ErrUsbNotOpen,(sender as TSensChannel)?.UsbItemLast?.ToString()),par.Reason.Message));
 			}),e);
 		}
 
@@ -447,6 +452,7 @@ namespace CalSolution2
 					PersPars.PropertyChanged -= PersParsPropertyChanged;
 					DutChannelSettings.PropertyChanged -= DutChannelSettings_PropertyChanged;
 					SensChannel.PropertyChanged -= SensChannel_PropertyChanged;
+					SensChannel.OpenError -= SensChannel_OpenError;
 				}
 
 				disposed = true;

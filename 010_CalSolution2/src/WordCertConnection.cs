@@ -469,9 +469,8 @@ namespace CalSolution2
 							{ calError = as_found.Value - calPoint.CalResultTemp.AsLeft.Value; }
 						}
 						_AddCaptAndData(calRows, TRowKind.CtTempRefVal, conf.CtTempRefValCapt, Conv.DoubleToString(refInput.RefTemp, Constants.DecPlacesGet(TChannelKind.Cal_Temp, TStatValCv.Act)));
-						// This branch only runs when refInput.CalTemp is true, so as_found.Value
-						// throws if the measured value is missing for this log point.
-						_AddCaptAndData(calRows, TRowKind.CtTempAsFound, conf.CtTempAsFoundCapt, refInput.CalTemp ? Conv.DoubleToString(as_found.Value, Constants.DecPlacesGet(TChannelKind.Cal_Temp, TStatValCv.Act)) : string.Empty);
+						// Stays empty when no measured value was logged for this log point.
+						_AddCaptAndData(calRows, TRowKind.CtTempAsFound, conf.CtTempAsFoundCapt, as_found.HasValue ? Conv.DoubleToString(as_found.Value, Constants.DecPlacesGet(TChannelKind.Cal_Temp, TStatValCv.Act)) : string.Empty);
 						_AddCaptAndData(calRows, TRowKind.CtTempAsLeft, conf.CtTempAsLeftCapt, ! calPoint.CalResultTemp.AsLeft.HasValue ? string.Empty : Conv.DoubleToString(calPoint.CalResultTemp.AsLeft.Value, Constants.DecPlacesGet(TChannelKind.Cal_Temp, TStatValCv.Act)));
 						_AddCaptAndData(calRows, TRowKind.CtTempErrorBf, conf.CtTempErrorBfCapt, calError == null ? string.Empty : Conv.DoubleToString(calError.Value, Constants.DecPlacesGet(TChannelKind.Cal_Temp, TStatValCv.Act)));
 						_AddCaptAndData(calRows, TRowKind.CtTempResult, conf.CtTempResultCapt, calPoint.CalResultTemp.IsOk ? conf.CtTempResultOkText : conf.CtTempResultNgText);
@@ -494,7 +493,7 @@ namespace CalSolution2
 						_AddCaptAndData(calRows, TRowKind.CtHumSal, conf.CtHumSalCapt, refInput.CalHum && refInput.RefKind != TRefKind.UserReference ? (string) new EnumToStringConverter().Convert(refInput.RefKind, typeof(string), null, CultureInfo.CurrentCulture) : string.Empty);
 						double? usedVal = calPoint.GetUsedHumReferenceValue();
 						_AddCaptAndData(calRows, TRowKind.CtHumRefVal, conf.CtHumRefValCapt, usedVal == null ? "" : Conv.DoubleToString(usedVal.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)));
-						_AddCaptAndData(calRows, TRowKind.CtHumAsFound, conf.CtHumAsFoundCapt, refInput.CalHum ? Conv.DoubleToString(as_found.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)) : string.Empty);
+						_AddCaptAndData(calRows, TRowKind.CtHumAsFound, conf.CtHumAsFoundCapt, as_found.HasValue ? Conv.DoubleToString(as_found.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)) : string.Empty);
 						_AddCaptAndData(calRows, TRowKind.CtHumAsLeft, conf.CtHumAsLeftCapt, ! calPoint.CalResultHum.AsLeft.HasValue ? string.Empty : Conv.DoubleToString(calPoint.CalResultHum.AsLeft.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)));
 						_AddCaptAndData(calRows, TRowKind.CtHumErrorBf, conf.CtHumErrorBfCapt, calError == null ? string.Empty : Conv.DoubleToString(calError.Value, Constants.DecPlacesGet(TChannelKind.Cal_Hum, TStatValCv.Act)));
 						_AddCaptAndData(calRows, TRowKind.CtHumResult, conf.CtHumResultCapt, calPoint.CalResultHum.IsOk ? conf.CtHumResultOkText : conf.CtHumResultNgText);

@@ -125,6 +125,29 @@ namespace Tests.Cal
             Assert.Equal(new object[] { 46.0, 23.5, null, null, null, null, null, null, 51.5, 24.5 }, data.Rows[8].Skip(1).Take(10));
         }
 
+        [Fact]
+        public void ExcelRows_ChannelsOfUnequalLength_MissingPointsLeftEmpty()
+        {
+            var t0 = new DateTime(2026, 12, 13, 10, 0, 0);
+            TLogAllSensors log = Log(Point(45.5, 23.25, t0), Point(46.0, 23.5, t0.AddSeconds(10)));
+            foreach (int count in new[] { 1, 3 })
+            {
+                var sens = new TDataLogSens(new TSensInfo("nSens-HT", "SN" + count, "V2.10", iSensProfile.SensorKind.HT_Exx), "Kanal");
+                for (int i = 0; i < count; i++)
+                    sens.LogPoints.Add(Point(50 + i, 24, t0.AddSeconds(10 * i)));
+                log.DataLogSens.Add(sens);
+            }
+            TTransferData data = new TExcelTableGenerator(false).Generate(log);
+            Assert.Equal(6 + 3, data.Rows.Count);
+            Assert.Equal(new object[] { 46.0, 23.5, null, null, null, null, null, null, 51.0, 24.0 }, data.Rows[7].Skip(1).Take(10));
+            Assert.Equal(new object[] { null, null, null, null, null, null, null, null, 52.0, 24.0 }, data.Rows[8].Skip(1).Take(10));
+
+            // An offset at or past the width is taken modulo the width.
+            var rowGen = new TabulatedRowGenerator(4, 6);
+            rowGen.AddCellWithTab("x");
+            Assert.Equal(new object[] { "x", null }, rowGen.Return());
+        }
+
         static TSensChannel OpenChannel(string sernum)
         {
             var ch = new TSensChannel(new FTDI_Com().D2XX_GetItemsList().Single(n => n.Sernum == sernum)) { IsOpen = true };
