@@ -370,14 +370,16 @@ namespace nSensSeriesProgrUI
                     }
                     catch (Exception e)
                     {
-                        // Only a missing file is reported to the user; any other startup exception
-                        // is swallowed here, and the log keeps only the start lines.
+                        // A missing file is reported in a popup; any other startup exception is
+                        // written to the log.
                         if (e is System.IO.FileNotFoundException)
                         {
                             PopupWindow popErr = new PopupWindow(Application.Current.MainWindow);
                             popErr.ShowMessageDialog(InfoKind.Error, (string)FindResource("TbFileNotFound") + "\r\n" + ((System.IO.FileNotFoundException)e).FileName);
                             up.ProgressVisible = false;
                         }
+                        else
+                            lbItems.Add(new UcLogItem(e.Message, UcLogItemResult.Error));
                     }
                 };
 

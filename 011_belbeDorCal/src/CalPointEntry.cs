@@ -115,8 +115,8 @@ namespace belbeDorCal
                 ConvRefVal.NachkommaStellen = 1;
 
                 // Only temperature points follow the chosen unit; all other reference values are
-                // formatted as Celsius.
-                string RefVal = (string)ConvRefVal.Convert(new object[] { cpe.CalPointEntryInf_.Ref25Val, (cpe.TempCal ? tUnit : MUnits.C) },
+                // humidity values in percent.
+                string RefVal = (string)ConvRefVal.Convert(new object[] { cpe.CalPointEntryInf_.Ref25Val, (cpe.TempCal ? tUnit : MUnits.Percent) },
                                                           typeof(string), null, CultureInfo.CurrentCulture);
 
                 // Reference index 254 marks the Uref point and picks its own text resource.

@@ -175,8 +175,8 @@ namespace belbeDorCal
             bw.RunWorkerCompleted += (se, ea) =>
                 {
                     // The parser result becomes the process exit code; ea.Result holds it only if
-                    // DoWork did not throw.
-                    Environment.ExitCode = (int)ea.Result;
+                    // DoWork did not throw, else the exit code is -1.
+                    Environment.ExitCode = ea.Error == null ? (int)ea.Result : -1;
                     // Re-enables the window that was disabled before parsing started, whether or
                     // not the parse succeeded.
                     vm.MainWindowEnabled = true;

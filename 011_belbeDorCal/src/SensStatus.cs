@@ -42,7 +42,8 @@ namespace belbeDorCal
 			}
 			set
 			{
-				_ErrorCode = value; Changed();
+				// MValFullErr is derived from the error code as well.
+				_ErrorCode = value; Changed(); Changed(nameof(MValFullErr));
 
 			}
 		}

@@ -84,6 +84,12 @@ namespace Tests.Bdc
             Assert.Equal(expected, err.ErrorCode);
             Assert.Equal(expected, status.ErrorCode.ErrorCode);
             Assert.False(reinit);
+
+            // The error shown with the values follows the error code.
+            var changed = new System.Collections.Generic.List<string>();
+            status.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            status.ErrorCode = new ErrorSens();
+            Assert.Contains(nameof(SensStatus.MValFullErr), changed);
         }
 
         [Fact]
