@@ -146,7 +146,8 @@ namespace CalSolution2
                     var parameters = new BelbeDorCalStartCommand.BelbeDorCalStartCommandParameter(x);
                     parameters.NoUserDialog = noUserDialog;
 
-                    // False when the command cannot run, e.g. while the program already runs for this channel.
+                    // False when the command cannot run, e.g. while the program already runs for
+                    // this channel.
                     bool ran = WpfHelper.CommandExecute(Owner.Vm.Cmds.BelbeDorCalStart, parameters);
 
                     // Set before the break check, so from the second channel on no dialog is shown
