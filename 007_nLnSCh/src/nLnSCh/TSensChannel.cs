@@ -358,7 +358,7 @@ namespace nLnSCh
             htSemaphore = new Semaphore(0, 10);
             // Due time 0 gives a first poll right away, then one every SampleIntervall ms. A
             // release that would exceed the limit of 10 is dropped.
-            semSignalTimer = new Timer(x => { try { htSemaphore.Release(); } catch (SemaphoreFullException) { } }, null, 0, SampleIntervall);
+            semSignalTimer = new Timer(x => { lock (htSemaphoreLock) try { htSemaphore?.Release(); } catch (SemaphoreFullException) { } }, null, 0, SampleIntervall);
             htHandle.IsBackground = true;
             htHandle.Name = "HandleThread";
             htHandle.Start();
@@ -371,6 +371,7 @@ namespace nLnSCh
         private FTDI_Com fd;
         private Thread htHandle;
         private Semaphore htSemaphore;
+        private readonly object htSemaphoreLock = new object();
         private Timer semSignalTimer;
 
         /// <summary>
@@ -461,12 +462,17 @@ namespace nLnSCh
         }
         public override void DisposeManaged()
         {
-            // The timer goes first because its callback releases htSemaphore.
+            // The timer goes first because its callback releases htSemaphore. A tick already
+            // running finishes under htSemaphoreLock, and a later one finds no semaphore.
             semSignalTimer?.Dispose();
             semSignalTimer = null;
             htHandle?.Abort();
             htHandle = null;
-            htSemaphore.Dispose();
+            lock (htSemaphoreLock)
+            {
+                htSemaphore.Dispose();
+                htSemaphore = null;
+            }
             Close();
             (Tag as IDisposable)?.Dispose();
             Tag = null;
