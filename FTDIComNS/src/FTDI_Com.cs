@@ -308,7 +308,7 @@ namespace FTDI_Com_NS
                         val = 1;
                     // The driver sets both timeouts in one call, so the current write timeout is
                     // sent along with the new read timeout.
-                    ErrorsFtCom ftOperation = new ErrorsFtCom(creator.ftInstance.SetTimeouts((uint)val, (uint)WriteTimeout));
+                    ErrorsFtCom ftOperation = new ErrorsFtCom(creator.ftInstance.SetTimeouts(val, (uint)WriteTimeout));
                     if (ftOperation.IsOk)
                         _ReadTimeout = value;
                     else
