@@ -16,9 +16,7 @@ namespace UtilsStandard
 			{
 				return default(ObjectType);
 			}
-			XmlSerializer ser = null;
-
-			ser = new XmlSerializer(oObject.GetType());
+			XmlSerializer ser = new XmlSerializer(oObject.GetType());
 
 			using (MemoryStream mem = new MemoryStream())
 			{
@@ -40,9 +38,7 @@ namespace UtilsStandard
 			{
 				return default(ObjectType);
 			}
-			BinaryFormatter ser = null;
-
-			ser = new BinaryFormatter();
+			BinaryFormatter ser = new BinaryFormatter();
 
 			using (MemoryStream mem = new MemoryStream())
 			{

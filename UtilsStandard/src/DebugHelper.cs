@@ -1,7 +1,5 @@
 namespace UtilsStandard
 {
-    using System;
-
     /// <summary>
     /// Helper for debug messages only
     /// </summary>
@@ -9,7 +7,6 @@ namespace UtilsStandard
     {
         public static void WriteLine(string message)
         {
-            DateTime now = DateTime.Now;
         }
 
     }

@@ -343,7 +343,7 @@ namespace UtilsStandard
 				long tick;
 				CoreDll.QueryPerformanceCounter(out tick);
 
-				return (long)Math.Round((double)tick / (double)FrequencyInMs);
+				return (long)Math.Round((double)tick / FrequencyInMs);
 			}
 
 			public long GetPerformanceCount()
@@ -372,7 +372,7 @@ namespace UtilsStandard
 			public long StpWatchSplit()
 			{
 				// Elapsed milliseconds, rounded.
-				return (long)Math.Round((double)(GetPerformanceCount() - fStartTick) / (double)FrequencyInMs);
+				return (long)Math.Round((double)(GetPerformanceCount() - fStartTick) / FrequencyInMs);
 			}
 		}
 	}

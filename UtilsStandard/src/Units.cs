@@ -98,7 +98,7 @@ namespace UtilsStandard
 
 			public static string DateTimeToDateString(DateTime? datim, dateFormat format)
 			{
-                string tk = "";
+                string tk;
 
 				if (datim != null)
 				{
