@@ -374,8 +374,8 @@ namespace nSensProfile
     /// <returns></returns>
     public NovaxProt.ErrorsNovax SetDumValTempPsw(string psw)
     {
-      // The password is sent as a fixed-length string field of 20 characters.
-      return SetStrF(0x0101, 3, psw, 20);
+      // The password is sent as a fixed-length string field of PswLen characters.
+      return SetStrF(0x0101, 3, psw, DataTypes.NovaxTypes.tPswChng.PswLen);
     }
 
     /// <summary>
@@ -655,7 +655,7 @@ namespace nSensProfile
       NovaxProt.FromSlave fsl;
       // mastr.DataCount is passed as the expected reply length, so the request expects as many
       // bytes as mastr specifies.
-      var err = SendReqCmd(new NovaxProt.NovaxCommand(0x0301, 0xF0, mastr.ToByteBuff()), false, out fsl, (int)mastr.DataCount.Value);
+      var err = SendReqCmd(new NovaxProt.NovaxCommand(0x0301, 0xF0, mastr.ToByteBuff()), false, out fsl, mastr.DataCount.Value);
       if (err.IsOk)
       {
         data = fsl.dd.ToArray();
@@ -873,7 +873,7 @@ namespace nSensProfile
       var err = base.GetNumeric<sbyte>(0x202, 4, out isPsw);
       if (err.IsOk)
       {
-        pswIsSet = isPsw != (sbyte)0;
+        pswIsSet = isPsw != 0;
       }
       return err;
     }
