@@ -146,7 +146,7 @@ namespace nLnSCh
         }
         private void UpdateSensInfo()
         {
-            if (Sensor.Profile as iSensProfile is iSensProfile sensProf)
+            if (Sensor.Profile is iSensProfile sensProf)
             {
                 string swVers = Sensor?.SwVers;
                 string name = Sensor?.UserFriendlyName;
@@ -201,7 +201,7 @@ namespace nLnSCh
                     fd = new FTDI_Com();
                     ErrorsFtCom.CheckOk(fd.D2XX_Open(usbItem));
                     // Link settings: 38400 baud, 8 data bits, no parity, 2 stop bits.
-                    ErrorsFtCom.CheckOk(fd.D2XX_SetComParams(38400, FTDI_Com.DataBits.FT_BITS_8, FTDI_Com.StopBits.FT_STOP_BITS_2, FTDI_Com.Parity.FT_PARITY_NONE));
+                    ErrorsFtCom.CheckOk(fd.D2XX_SetComParams(iSensProfile.BaudrateDef, FTDI_Com.DataBits.FT_BITS_8, FTDI_Com.StopBits.FT_STOP_BITS_2, FTDI_Com.Parity.FT_PARITY_NONE));
                     str = new TNoTimeoutReadStream(fd.BaseStream);
                     Sensor = new Sensor(str);
                 }

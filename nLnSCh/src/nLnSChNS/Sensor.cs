@@ -16,27 +16,27 @@ namespace nLnSChNS
 {
     public class DSInitializing : DeviceState
     {
-        bool inialized;
+        bool initialized;
         public DSInitializing(NovaxDevice novaxDevice)
         {
             try
             {
                 target = novaxDevice;
                 // The I/O stream is taken before the old profile is disposed so the new profile
-                // reuses the same connection; any exception in these steps leaves inialized false.
+                // reuses the same connection; any exception in these steps leaves initialized false.
                 Stream comStream = target.Profile.Iostream;    //  Take the 'old' profile of the sensor
                 target.Profile.Dispose();                       //  Dispose old profile
                 target.Profile = target.SupportedDevice.ProfileCreator(comStream); //  Create a new one
                 target.Profile.SetFlagNoInit(false);            //  Script is triggered the first time
-                inialized = true;
+                initialized = true;
             }
-            catch { inialized = false; }
+            catch { initialized = false; }
         }
         public override void Run()
         {
             // A failed rebuild falls back to scanning rather than going online with a half-built
             // profile.
-            if (inialized)
+            if (initialized)
             {
                 ((Sensor)target).SetDsOnline();
             }
@@ -53,8 +53,6 @@ namespace nLnSChNS
         public DsOnline(NovaxDevice novaxDevice) { target = novaxDevice; }
         public override void Run()
         {
-            ErrorsNovax errAns = new ErrorsNovax();
-
             // Only a successful read updates the stored values or resets the retry count; a failed
             // read keeps the previous values.
             if (((iSensProfile)target.Profile).GetSensMeasValsFull(out nSensProfile.DataTypes.NovaxTypes.MvalFull mvalFull).IsOk)
