@@ -52,7 +52,7 @@ namespace AlsaRel
 
             public ErrorsNovax ConnectDevice(TConDevice device)
             {
-                return kom.SendCommand(GroupConnect, 0, new[] { (byte)device, (byte)sensorKind() }, out byte[] answer);
+                return kom.SendCommand(GroupConnect, 0, new[] { (byte)device, (byte)sensorKind() }, out _);
             }
         }
     }

@@ -64,7 +64,7 @@ namespace AlsaRel
             /// <summary>
             /// Zeit bis zum ersten Zeichen der Antwort in ms.
             /// </summary>
-            public int ToAnwerTimeout { get; set; } = 2000;
+            public int ToAnswerTimeout { get; set; } = 2000;
             public int InterCharTimeout { get; set; } = 200;
         }
 
@@ -201,7 +201,7 @@ namespace AlsaRel
 
         public ErrorsNovax SetTimeouts(int answerTimeout)
         {
-            Timeout.ToAnwerTimeout = answerTimeout;
+            Timeout.ToAnswerTimeout = answerTimeout;
             return new ErrorsNovax();
         }
 
@@ -256,7 +256,7 @@ namespace AlsaRel
             var info = new ErrorsNovax.NovaxObjectInfo(isSet ? "Set" : "Get", c.Group, c.Index);
             lock (sync)
             {
-                int answerTimeout = answerTimeoutOverride ?? Timeout.ToAnwerTimeout;
+                int answerTimeout = answerTimeoutOverride ?? Timeout.ToAnswerTimeout;
                 answerTimeoutOverride = null;
                 fsl = null;
                 if (Iostream == null)
@@ -339,7 +339,7 @@ namespace AlsaRel
 
         public ErrorsNovax SendReqCmd(NovaxCommand c, bool isSet)
         {
-            return SendReqCmd(c, isSet, out FromSlave fsl, Int32.MinValue);
+            return SendReqCmd(c, isSet, out _, Int32.MinValue);
         }
 
         public ErrorsNovax SendRequest(int group, int index, byte[] data, out byte[] answer, int expectedLen)

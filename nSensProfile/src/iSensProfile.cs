@@ -765,7 +765,7 @@ namespace nSensProfile
     {
       // Storing takes longer on the device, so the answer timeout is raised by 2000 ms over the
       // normal answer timeout for this request.
-      TimeoutSetAnswertimeoutOverride(Timeout.ToAnwerTimeout + 2000); // generell 4 Sekunden auf Answer warten 
+      TimeoutSetAnswertimeoutOverride(Timeout.ToAnswerTimeout + 2000); // generell 4 Sekunden auf Answer warten 
       return SetBinStruct<StoreCalInfo>(new NovaxProt.NovaxCommand(tempCal ? 0x251 : 0x201, 1, calPar.ToByteBuff()), out sci);
     }
 
@@ -781,7 +781,7 @@ namespace nSensProfile
     public NovaxProt.ErrorsNovax DoClrCal(bool tempCal, DataTypes.NovaxTypes.CalPar calPar)
     {
       // Clearing a stored calibration uses the same extended answer timeout as storing.
-      TimeoutSetAnswertimeoutOverride(Timeout.ToAnwerTimeout + 2000); // generell 4 Sekunden auf Answer warten 
+      TimeoutSetAnswertimeoutOverride(Timeout.ToAnswerTimeout + 2000); // generell 4 Sekunden auf Answer warten 
       return SetBinStruct(new NovaxProt.NovaxCommand(tempCal ? 0x251 : 0x201, 2, calPar.ToByteBuff()));
     }
 
