@@ -7,7 +7,7 @@ namespace AlsaRel
     using System.Linq;
     using UtilsStandard;
 
-    public delegate NovaxCom ProfileCreaterDelegate(Stream comStream);
+    public delegate NovaxCom ProfileCreatorDelegate(Stream comStream);
 
     public enum Compatibility
     {
@@ -28,7 +28,7 @@ namespace AlsaRel
 
     public class SupportedDevice
     {
-        public SupportedDevice(Guid devGuid, string name, int minProfileCap, int masterCap, ProfileCreaterDelegate profileCreator)
+        public SupportedDevice(Guid devGuid, string name, int minProfileCap, int masterCap, ProfileCreatorDelegate profileCreator)
         {
             DevGuid = devGuid;
             Name = name;
@@ -43,7 +43,7 @@ namespace AlsaRel
         /// Capability dieses Masters; das Gerät darf nicht mehr verlangen.
         /// </summary>
         public int MasterCap { get; private set; }
-        public ProfileCreaterDelegate ProfileCreator { get; private set; }
+        public ProfileCreatorDelegate ProfileCreator { get; private set; }
     }
 
     public abstract class DeviceState

@@ -77,11 +77,11 @@ namespace nLnSChNS
 
         public static readonly List<SupportedDevice> SUPPORTED_DEVICES = new List<SupportedDevice>
         {
-            new SupportedDevice(iSensProfile.DEVICEGUID_HT_Exx, string.Empty, MinNsensCap, 1, new ProfileCreaterDelegate(ProfileCreater)),
-            new SupportedDevice(iSensProfile.DEVICEGUID_HT_Cxx, string.Empty, MinNsensCap, 1, new ProfileCreaterDelegate(ProfileCreater)),
-            new SupportedDevice(iSensProfile.DEVICEGUID_T_Nxx, string.Empty, MinNsensCap, 1, new ProfileCreaterDelegate(ProfileCreater))
+            new SupportedDevice(iSensProfile.DEVICEGUID_HT_Exx, string.Empty, MinNsensCap, 1, new ProfileCreatorDelegate(ProfileCreator)),
+            new SupportedDevice(iSensProfile.DEVICEGUID_HT_Cxx, string.Empty, MinNsensCap, 1, new ProfileCreatorDelegate(ProfileCreator)),
+            new SupportedDevice(iSensProfile.DEVICEGUID_T_Nxx, string.Empty, MinNsensCap, 1, new ProfileCreatorDelegate(ProfileCreator))
         };
-        private static NovaxProt.NovaxCom ProfileCreater(Stream comStream) { return new nSensProfile.iSensProfile(comStream); }
+        private static NovaxProt.NovaxCom ProfileCreator(Stream comStream) { return new nSensProfile.iSensProfile(comStream); }
 
         /// <summary>
         /// A new sensor always starts by scanning; initialising and going online follow from later
