@@ -100,7 +100,7 @@ namespace ComandLineParser
             for (int i = 0; i < cmd.SubParTypes.Length; i++)
             {
                 cmd.SubParTypes[i].InputVal = parts[i + 1];
-                Error err = cmd.SubParTypes[i].ToTarget(out object target);
+                Error err = cmd.SubParTypes[i].ToTarget(out _);
                 if (!err.IsOk)
                     return err;
             }
