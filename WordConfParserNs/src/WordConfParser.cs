@@ -23,7 +23,7 @@ namespace WordConfParserNs
 				throw new ArgumentException($"\"{StartOfConfiguration}\" not found!", nameof(sb));
 			}
 
-			//Remove all befor configuration
+			//Remove all before configuration
 			sb.Remove(0, idx + StartOfConfiguration.Length);
 		}
 
@@ -36,7 +36,7 @@ namespace WordConfParserNs
 
 			foreach (char ch in str)
 			{
-				//befor comment testen!!
+				//before comment testen!!
 				if (ch == ChrWordNewLine)
 				{
 					newLine = true;
@@ -48,7 +48,7 @@ namespace WordConfParserNs
 					newLine = false;
 				}
 
-				if(newLine == true)
+				if (newLine)
 				{
 					sb.Append(ch);
 				}
@@ -58,7 +58,7 @@ namespace WordConfParserNs
 		/// <returns>argument list from ms word document</returns>
 		public string[] ConvertDocToArgList(NetOffice.WordApi.Document doc)
 		{
-			var sb = new System.Text.StringBuilder(doc.Range().Text);
+			var sb = new StringBuilder(doc.Range().Text);
 
 			_Filt_RemoveNotConfig(sb);
 
@@ -90,7 +90,7 @@ namespace WordConfParserNs
 				// after it, because the backward find starts from the last occurrence.
 				findRange.Delete(NetOffice.WordApi.Enums.WdUnits.wdCharacter, int.MaxValue);
 
-				if (removePageBreak == true)
+				if (removePageBreak)
 				{
 					//Remove page break at end:
 					findRange = doc.Content;
