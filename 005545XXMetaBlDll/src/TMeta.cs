@@ -93,7 +93,7 @@ namespace _005545.XX_MetaBlDll
         /// <summary>
         /// Empty GUID and Unknown file kind.
         /// </summary>
-        public TMeta() : this(Guid.Empty,0)
+        public TMeta() : this(Guid.Empty, TFileKind.Unknown)
         {
         }
 
@@ -149,7 +149,7 @@ namespace _005545.XX_MetaBlDll
 
             // This library has Capability 0, so any header requiring more is refused before the
             // remaining fields are read.
-            if (CapLengthHeader.RequiredCapability > 0)
+            if (CapLengthHeader.RequiredCapability > Capability)
             {
                 throw new NotCompatibleException("RequiredCapability > Capability");
             }

@@ -129,7 +129,7 @@ namespace _005545.XX_MetaBlDll
        		// Setting a property runs its range check.
        		VersionMajor = BitConverter.ToUInt16(buff, sI);
 				sI+= sizeof(UInt16);
-			VersionMinor = (byte)buff[sI];
+			VersionMinor = buff[sI];
 				sI+= sizeof(byte);
         }
         /// <summary>
