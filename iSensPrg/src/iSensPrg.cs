@@ -351,7 +351,6 @@ namespace iSensPrg_
             {
                 var buff = new Numeric<UInt16>();
                 var tBuff = new Byte[2 * buff.ByteBuffSize];
-                byte[] rBuff;
                 // The payload is the start page, then the end page, as UInt16 at offsets 0 and 2.
                 // The cast keeps only the low 16 bits of each.
                 buff.Value = (UInt16)startPage;
@@ -361,7 +360,7 @@ namespace iSensPrg_
 
                 // This runs only in write mode, after activation and before any page is written.
                 err = new ErrorsPrg(
-                    ndllAsync.SendCommand(0xe000, 0x03, tBuff, out rBuff, 0));
+                    ndllAsync.SendCommand(0xe000, 0x03, tBuff, out _, 0));
             }
 
             return err;
@@ -380,7 +379,6 @@ namespace iSensPrg_
 
             if (err.IsOk)
             {
-                byte[] rBuff;
                 Byte[] dBuff = new Byte[PageSize];
                 // A short chunk is padded with 0xff so every transfer is one full page.
                 for (int i = 0; i < dBuff.Length; i++)
@@ -391,7 +389,7 @@ namespace iSensPrg_
 
                 err = new ErrorsPrg(
                     ndllAsync.SendCommand((UInt16)(page > 0xff ? 0xe002 : 0xe001), (byte)(page & 0xff),
-                        dBuff, out rBuff, 0));
+                        dBuff, out _, 0));
             }
 
             return err;
@@ -416,10 +414,8 @@ namespace iSensPrg_
 
             lock (ndllAsync)
             {
-                byte[] rb;
-
                 err = new ErrorsPrg(
-                    ndllAsync.SendCommand(0xe003, 0x00, null, out rb, 0));
+                    ndllAsync.SendCommand(0xe003, 0x00, null, out _, 0));
             }
 
             return err;
@@ -427,9 +423,8 @@ namespace iSensPrg_
 
         private ErrorsPrg SendResetCmdAsync(Wrp ndllAsync)
         {
-            byte[] rBuff;
             return new ErrorsPrg(
-                ndllAsync.SendCommand(0xe000, 0x01, null, out rBuff, 0));
+                ndllAsync.SendCommand(0xe000, 0x01, null, out _, 0));
         }
 
         public static Boolean Encrypted(T_Target target)
@@ -544,13 +539,12 @@ namespace iSensPrg_
                 // The id buffer is one byte longer than DeviceId.
                 var buff = new STRf(DeviceId.Length + 1);
                 buff.Value = DeviceId;
-                byte[] rBuff;
                 // The short timeout keeps each poll of the retry loop brief. Its result is not
                 // checked.
                 ndllAsync.SetTimeouts(10);
 
                 err = new ErrorsPrg(
-                    ndllAsync.SendCommand(0xe000, 0, buff.ToByteBuff(), out rBuff, 0));
+                    ndllAsync.SendCommand(0xe000, 0, buff.ToByteBuff(), out _, 0));
             }
 
             return err;
@@ -641,7 +635,7 @@ namespace iSensPrg_
                 BevoreSwitchToSensor?.Invoke(this, EventArgs.Empty);
                 // Switches the LabMaster-aw-Neo to the humidity sensor bootloader, with
                 // BevoreSwitchToSensor raised just before.
-                err = new ErrorsPrg((AlsaRel.ErrorsNovax)((KomProf)ndllAsync).LabMasterAwNeo.ConnectDevice(KomProf.TLabMasterAwNeo.TConDevice.BlHumSens));
+                err = new ErrorsPrg(((KomProf)ndllAsync).LabMasterAwNeo.ConnectDevice(KomProf.TLabMasterAwNeo.TConDevice.BlHumSens));
             }
 
             // Any capability above 0 ends the run with IntErr_MasterCapability.
@@ -694,7 +688,7 @@ namespace iSensPrg_
                         int numOfcoms = 0;
                         if (KomProf.TLabMasterAwNeo.IsLabMasterAwNeo(UsbAdapter.WinUsbDevicePath))
                         {
-                            Err = new ErrorsPrg(ndllAsync.OpenComUsb(ref numOfcoms, (AlsaRel.Wrp.UsbItem)UsbAdapter));
+                            Err = new ErrorsPrg(ndllAsync.OpenComUsb(ref numOfcoms, UsbAdapter));
                         }
                         else
                         {
@@ -743,7 +737,7 @@ namespace iSensPrg_
         {
             var IsLabMasterAwNeo = KomProf.TLabMasterAwNeo.IsLabMasterAwNeo(UsbAdapter?.WinUsbDevicePath);
             // A new connection is created per run and disposed when the run ends.
-            var ndllAsync = !IsLabMasterAwNeo ? new Wrp() : (Wrp)new KomProf(GetSelectedSensorKindDelegate) { NovaxBAddress = 125 };
+            var ndllAsync = !IsLabMasterAwNeo ? new Wrp() : new KomProf(GetSelectedSensorKindDelegate) { NovaxBAddress = (int)Wrp.DeviceAddress.Default };
             ErrorsPrg err = new ErrorsPrg();
             using (ndllAsync)
             {
