@@ -67,7 +67,7 @@ namespace belbeDorCal
 				foreach (DeviceKindPrecise kind in Const.UpSupportedDevices)
 					wizard.GetTargetSettings(kind).Enabled = true;
 				wizard.FixedAdapter = vm.UsbAdapterSelected;
-				wizard.StartPrgWizzard();
+				wizard.StartPrgWizard();
 			}
 			finally
 			{

@@ -56,7 +56,7 @@ namespace nSensSeriesProgrUI
                 throw new ArgumentException("Null not allowed!", "ownerWindow");
             }
 
-            WebLinkDisp = "www.dravivik.com";
+            WebLinkDisp = Const.WEB_DravivikDefault;
             WebLinkUrl = Const.URI_DravivikDefault;
 
             ResourceDictionary resDict = new ResourceDictionary { Source = new Uri("pack://application:,,,/nSensSeriesProgrUI;component/Resources.xaml") };
@@ -118,8 +118,6 @@ namespace nSensSeriesProgrUI
 
                 Span sp;
 
-                var app = Application.Current;
-
                 sp = new Span();
                 sp.Inlines.Add((Span)FindResource("InlTbUpFail"));
                 AddTwoLineBreaks(sp);
@@ -130,7 +128,7 @@ namespace nSensSeriesProgrUI
                 {
                     sp.Inlines.Add((Span)FindResource("InlWrongPrgFile"));
                 }
-                else if (errorsPrg.ErrorCodeAsInt == -65541)
+                else if (errorsPrg.ErrorCodeAsInt == (int)ErrorsPrg.ErrPrg.IntErr_MasterCapability)
                 {
                     sp.Inlines.Add((Span)FindResource("InlTbMasterCapability"));
                 }
@@ -153,7 +151,7 @@ namespace nSensSeriesProgrUI
                         sp.Inlines.Add((Span)FindResource("ComError"));
                     }
                 }
-                else if (errorsPrg.ErrorCodeAsInt == -65539)
+                else if (errorsPrg.ErrorCodeAsInt == (int)ErrorsPrg.ErrPrg.IntErr_LastPageViolation)
                 {
                     sp.Inlines.Add((Span)FindResource("InlWrongPrgFile"));
                     AddTwoLineBreaks(sp);
@@ -391,8 +389,8 @@ namespace nSensSeriesProgrUI
                     // button then reads Abort; otherwise it reads Close. Closing always calls
                     // prg.Cancel, which aborts a run in progress.
                     var binOk = new ObjectToObjectConverter() { Object0 = true, ObjectVal0 = (string)FindResource("BtnAbort"), ObjectVal1 = (string)FindResource("BtnClose") };
-                    var binTets = new Binding() { Source = up, Path = new PropertyPath("PrgButtonEnabled"), Converter = binOk };
-                    BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.BtnOkTextProperty, binTets);
+                    var binding = new Binding() { Source = up, Path = new PropertyPath("PrgButtonEnabled"), Converter = binOk };
+                    BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.BtnOkTextProperty, binding);
                 };
                 pop.BevoreClose += (se, ea) =>
                 {
@@ -428,16 +426,16 @@ namespace nSensSeriesProgrUI
             {
                 tb.Margin = pop.PopWindVm.MarginForMessage;
                 tb.TextWrapping = TextWrapping.Wrap;
-                tb.Width = 350;
+                tb.Width = Const.MaxWidthWizard;
                 sf.Width = tb.Width;
 
                 PresetPopVmWizz(ea.PopWindVm);
 
-                Binding binTets = new Binding("FileName");
-                binTets.Source = sf;
-                binTets.Converter = new WPF_Helper.StringNullOrEmptyToBoolConverter() { Invert = true };
-                binTets.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binTets);
+                Binding binding = new Binding("FileName");
+                binding.Source = sf;
+                binding.Converter = new WPF_Helper.StringNullOrEmptyToBoolConverter() { Invert = true };
+                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binding);
             };
 
             if (pop.ShowMessageDialog(InfoKind.Info, MessageBoxButton.OKCancel, null, (string)FindResource("LblUpdateFirmwareCapt"), (string)null, stack) == Buttons.OK)
@@ -555,7 +553,6 @@ namespace nSensSeriesProgrUI
             DispatcherTimer dt = new DispatcherTimer();
             try
             {
-                var app = Application.Current;
                 PopupWindow pop = new PopupWindow(ownerWindow);
 
                 ComboBox cb = new ComboBox();
@@ -596,7 +593,7 @@ namespace nSensSeriesProgrUI
                 {
                     tb.Margin = pop.PopWindVm.MarginForMessage;
                     tb.TextWrapping = TextWrapping.Wrap;
-                    tb.Width = 350;
+                    tb.Width = Const.MaxWidthWizard;
 
                     tbAdCon.Margin = tb.Margin;
                     tbAdCon.TextWrapping = tb.TextWrapping;
@@ -604,8 +601,8 @@ namespace nSensSeriesProgrUI
 
                     PresetPopVmWizz(ea.PopWindVm);
 
-                    Binding binTets = new Binding("SelectedIndex") { Source = cb, Converter = new ObjectToObjectConverter() { Object0 = -1, ObjectVal0 = true, ObjectVal1 = false } };
-                    BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binTets);
+                    Binding binding = new Binding("SelectedIndex") { Source = cb, Converter = new ObjectToObjectConverter() { Object0 = -1, ObjectVal0 = true, ObjectVal1 = false } };
+                    BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binding);
                 };
 
                 if (pop.ShowMessageDialog(InfoKind.Info, MessageBoxButton.OKCancel, null, (string)FindResource("LblUpdateFirmwareCapt"), (string)null, stack) == Buttons.OK)
@@ -672,14 +669,14 @@ namespace nSensSeriesProgrUI
             UcUpdateSelectDevice UcUpSd = new UcUpdateSelectDevice(EnabledTargets.Values);
             UcUpSd.HorizontalAlignment = HorizontalAlignment.Stretch;
             UcUpSd.SelectTarget(null);
-            pop.MaxWidth = 350;
+            pop.MaxWidth = Const.MaxWidthWizard;
 
             pop.BevoreShow += (object se, PopupWindow.BevoreShowEventArgs ea) =>
             {
                 PresetPopVmWizz(ea.PopWindVm);
 
-                Binding binTets = new Binding("SelectedTarget") { Source = UcUpSd, Converter = new NullObjectToObjectConverter() { ObjectVal0 = false, ObjectVal1 = true } };
-                BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binTets);
+                Binding binding = new Binding("SelectedTarget") { Source = UcUpSd, Converter = new NullObjectToObjectConverter() { ObjectVal0 = false, ObjectVal1 = true } };
+                BindingOperations.SetBinding(ea.PopWindVm, PopupWindowViewModell.OkYesBtnEnabledProperty, binding);
             };
 
             if (pop.ShowMessageDialog(InfoKind.Info, MessageBoxButton.OKCancel, null, (string)FindResource("LblUpdateFirmwareCapt"), (string)FindResource("LblUpdateFirmwareSelectDevice"), UcUpSd) == Buttons.OK)
@@ -697,11 +694,11 @@ namespace nSensSeriesProgrUI
         /// or adapter skips its selection step, and cancelling any step ends the wizard without
         /// programming.
         /// </summary>
-        public void StartPrgWizzard()
+        public void StartPrgWizard()
         {
-            UpTargetSettings Target = null;
-            string filePath = null;
-            Wrp.UsbItem Adapter = null;
+            UpTargetSettings Target;
+            string filePath;
+            Wrp.UsbItem Adapter;
 
             if (FixedDevice != null)
             {
@@ -753,13 +750,11 @@ namespace nSensSeriesProgrUI
             // same async link.
             sender.RequestHwResetEventDefault(ea, TargetSettings, lbItems);
 
-            byte[] retData;
-            ea.NdllAsync.SendCommand(5, 2, null, out retData);
+            ea.NdllAsync.SendCommand(5, 2, null, out _);
         }
 
         public void GenerateStandardTargets()
         {
-            var app = Application.Current;
 
             var allTargets = new List<UpTargetSettings>()
             {
@@ -784,12 +779,12 @@ namespace nSensSeriesProgrUI
                 new UpTargetSettings(iSensNKP.DeviceKindPrecise.P_DevP_PnSens_PTEc,        (string)FindResource("TbDevP_DevP_PnSens_PTEc"),                           iSensPrg_.T_Target.P_nSens_PT,  (BitmapImage)FindResource("ImaTempDatEc"),                  false,   true,       (Span)FindResource("InlConnectTempDatEc"),         (Span)FindResource("RestartNsensPt"))
                 {
                     PowerCycleBevoreManualRestart = true,
-                    PowerCycleOffTime = 1000,
+                    PowerCycleOffTime = iSensNKP.iSensProfile.PowerOffTimeForReset,
                 },
                 new UpTargetSettings(iSensNKP.DeviceKindPrecise.P_DevP_PnSens_PTIp,        (string)FindResource("TbDevP_DevP_PnSens_PTIp"),                           iSensPrg_.T_Target.P_nSens_PT,  (BitmapImage)FindResource("ImaTempDatIp"),                  false,   true,       (Span)FindResource("InlConnectTempDatIp"),         (Span)FindResource("RestartNsensPt"))
                 {
                     PowerCycleBevoreManualRestart = true,
-                    PowerCycleOffTime = 1000,
+                    PowerCycleOffTime = iSensNKP.iSensProfile.PowerOffTimeForReset,
                 },
             };
 

@@ -45,9 +45,8 @@ namespace nSensSeriesProgrUI
         public NSensSeriesProgrUI.RequestHwResetEventDelegate RequestHwResetEventOverride { get; set; }
         public Span OnFailTip { get; set; }
 
-        // The files give no page range per target: every target is programmed from page 0 up to
-        // the last page that iSensPrg's page addressing reaches; the image's own length decides
-        // how many pages are written.
+        // Every target is programmed from page 0 up to the last page that iSensPrg's page
+        // addressing reaches; the image's own length decides how many pages are written.
         public int StartPage { get; set; } = 0;
         public int EndPage { get; set; } = LastAddressablePage;
     }
