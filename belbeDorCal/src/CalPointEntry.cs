@@ -58,9 +58,9 @@ namespace belbeDorCal
         public bool IsSaltCal
         {
             // Null when neither a simulated nor a device reference index is assigned, so
-            // ActualRefEntryIndex.Value would throw here; indices below 15 count as salt points
-            // unless this is a temperature calibration.
-            get { return (int)ActualRefEntryIndex.Value < 15 && !TempCal; }
+            // ActualRefEntryIndex.Value would throw here; indices below MaxHumRefEntriesCnt count as
+            // salt points unless this is a temperature calibration.
+            get { return (int)ActualRefEntryIndex.Value < nSensProfile.iSensProfile.MaxHumRefEntriesCnt && !TempCal; }
         }
 
         /// <summary>
@@ -119,8 +119,8 @@ namespace belbeDorCal
                 string RefVal = (string)ConvRefVal.Convert(new object[] { cpe.CalPointEntryInf_.Ref25Val, (cpe.TempCal ? tUnit : MUnits.Percent) },
                                                           typeof(string), null, CultureInfo.CurrentCulture);
 
-                // Reference index 254 marks the Uref point and picks its own text resource.
-                return string.Format((int)cpe.CalPointEntryInf_.RefEntryIndex.Value == 254 ? 
+                // The ManCal reference index marks the Uref point and picks its own text resource.
+                return string.Format(cpe.CalPointEntryInf_.RefEntryIndex.Value == RefEntryIndex.SpezRefEntryIndex.ManCal ? 
                                      WPF_Helper.WpfHelper.FindTextRes("TcCpURef") : 
                                      WPF_Helper.WpfHelper.FindTextRes("TbCpPoint"), RefVal);
 

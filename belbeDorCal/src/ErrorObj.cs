@@ -16,20 +16,19 @@ namespace belbeDorCal
         /// </summary>
         private static String GetErrorMessage(ErrorSens errorSens)
         {
-            String retVal = String.Empty;
+            String retVal;
             switch (errorSens.ErrorCodeAsInt)
             {
-                case -1:
+                case (int)ErrorSens.ErrSens.CapMasterToLow:
                     retVal = WpfHelper.FindTextRes("TbErrCapMaster");
                     break;
-                case -2:
+                case (int)ErrorSens.ErrSens.CapDeviceToLow:
                     retVal = WpfHelper.FindTextRes("TbErrDeviceCapDevice");
                     break;
-                case -3:
+                case (int)ErrorSens.ErrSens.DeviceUnknown:
                     retVal = WpfHelper.FindTextRes("TbErrDeviceUnknown");
                     break;
-                // 256 means the serial port could not be opened.
-                case 256:
+                case (int)ErrorsNovax.ErrProt.ComNotOpen:
                     retVal = WpfHelper.FindTextRes("TbErrComNotOpen");
                     break;
                 default:

@@ -14,9 +14,6 @@ namespace belbeDorCal
             CapMasterToLow = -1,
             CapDeviceToLow = -2,
             DeviceUnknown = -3,
-            /// <summary>
-            /// The value -4 is checked as a number in SensorThreadSave, so it must not change.
-            /// </summary>
             NoInit = -4,
             USB_AdapterNotFound = -5,
             USB_AdapterSnrDoubles = -6

@@ -58,8 +58,8 @@ namespace belbeDorCal
             StringBuilder sTitle = new StringBuilder(ai.AssemblyTitle + " (" + ai.AssemblyVersionDravivik + ")");
 
             // The address suffix is shown only when a sensor exists and its bus address differs
-            // from 0x7D.
-            if (((App)App.Current).Sens != null && ((App)App.Current).Sens.NovaxBAddress != 0x7D) sTitle.Append(" " + string.Format(WpfHelper.FindTextRes("LblNovaxAddr"), Conv.IntToHexString(((App)App.Current).Sens.NovaxBAddress, 2), ((App)App.Current).Sens.NovaxBAddress.ToString()));
+            // from the default.
+            if (((App)App.Current).Sens != null && ((App)App.Current).Sens.NovaxBAddress != (int)Wrp.DeviceAddress.Default) sTitle.Append(" " + string.Format(WpfHelper.FindTextRes("LblNovaxAddr"), Conv.IntToHexString(((App)App.Current).Sens.NovaxBAddress, 2), ((App)App.Current).Sens.NovaxBAddress.ToString()));
             Title = sTitle.ToString();
         }
 

@@ -35,7 +35,7 @@ namespace belbeDorCal
 		internal iSensProfile sensProf;
 		object lockObj = new object();
 
-		bool foreceReinitSens_ = true;
+		bool forceReinitSens_ = true;
 
 		public SensStatus _sensStatus;
 
@@ -61,8 +61,8 @@ namespace belbeDorCal
 		public SensorThreadSave()
 		{
 			sensProf = new iSensProfile();
-			// Address 125 is set before any open and is used as the UUT number.
-			sensProf.NovaxBAddress = 125; // brauchen wir für UUT Nummer
+			// The default address is set before any open and is used as the UUT number.
+			sensProf.NovaxBAddress = (int)Wrp.DeviceAddress.Default; // brauchen wir für UUT Nummer
 		}
 
 		public ErrorSens Open(int comport, string usbAdaptSerienummer)
@@ -72,8 +72,8 @@ namespace belbeDorCal
 			lock (lockObj)
 			{
 				sensProf.ComPort = comport;
-				sensProf.BaudRate = 38400;
-				sensProf.TwoStopBit = true;
+				sensProf.BaudRate = iSensProfile.BaudrateDef;
+				sensProf.TwoStopBit = iSensProfile.TwoStopBitDef;
 				sensProf.NovaxB = true;
 
 				if (!string.IsNullOrEmpty(usbAdaptSerienummer))
@@ -87,7 +87,7 @@ namespace belbeDorCal
 
 				// Every open marks the sensor for a full reread, since another device may now be
 				// on the line.
-				ForeceReinitSens();
+				ForceReinitSens();
 			}
 
 			return ret;
@@ -124,7 +124,7 @@ namespace belbeDorCal
 				{
 					ret = Open(comport, string.Empty);
 				}
-				ForeceReinitSens();
+				ForceReinitSens();
 				return ret;
 			}
 		}
@@ -171,8 +171,7 @@ namespace belbeDorCal
 
 		public static List<Wrp.UsbItem> GetUsbAdapters(AdapterKindT kind)
 		{
-			List<Wrp.UsbItem> snrDuplicatesErrB;
-			return GetUsbAdapters(out snrDuplicatesErrB, kind);
+			return GetUsbAdapters(out _, kind);
 		}
 
 		public Wrp.UsbItem OpenedUsbItem()
@@ -250,10 +249,10 @@ namespace belbeDorCal
 		}
 
 		// read sensor and reopen if reinit is needed
-		public void ForeceReinitSens()
+		public void ForceReinitSens()
 		{
 			// This only sets the flag; the next GetSensorStatusHandled call does the full read.
-			foreceReinitSens_ = true;
+			forceReinitSens_ = true;
 		}
 
 		/// <summary>
@@ -263,13 +262,13 @@ namespace belbeDorCal
 		/// </summary>
 		public ErrorSens GetSensorStatusHandled(out SensStatus status, bool forceReInit, out bool reinit)
 		{
-			ErrorSens ret = new ErrorSens();
+			ErrorSens ret;
 			reinit = false;
 			lock (lockObj)
 			{
-				if (foreceReinitSens_)
+				if (forceReinitSens_)
 				{
-					foreceReinitSens_ = false;
+					forceReinitSens_ = false;
 					forceReInit = true;
 				}
 
@@ -285,9 +284,9 @@ namespace belbeDorCal
 				}
 
 				ret = ReadSensStatus(ref _sensStatus, ReadAction.OnlyMeasVals);
-				// -4 is ErrSens.NoInit, which the measurement read reports when the init flag is
-				// clear. It triggers a full read that runs SetToInitState again.
-				if (ret.ErrorCodeAsInt == -4 || forceReInit)
+				// NoInit, which the measurement read reports when the init flag is clear, triggers a
+				// full read that runs SetToInitState again.
+				if (ret.ErrorCodeAsInt == (int)ErrorSens.ErrSens.NoInit || forceReInit)
 				{
 					ret = ReadSensStatus(ref _sensStatus, ReadAction.Full);
 					if (ret.IsOk)
@@ -526,9 +525,9 @@ namespace belbeDorCal
 			ErrorSens ret;
 			lock (lockObj)
 			{
-				// 25 is passed as a fixed argument to GetCalRefCompHum; only the reference
+				// The salt's nominal temperature is passed to GetCalRefCompHum; only the reference
 				// humidity of the result is used.
-				ret = new ErrorSens(sensProf.GetCalRefCompHum(refEntry, 25, out tCalRefData calRefData));
+				ret = new ErrorSens(sensProf.GetCalRefCompHum(refEntry, iSensProfile.SaltNomTemp, out tCalRefData calRefData));
 
 				if (ret.IsOk)
 				{

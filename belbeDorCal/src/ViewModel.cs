@@ -264,7 +264,7 @@ namespace belbeDorCal{
 			if (ea.NewValue != null) NewSernum = (ea.NewValue as UsbItem).Sernum;
 			
 			if (OldSernum != NewSernum) {
-				SensorThreadSave Sens = ((App.Current as App).Sens as SensorThreadSave);
+				SensorThreadSave Sens = (App.Current as App).Sens;
 				// Close comes before Open so only one adapter connection is open at a time; with
 				// SensClosed set, the sensor stays closed after the switch.
 				Sens.Close();                                                                   // stop all opened connections before
@@ -317,7 +317,7 @@ namespace belbeDorCal{
 		public static readonly DependencyProperty SensClosedProperty = DependencyProperty.Register(
 			"SensClosed", typeof(bool), typeof(ViewModel), new UIPropertyMetadata(false, (se, ea) => {
 				bool newSensClose = (bool) ea.NewValue;
-				SensorThreadSave sens = ((App.Current as App).Sens as SensorThreadSave);
+				SensorThreadSave sens = (App.Current as App).Sens;
 				ViewModel vm = se as ViewModel;
 				// Checked before any open or close, so with UseComPort set the value is already
 				// stored when the exception is thrown.
@@ -389,7 +389,7 @@ namespace belbeDorCal{
 				var AdapterList = SensorThreadSave.GetUsbAdapters(AdapterKind);      //Adapter nicht sperren (noch Bootloader im Spiel)
 				
 				//if sensor is opended, assure that at least the relevant Adapter is in the list.
-				var openedAdapter = ((App.Current as App).Sens as SensorThreadSave).OpenedUsbItem();
+				var openedAdapter = (App.Current as App).Sens.OpenedUsbItem();
 				//Adapter where the sensor is open or can be opened
 				if ((openedAdapter != null) && (AdapterList.Find(x => x.Sernum == openedAdapter.Sernum) == null)) AdapterList.Insert(0, openedAdapter);
 				// Sorting by serial number gives a stable order across refreshes; the selection is
@@ -522,7 +522,7 @@ namespace belbeDorCal{
 			bwCatchMeasValues.DoWork += (d, ea) => {
 				bool sensStatusReinitialized;
 				SensStatus sensStatus;
-				((App.Current as App).Sens as SensorThreadSave).GetSensorStatusHandled(out sensStatus, false, out sensStatusReinitialized);
+				(App.Current as App).Sens.GetSensorStatusHandled(out sensStatus, false, out sensStatusReinitialized);
 				List<object> ret = new List<object>();
 				ret.Add(sensStatus);
 				ret.Add(sensStatusReinitialized);
@@ -570,7 +570,7 @@ namespace belbeDorCal{
 			
 			#region Special Requirements USB Adapter Select
 			if (WPF_Helper.WpfHelper.IsInDesignTime() == false) {
-				((App.Current as App).WaitCursor as UtilsStandard.WaitCursorBgw).WaitCursorChanged += (se1, ea1) => {
+				(App.Current as App).WaitCursor.WaitCursorChanged += (se1, ea1) => {
 					if (ea1.WaitCursorActive) {
 						// Setting UsbAdapterSelectDisable overwrites StdUsbAdapterSelectDisable in
 						// its callback; restoring the saved value keeps the user's state so it can

@@ -163,8 +163,8 @@ namespace belbeDorCal
 			ErrorSens err = Unlock(par.Password);
 			if (err.IsOk && preCal)
 			{
-				err = Sens.DoPreCal(par.TempCal, soll, out PreCalInfo preCalInfo);
-				preCalTime = err.IsOk ? DateTime.Now : (DateTime?)null;
+				err = Sens.DoPreCal(par.TempCal, soll, out _);
+				preCalTime = err.IsOk ? DateTime.Now : null;
 			}
 			else if (err.IsOk)
 			{
@@ -174,7 +174,7 @@ namespace belbeDorCal
 					calPar.calPointEntryIndex = (byte)(CalEntry.CalPointEntryIndex ?? 0xFF);
 					calPar.RefEntryIndex = CalEntry.ActualRefEntryIndex ?? calPar.RefEntryIndex;
 				}
-				err = Sens.DoStoreCal(par.TempCal, calPar, out StoreCalInfo sci);
+				err = Sens.DoStoreCal(par.TempCal, calPar, out _);
 				preCalTime = null;
 			}
 			RaiseCanExecuteChanged();
