@@ -512,7 +512,7 @@ namespace CalSolution2
             private void Logger_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 if (INotifyPropertyChangedBase.HasChanged(e, nameof(TLogger.LogData)))
-                    Application.Current.Dispatcher.BeginInvoke((Action)(() => FireCanExecuteChanged()));
+                    Application.Current.Dispatcher.BeginInvoke(() => FireCanExecuteChanged());
             }
 
             public override bool CanExecute(object parameter)
@@ -585,7 +585,7 @@ namespace CalSolution2
                 owner.Vm.PropertyChanged += (se, ea) =>
                 {
                     if (ea.PropertyName == nameof(TVmMain.UsbItems))
-                        Application.Current.Dispatcher.BeginInvoke((Action)(() => FireCanExecuteChanged()));
+                        Application.Current.Dispatcher.BeginInvoke(() => FireCanExecuteChanged());
                 };
             }
 
@@ -609,7 +609,7 @@ namespace CalSolution2
                 owner.Vm.PropertyChanged += (se, ea) =>
                 {
                     if (ea.PropertyName == nameof(TVmMain.UsbItems))
-                        Application.Current.Dispatcher.BeginInvoke((Action)(() => FireCanExecuteChanged()));
+                        Application.Current.Dispatcher.BeginInvoke(() => FireCanExecuteChanged());
                 };
             }
 

@@ -260,7 +260,7 @@ namespace CalSolution2
             // this cast throw. A value that is not a TRefInput is passed through unchanged.
             var kind = (TRefInputCnvTargetKind)parameter;
             object ret = value;
-            if (value as TRefInput is TRefInput ri)
+            if (value is TRefInput ri)
             {
                 switch (kind)
                 {
@@ -309,9 +309,9 @@ namespace CalSolution2
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             object ret = null;
-            if (value as TCalResult is TCalResult icoCode)
+            if (value is TCalResult icoCode)
             {
-                string ico = null;
+                string ico;
                 switch (icoCode.Status)
                 {
                     case TCalResult.TStatus.Information:

@@ -62,7 +62,7 @@ namespace CalSolution2
         /// <summary>The sensor's reference entry of the salt; null for the user reference.</summary>
         [XmlIgnore]
         public iSensProfile.RefIndexes? SaltRefIndex =>
-            RefKind == TRefKind.UserReference ? (iSensProfile.RefIndexes?)null : (iSensProfile.RefIndexes)Enum.Parse(typeof(iSensProfile.RefIndexes), "Salt" + RefKind.ToString().Substring(3));
+            RefKind == TRefKind.UserReference ? null : (iSensProfile.RefIndexes)Enum.Parse(typeof(iSensProfile.RefIndexes), "Salt" + RefKind.ToString().Substring(3));
 
         /// <summary>
         /// The as-found value of the point: the moving average or the actual value of the channel.

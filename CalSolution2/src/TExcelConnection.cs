@@ -157,7 +157,7 @@ namespace CalSolution2
 
         public static bool CheckOfficeVersion(TExcelConnection.TOfficeVersion version)
         {
-            var barr = true;
+            var supported = true;
 
             System.Windows.Application.Current?.Dispatcher.Invoke(new Action(()
                 => {
@@ -169,16 +169,16 @@ namespace CalSolution2
                         if (version == null)
                         {
                             new PopupWindow(System.Windows.Application.Current?.MainWindow)
-                                .ShowMessageDialog(InfoKind.ErrorMessage, string.Format(TextResources.TbTfNoExcel, TOfficeVersion.GetOfficeFromVerString(12.ToString())));
+                                .ShowMessageDialog(InfoKind.ErrorMessage, string.Format(TextResources.TbTfNoExcel, TOfficeVersion.GetOfficeFromVerString(Constants.OfficeMinSupportedVersion.ToString())));
 
-                            barr = false;
+                            supported = false;
                         }
-                        else if (version.VerFirstNr < 12)
+                        else if (version.VerFirstNr < Constants.OfficeMinSupportedVersion)
                         {
                             new PopupWindow(System.Windows.Application.Current?.MainWindow)
-                                .ShowMessageDialog(InfoKind.ErrorMessage, string.Format(TextResources.TbTfExcelNotSupported, TOfficeVersion.GetOfficeFromVerString(12.ToString())));
+                                .ShowMessageDialog(InfoKind.ErrorMessage, string.Format(TextResources.TbTfExcelNotSupported, TOfficeVersion.GetOfficeFromVerString(Constants.OfficeMinSupportedVersion.ToString())));
 
-                            barr = false;
+                            supported = false;
                         }
                     }
                     finally
@@ -187,7 +187,7 @@ namespace CalSolution2
                     }
                 }));
 
-            return barr;
+            return supported;
         }
 
         public static bool CheckOfficeVersion()

@@ -120,7 +120,7 @@ namespace CalSolution2
         {
             Exception ret = null;
             // The serial number is read on the UI thread because this method runs on a worker.
-            string sernum = TStartExternalApp.D2XX_ExtractSernum(Application.Current.Dispatcher.Invoke((Func<string>)(() => dcv.SensChannel.UsbItemLast.Sernum)));
+            string sernum = TStartExternalApp.D2XX_ExtractSernum(Application.Current.Dispatcher.Invoke(() => dcv.SensChannel.UsbItemLast.Sernum));
             var args = new StringBuilder("DisUsbSelect");
             args.Append(" USB$" + sernum);
 

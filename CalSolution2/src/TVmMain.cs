@@ -753,9 +753,7 @@ namespace CalSolution2
                             {
                                 using ( var zipArchive = new ZipArchive( fs, ZipArchiveMode.Create, true ) )
                                 {
-                                    // The entry name "Log.xml" must match the name read in
-                                    // LogDataShowInExcelReadUiAsync.
-                                    LogDataStorage.Write( zipArchive.CreateEntry( "Log.xml", CompressionLevel.Optimal ).Open(), LogVm.Logger?.LogData );
+                                    LogDataStorage.Write( zipArchive.CreateEntry( LogDataStorage.FiLogData, CompressionLevel.Optimal ).Open(), LogVm.Logger?.LogData );
                                 }
                             }
                             // File.Delete does not throw when the target does not exist yet, e.g.
@@ -821,7 +819,7 @@ namespace CalSolution2
                     // the dialog starts without an initial directory.
                     try { new FileInfo( PersPars.LogSettings.LogFolder ); openDialog.InitialDirectory = PersPars.LogSettings.LogFolder; }
                     catch { openDialog.InitialDirectory = string.Empty; }
-                    openDialog.Filter = (new AssemblyInformation()).AssemblyTitle + "|*.cs2";
+                    openDialog.Filter = (new AssemblyInformation()).AssemblyTitle + "|*" + LogDataStorage.FiZipFileExtension;
                 }
 
                 // Without a filePath the dialog is shown, and the file is read only when the user
@@ -838,9 +836,9 @@ namespace CalSolution2
                             {
                                 using ( var zipArchive = new ZipArchive( fs, ZipArchiveMode.Read ) )
                                 {
-                                    // GetEntry returns null when "Log.xml" is missing. The
+                                    // GetEntry returns null when the log entry is missing. The
                                     // resulting exception is caught below and shown as an error.
-                                    LogDataStorage.Read( zipArchive.GetEntry( "Log.xml" ).Open(), out TLogAllSensors logAllSensors );
+                                    LogDataStorage.Read( zipArchive.GetEntry( LogDataStorage.FiLogData ).Open(), out TLogAllSensors logAllSensors );
                                     TExcelTableGenerator.SendToExcel( logAllSensors, PersPars.DravivikMode );
                                 }
                             }
@@ -1115,7 +1113,6 @@ namespace CalSolution2
 
         private TSensChannel[] _SensChannels;
         private FTDI_Com_NS.FTDI_Com.UsbItem[] _UsbItems;
-        LogDataStorage logDataStorage = new();
         private Timer autoSaveTimer;
         /// <summary>
         /// Written from both the timer thread and the UI thread.

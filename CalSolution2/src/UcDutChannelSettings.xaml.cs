@@ -40,7 +40,7 @@ namespace CalSolution2
             // TextBoxAutoSelect.
             Loaded += (se, ea) =>
             {
-                ((UIElement)(CvpName.ValueContent as TextBoxAutoSelect)).Focus();
+                (CvpName.ValueContent as TextBoxAutoSelect).Focus();
             };
         }
     }

@@ -470,13 +470,13 @@ namespace CalSolution2
 			{
 				// Deferred so the selection change runs after the current focus handling. If no
 				// Selector ancestor is found, nothing changes.
-				Dispatcher.BeginInvoke((Action)(() =>
+				Dispatcher.BeginInvoke(() =>
 				{
 					if (WpfHelper.GetNextVisualParentOfType(this,typeof(Selector)) is Selector s)
 					{
 						s.SelectedValue = this;
 					}
-				}));
+				});
 			}
 		}
 

@@ -449,12 +449,12 @@ namespace CalSolution2
 		public static TCalTabRows GenerateCalRows(TCalDataSens calData, TConfFromTemplate conf, bool tempCal)
 		{
 			TCalTabRows calRows = TCalTabRows.FromConf(conf, tempCal);
-			// Reset for each point so that an error value never carries over from the previous
-			// point.
-			double? calError = null;
+			double? calError;
 
 			foreach (TCalibrationPoint calPoint in calData.CalibrationPoints)
 			{
+				// Reset for each point so that an error value never carries over from the previous
+				// point.
 				calError = null;
 				var refInput = calPoint.RefInput;
 				double? as_found = refInput.GetMeasuredVal(calPoint.LogPoint,  tempCal ? TChannelKind.Cal_Temp : TChannelKind.Cal_Hum);
