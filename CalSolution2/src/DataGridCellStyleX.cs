@@ -10,7 +10,7 @@ using UtilsStandard;
 
 namespace CalSolution2
 {
-	public class DatagridCellStyleX : Style
+	public class DataGridCellStyleX : Style
 	{
 		Setter foregroundSetter;
 		public Color ForeGroundColor
@@ -26,7 +26,7 @@ namespace CalSolution2
 				Setters.Add(foregroundSetter);
 			}
 		}
-		public DatagridCellStyleX()
+		public DataGridCellStyleX()
 		{
 			// The style applies only to DataGridCell elements.
 			TargetType = typeof(DataGridCell);
