@@ -48,15 +48,15 @@ namespace CalSolution2
 		}
 		static T DeSerializeElement<T>(XmlReader xmlReader)
 		{
-			var xs1 = GetSerializer(typeof(T), xmlReader.Name);
-			var o = (T)xs1.Deserialize(xmlReader);
+			var serializer = GetSerializer(typeof(T), xmlReader.Name);
+			var o = (T)serializer.Deserialize(xmlReader);
 			return o;
 		}
 		static void SerializeElement(XmlWriter xmlWriter, Object o, MemberInfo mi, XmlSerializerNamespaces namespaces)
 		{
 			var elName = GetElementName(mi);
-			var xs1 = GetSerializer(o.GetType(), elName);
-			xs1.Serialize(xmlWriter, o, namespaces);
+			var serializer = GetSerializer(o.GetType(), elName);
+			serializer.Serialize(xmlWriter, o, namespaces);
 		}
 		static void SerializeElements(XmlWriter xmlWriter, Object[] o, MemberInfo miArray, string arrayElementName, XmlSerializerNamespaces namespaces)
 		{
@@ -66,9 +66,9 @@ namespace CalSolution2
 			{
 				// All elements are serialized with the first element's runtime type; an empty
 				// array still writes the empty wrapper element.
-				var xs1 = GetSerializer(o[0].GetType(), arrayElementName);
+				var serializer = GetSerializer(o[0].GetType(), arrayElementName);
 				for (int i = 0; i < o.Length; i++)
-					xs1.Serialize(xmlWriter, o[i], namespaces);
+					serializer.Serialize(xmlWriter, o[i], namespaces);
 			}
 			xmlWriter.WriteEndElement();
 		}

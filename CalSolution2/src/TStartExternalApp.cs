@@ -148,7 +148,7 @@ namespace CalSolution2
         {
             // The settings panel stays closed while the external program runs, then returns to its
             // earlier state.
-            bool oldOpended = dcv.DutChannelSettings.Opened;
+            bool oldOpened = dcv.DutChannelSettings.Opened;
             dcv.DutChannelSettings.Opened = false;
             this.belbeDorCalRunning.Add(dcv);
 
@@ -194,7 +194,7 @@ namespace CalSolution2
             }
             finally
             {
-                dcv.DutChannelSettings.Opened = oldOpended;
+                dcv.DutChannelSettings.Opened = oldOpened;
                 this.belbeDorCalRunning.Remove(dcv);
             }
         }

@@ -446,11 +446,11 @@ namespace CalSolution2
         {
             if ( WpfHelper.IsInDesignTime() ) return Array.Empty<FTDI_Com_NS.FTDI_Com.UsbItem>();
             var ftdiCom = new FTDI_Com_NS.FTDI_Com();
-            var temp = ftdiCom.D2XX_GetItemsList();
+            var allItems = ftdiCom.D2XX_GetItemsList();
             // A device is kept only if its serial number contains the fixed marker and its
             // description is one of the allowed ones.
-            var temp2 = temp.FindAll( x => x.Sernum.Contains( "NONBCNV@" ) && allowedDescriptions.Count( y => x.Description == y ) > 0 );
-            return temp2.ToArray();
+            var allowedItems = allItems.FindAll( x => x.Sernum.Contains( "NONBCNV@" ) && allowedDescriptions.Count( y => x.Description == y ) > 0 );
+            return allowedItems.ToArray();
         }
         private void UpdateUsbItems()
         {
