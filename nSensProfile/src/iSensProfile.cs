@@ -48,7 +48,7 @@ namespace nSensProfile
     /// Code page 1252 for strings on the wire, passed to the base constructor. On .NET Core this
     /// code page needs a registered encoding provider, or the static initializer throws.
     /// </summary>
-    public static readonly System.Text.Encoding Encoding = System.Text.Encoding.GetEncoding(1252);
+    public static readonly System.Text.Encoding Encoding = STRf.Cp1252;
 
     /// <summary>
     /// The order of these members matters to IsTempOnly and HumSensors, and SensorKindFromGuid maps
@@ -1143,17 +1143,16 @@ namespace nSensProfile
     #endregion Profile Functions
 
     /// <summary>
-    /// Konstruktor
-    /// </summary>
-    /// <param name="ioStream"></param>
-    /// 
-    /// <summary>
     /// Profil, das seinen Adapter selbst öffnet (OpenComD2XX, OpenComEx).
     /// </summary>
     public iSensProfile() : this(null)
     {
     }
 
+    /// <summary>
+    /// Konstruktor
+    /// </summary>
+    /// <param name="ioStream"></param>
     public iSensProfile(System.IO.Stream ioStream)
       : base(ioStream, 1024, Encoding, false, NovaxCom.TNovaxMode.Slave)
     {
