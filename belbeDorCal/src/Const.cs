@@ -42,6 +42,6 @@ namespace belbeDorCal
         /// <summary>
         /// Device kinds accepted by this program; anything else is treated as unsupported.
         /// </summary>
-        public static readonly DeviceKindPrecise[] UpSupportedDevices = new DeviceKindPrecise[] { DeviceKindPrecise.P1, DeviceKindPrecise.P2, DeviceKindPrecise.P3, DeviceKindPrecise.P4 };
+        public static readonly DeviceKindPrecise[] UpSupportedDevices = new DeviceKindPrecise[] { DeviceKindPrecise.nSens_HT_Exx, DeviceKindPrecise.nSens_HT_Cxx, DeviceKindPrecise.nSens_T_Nxx, DeviceKindPrecise.nSens_VAL_xxxHT };
     }
 }

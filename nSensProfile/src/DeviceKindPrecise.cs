@@ -20,11 +20,6 @@ namespace nSensProfile
     P_PnLinkAnalogEc_nAN,
     P_PnLinkAnalogIp_Nxx,
     P_DevP_PnSens_PTEc,
-    P_DevP_PnSens_PTIp,
-    // belbeDorCal's names of the four nSens devices that share the nSens bootloader target.
-    P1 = nSens_HT_Exx,
-    P2 = nSens_HT_Cxx,
-    P3 = nSens_T_Nxx,
-    P4 = nSens_VAL_xxxHT
+    P_DevP_PnSens_PTIp
   }
 }
