@@ -72,7 +72,7 @@ namespace belbeDorCal
 			lock (lockObj)
 			{
 				sensProf.ComPort = comport;
-				sensProf.BaudRate = iSensProfile.BaudrateDef;
+				sensProf.BaudRate = Const.COM_Baudrate;
 				sensProf.TwoStopBit = iSensProfile.TwoStopBitDef;
 				sensProf.NovaxB = true;
 
@@ -397,7 +397,7 @@ namespace belbeDorCal
 				if (ret.IsOk)
 				{
 					sensInfos.Cap_Device = cap;
-					if (sensInfos.Cap_Device < 1) // ab Version 1, because Version was not supported in Version 0
+					if (sensInfos.Cap_Device < Const.CAP_DeviceMin) // ab Version 1, because Version was not supported in Version 0
 					{
 						ret = new ErrorSens(ErrorSens.ErrSens.CapDeviceToLow);
 					}
@@ -409,9 +409,8 @@ namespace belbeDorCal
 				if (ret.IsOk)
 				{
 					sensInfos.Cap_Req = cap;
-					// The device may not need a master capability above 1. A value of 0 or 1 is
-					// accepted.
-					if (sensInfos.Cap_Req > 1) // ab Version 1, because Version was not supported in Version 0
+					// The device may not need a master capability above this program's CAP_Master.
+					if (sensInfos.Cap_Req > Const.CAP_Master) // ab Version 1, because Version was not supported in Version 0
 					{
 						ret = new ErrorSens(ErrorSens.ErrSens.CapMasterToLow);
 					}

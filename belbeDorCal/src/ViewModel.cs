@@ -514,8 +514,8 @@ namespace belbeDorCal{
 
 		private void InitMeasUpdate(){
 			timerSyncMeasUpdate = new DispatcherTimer();
-			// Polls every 100 ms; a tick is skipped while the previous read is still running.
-			timerSyncMeasUpdate.Interval = new TimeSpan(0, 0, 0, 0, 100);
+			// Polls every MWSampleInt ms; a tick is skipped while the previous read is still running.
+			timerSyncMeasUpdate.Interval = new TimeSpan(0, 0, 0, 0, Const.MWSampleInt);
 			timerSyncMeasUpdate.Tick += (se, ea) => {UpdateMeasVals();};
 			
 			bwCatchMeasValues = new BackgroundWorker();
