@@ -74,7 +74,7 @@ namespace belbeDorCal
             {
                 // An empty property name means all properties changed, so the title is rebuilt
                 // then as well.
-                if (string.IsNullOrEmpty(ea.PropertyName) || ea.PropertyName == "NovaxBAddress") SetTitle();
+                if (string.IsNullOrEmpty(ea.PropertyName) || ea.PropertyName == nameof(SensorThreadSave.NovaxBAddress)) SetTitle();
             };
             SetTitle();
 
