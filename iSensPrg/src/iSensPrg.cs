@@ -638,12 +638,13 @@ namespace iSensPrg_
                 err = new ErrorsPrg(((KomProf)ndllAsync).LabMasterAwNeo.ConnectDevice(KomProf.TLabMasterAwNeo.TConDevice.BlHumSens));
             }
 
-            // Any capability above 0 ends the run with IntErr_MasterCapability.
+            // A required master capability above this programmer's Capability ends the run with
+            // IntErr_MasterCapability.
             if (err.IsOk && CapabilityCheckRequired())
             {
                 int Cap;
                 err = new ErrorsPrg(ndllAsync.GetReqMCap(out Cap));
-                if (err.IsOk && Cap > 0)
+                if (err.IsOk && Cap > Capability)
                 {
                     err = new ErrorsPrg(ErrorsPrg.ErrPrg.IntErr_MasterCapability)
                     ;
